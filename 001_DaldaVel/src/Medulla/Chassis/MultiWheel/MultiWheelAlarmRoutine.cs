@@ -1,0 +1,40 @@
+namespace DaldaVel.Medulla.Chassis.MultiWheel
+{
+    /// <summary>
+    /// Raises a level 2 alarm for each drive error code and for each wheel's angle limit.
+    /// </summary>
+    public class MultiWheelAlarmRoutine<T> : BasicAlarmRoutine<T> where T : MultiWheelCartDefinition
+    {
+        public override void SetCustomAlarms()
+        {
+            AddAlarm("左前驱动报警", 2, () => cart.LeftFrontErrorCode != 0);
+            AddAlarm("左后驱动报警", 2, () => cart.LeftRearErrorCode != 0);
+            AddAlarm("右前驱动报警", 2, () => cart.RightFrontErrorCode != 0);
+            AddAlarm("右后驱动报警", 2, () => cart.RightRearErrorCode != 0);
+            AddAlarm("左前转向驱动报警", 2, () => cart.LeftFrontTurnErrorCode != 0);
+            AddAlarm("左后转向驱动报警", 2, () => cart.LeftRearTurnErrorCode != 0);
+            AddAlarm("右前转向驱动报警", 2, () => cart.RightFrontTurnErrorCode != 0);
+            AddAlarm("右后转向驱动报警", 2, () => cart.RightRearTurnErrorCode != 0);
+            AddAlarm("左前左驱动报警", 2, () => cart.LeftFrontLeftErrorCode != 0);
+            AddAlarm("左前右驱动报警", 2, () => cart.LeftFrontRightErrorCode != 0);
+            AddAlarm("右前左驱动报警", 2, () => cart.RightFrontLeftErrorCode != 0);
+            AddAlarm("右前右驱动报警", 2, () => cart.RightFrontRightErrorCode != 0);
+            AddAlarm("左后左驱动报警", 2, () => cart.LeftRearLeftErrorCode != 0);
+            AddAlarm("左后右驱动报警", 2, () => cart.LeftRearRightErrorCode != 0);
+            AddAlarm("右后左驱动报警", 2, () => cart.RightRearLeftErrorCode != 0);
+            AddAlarm("右后右驱动报警", 2, () => cart.RightRearRightErrorCode != 0);
+            // Either side's limit switch raises the alarm for that wheel.
+            AddAlarm("左前轮角度限位触发", 2, () => cart.LeftFrontLeftAngleLimittriggered || cart.LeftFrontRightAngleLimitTriggered);
+            AddAlarm("左后轮角度限位触发", 2, () => cart.LeftRearLeftAngleLimitTriggered || cart.LeftRearRightAngleLimitTriggered);
+            AddAlarm("右前轮角度限位触发", 2, () => cart.RightFrontLeftAngleLimitTriggered || cart.RightFrontRightAngleLimitTriggered);
+            AddAlarm("右后轮角度限位触发", 2, () => cart.RightRearLeftAngleLimitTriggered || cart.RightRearRightAngleLimitTriggered);
+            
+            SetOtherAlarms();
+        }
+
+        /// <summary>
+        /// Subclasses add alarms here, after the built-in ones.
+        /// </summary>
+        public virtual void SetOtherAlarms() {}
+    }
+}
