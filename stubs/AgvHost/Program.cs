@@ -1,0 +1,55 @@
+// The start: stands in for the host programs that load the project's cart definition and pilot
+// definition, link them and take the operator's commands, one per line.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace AgvHost
+{
+    public class Host
+    {
+        static readonly string[] ProjectAssemblies = { "MedullaAdapter", "MultiWheelC", "DaldaVel" };
+
+        public readonly Type CartType, PilotType;
+        readonly TextWriter output;
+        readonly Dictionary<string, Action<string[]>> commands = new();
+        bool running = true;
+
+        public Host(string cartName, string pilotName, TextWriter output)
+        {
+            this.output = output;
+            CartType = FindType(cartName);
+            PilotType = FindType(pilotName);
+            output.WriteLine("cart definition: " + (CartType?.FullName ?? "none (" + cartName + " is not built)"));
+            output.WriteLine("pilot definition: " + (PilotType?.FullName ?? "none (" + pilotName + " is not built)"));
+            commands["quit"] = _ => running = false;
+        }
+
+        public static Type FindType(string name) =>
+            ProjectAssemblies.Select(a => Assembly.Load(a).GetType(name)).FirstOrDefault(t => t != null);
+
+        /// <summary>Reads commands until "quit" or the end of the input.</summary>
+        public void Run(TextReader input)
+        {
+            string line;
+            while (running && (line = input.ReadLine()) != null)
+            {
+                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0) continue;
+                if (commands.TryGetValue(words[0], out var command))
+                    command(words);
+                else
+                    output.WriteLine("commands: " + string.Join(", ", commands.Keys));
+            }
+        }
+
+        public static void Main(string[] args)
+        {
+            var host = new Host(args.ElementAtOrDefault(0) ?? "MedullaAdapter.DiverCartDefinition",
+                args.ElementAtOrDefault(1) ?? "MultiWheelC.PilotDefinition", Console.Out);
+            host.Run(Console.In);
+        }
+    }
+}
