@@ -131,7 +131,8 @@ namespace CommonUsage.Chassis
             Standby, //待机
             Running, //运行中
             AbnormalFeedback, //底盘异常
-            ExceedMotionAbility //超出运动学范围
+            ExceedMotionAbility, //超出运动学范围
+            Moving
         }
 
         public class CarSpeed

@@ -4,14 +4,13 @@ using System.Text;
 using System.Linq;
 using System.Numerics;
 using CommonUsage.Mathematics;
-using CommonUsage.Visualizer;
 using Foundation;
 
 namespace CommonUsage.Chassis
 {
     public class MultiWheelChassis : AbstractChassis
     {
-        public Visualizer.Visualizer MainVisualizer;
+        public Visualizer MainVisualizer;
         List<SteerWheel> _steerWheels = new List<SteerWheel>();
 
         /// <summary>
@@ -24,7 +23,7 @@ namespace CommonUsage.Chassis
         /// </summary>
         private Vector2 _rotCenter;
         public bool PreferMinimumSteeringTravel { get; set; }
-        public Visualizer.Visualizer SendMotionVisualizer;
+        public Visualizer SendMotionVisualizer;
         public float ThConsistentThreshold = 1f;
         public float ControlPointRadius = 500f;
         /// <summary>自转时补偿速度相对自转切向速度的上限比例，负值表示不限制。</summary>

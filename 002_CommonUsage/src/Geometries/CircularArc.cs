@@ -183,7 +183,8 @@ namespace CommonUsage.Geometries
                 {
                     xPoint = p;
                     tangentTheta = (_direction >= 0 ? _angleStart : _angleEnd) + 90 * _direction;
-                    arcLen = t;
+                    // Arc length counts from Src, so the line before it is negative.
+                    arcLen = t - 1000;
                     distanceBias = d;
                 }
             }

@@ -113,10 +113,10 @@ namespace CommonUsage.Geometries
         }
 
         /// <summary>
-        /// Tangent and results are in degrees. predictedArchLength is the arc length to the nearest
+        /// Tangent and results are in degrees. arcLength is the arc length to the nearest
         /// sample plus the signed offset from Project2DLine.
         /// </summary>
-        public override (Vector2 point, float tangent, float distToRef, float predictedArchLength) QueryTangentPoint(
+        public override (Vector2 tangentPoint, float tangentTheta, float distance, float arcLength) QueryTangentPoint(
             Vector2 point)
         {
             var (closestPoint, index) = QueryPoint(point);   // closestPoint是传入点在Nurbs曲线上的最近点
@@ -273,10 +273,11 @@ namespace CommonUsage.Geometries
             var arrayNurbs = new List<List<Vector2>>();
             var listNurbs = new List<Vector2>();
 
-            var step = 1.0F / Frame;
-
-            for (var t = 0.0F; t <= 1; t += step)
+            // Frame + 1 samples at t = k / Frame; the last is taken just below 1, since every
+            // half-open degree-0 span is empty at t = 1.
+            for (var k = 0; k <= Frame; k++)
             {
+                var t = Math.Min((float)k / Frame, MathF.BitDecrement(1f));
                 var (curvePoint, tangentPoint) = DeBoorAlgorithm(t);
                 var listNurbsD = new List<Vector2>() { curvePoint, curvePoint + tangentPoint};
                 arrayNurbs.Add(listNurbsD);
