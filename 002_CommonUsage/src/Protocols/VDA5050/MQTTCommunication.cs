@@ -1,8 +1,8 @@
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Extensions.ManagedClient;
 using Newtonsoft.Json;
 using System;
+using System.Buffers;
 using System.IO;
 using System.Runtime.ConstrainedExecution;
 using System.Text;
@@ -75,7 +75,7 @@ namespace CommonUsage.Protocols.VDA5050
                 .WithMaxPendingMessages(20)
                 .WithPendingMessagesOverflowStrategy(MQTTnet.Server.MqttPendingMessagesOverflowStrategy.DropOldestQueuedMessage)
                 .Build();
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             _client = factory.CreateManagedMqttClient();
             _client.StartAsync(managedMqttClientOptions).GetAwaiter().GetResult();
             Console.WriteLine($" >> MQTT client initialized and connected to broker at {_host} - {_port}");
@@ -94,7 +94,7 @@ namespace CommonUsage.Protocols.VDA5050
                 .WithPendingMessagesOverflowStrategy(MQTTnet.Server.MqttPendingMessagesOverflowStrategy.DropOldestQueuedMessage)
                 .Build();
 
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             _visualizationClient = factory.CreateManagedMqttClient();
             _visualizationClient.StartAsync(managedMqttClientOptions).GetAwaiter().GetResult();
             Console.WriteLine("MQTT Visualization client initialized.");
@@ -110,7 +110,7 @@ namespace CommonUsage.Protocols.VDA5050
             {
                 if (e.ApplicationMessage.Topic == _changeCarFields)
                 {
-                    var payload = e.ApplicationMessage.PayloadSegment;
+                    var payload = new ArraySegment<byte>(e.ApplicationMessage.Payload.ToArray());
                     // Decodes only the segment's own bytes (offset and count), because the
                     // underlying array can be longer than the payload.
                     string message = Encoding.UTF8.GetString(payload.Array, payload.Offset, payload.Count);
@@ -135,7 +135,7 @@ namespace CommonUsage.Protocols.VDA5050
             {
                 if (e.ApplicationMessage.Topic == _instanceAction)
                 {
-                    var payload = e.ApplicationMessage.PayloadSegment;
+                    var payload = new ArraySegment<byte>(e.ApplicationMessage.Payload.ToArray());
                     string message = Encoding.UTF8.GetString(payload.Array, payload.Offset, payload.Count);
 
                     LogMessage("RECEIVE-" + e.ApplicationMessage.Topic, e.ApplicationMessage.Topic, message);
@@ -211,7 +211,7 @@ namespace CommonUsage.Protocols.VDA5050
             {
                 if (e.ApplicationMessage.Topic == _orderTopic)
                 {
-                    var payload = e.ApplicationMessage.PayloadSegment;
+                    var payload = new ArraySegment<byte>(e.ApplicationMessage.Payload.ToArray());
                     string message = Encoding.UTF8.GetString(payload.Array, payload.Offset, payload.Count);
 
                     LogMessage("RECEIVE-" + e.ApplicationMessage.Topic, e.ApplicationMessage.Topic, message);
