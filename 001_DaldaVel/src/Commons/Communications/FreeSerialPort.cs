@@ -133,7 +133,7 @@ namespace DaldaVel.Commons.Communications
                         bytesRead[i] = recTMP;
                         i++;
                     }
-                    if (i == revNum - 1)
+                    if (i == revNum)
                     {
                         return bytesRead;
                     }
@@ -164,6 +164,7 @@ namespace DaldaVel.Commons.Communications
             if (!SPSend(SP_ReadData, send))
             {
                 hybirdLock.Leave();
+                return new byte[0];
             }
             byte[] recvTMP = SPReceived(SP_ReadData, false);
             hybirdLock.Leave();
@@ -183,6 +184,7 @@ namespace DaldaVel.Commons.Communications
             if (!SPSend(SP_ReadData, send))
             {
                 hybirdLock.Leave();
+                return new byte[0];
             }
             byte[] recvTMP = SPReceived(SP_ReadData, isreceive);
             hybirdLock.Leave();

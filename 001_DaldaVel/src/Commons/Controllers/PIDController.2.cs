@@ -4,7 +4,7 @@ using FundamentalLib;
 
 namespace DaldaVel.Commons.Controllers
 {
-    public class PIDController
+    public partial class PIDController
     {
         public float MaxI;
         public float DeadZone;
@@ -62,7 +62,7 @@ namespace DaldaVel.Commons.Controllers
             _curPoint = _reader();
             //first time
             if (_lastMoveTime > DateTime.Now) _lastMoveTime = DateTime.Now;
-            float err = circular ? MathTools.ThDiff(setPoint, _curPoint) : setPoint - _curPoint; // 计算Es ;
+            float err = circular ? CommonMath.ThDiff(setPoint, _curPoint) : setPoint - _curPoint; // 计算Es ;
             // Inside the dead zone the error is zeroed unless controlDead is set. Only readings
             // outside it restart the arrival timer.
             if (Math.Abs(err) < DeadZone)
@@ -114,7 +114,7 @@ namespace DaldaVel.Commons.Controllers
         public bool IsArrived(float precision = 0)
         {
             var current = _reader();
-            float err = _circular ? MathTools.ThDiff(_setPoint, current) : _setPoint - current;
+            float err = _circular ? CommonMath.ThDiff(_setPoint, current) : _setPoint - current;
             // Relies on the set point and circular flag from the last GetResponse. This is true
             // only 0.3 s after the last reading outside the dead zone.
             precision = precision > 0 ? precision : DeadZone;

@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+// Tests share the working directory, the logs and the host stand-ins' static state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// A pseudo-terminal pair made by socat: the code under test opens Agv, the test plays the
+    /// device on Device.
+    /// </summary>
+    sealed class PtyPair : IDisposable
+    {
+        readonly Process _socat;
+        readonly string _dir = Directory.CreateTempSubdirectory("pty").FullName;
+        public string Agv => Path.Combine(_dir, "agv");
+        public readonly SerialPort Device;
+
+        public PtyPair(int baud = 9600)
+        {
+            _socat = Process.Start(new ProcessStartInfo("socat",
+                $"pty,raw,echo=0,link={Agv} pty,raw,echo=0,link={Path.Combine(_dir, "device")}") { RedirectStandardError = true });
+            for (int i = 0; i < 100 && !(File.Exists(Agv) && File.Exists(Path.Combine(_dir, "device"))); i++)
+                Thread.Sleep(20);
+            Device = new SerialPort(Path.Combine(_dir, "device"), baud) { ReadTimeout = 3000 };
+            Device.Open();
+        }
+
+        public byte[] Read(int count)
+        {
+            var buffer = new byte[count];
+            for (int done = 0; done < count;) done += Device.Read(buffer, done, count - done);
+            return buffer;
+        }
+
+        public void Dispose()
+        {
+            Device.Close();
+            _socat.Kill();
+        }
+    }
+
+    static class Modbus
+    {
+        public static ushort Crc16(byte[] data, int length)
+        {
+            ushort crc = 0xFFFF;
+            for (int i = 0; i < length; i++)
+            {
+                crc ^= data[i];
+                for (int b = 0; b < 8; b++) crc = (crc & 1) != 0 ? (ushort)(crc >> 1 ^ 0xA001) : (ushort)(crc >> 1);
+            }
+            return crc;
+        }
+
+        public static byte[] WithCrc(params byte[] frame) => frame.Concat(BitConverter.GetBytes(Crc16(frame, frame.Length))).ToArray();
+
+        /// <summary>A slave's answer to functions 3, 6 and 16 on its registers.</summary>
+        public static byte[] Answer(byte[] pdu, ushort[] registers)
+        {
+            int address = pdu[1] << 8 | pdu[2], value = pdu[3] << 8 | pdu[4];
+            switch (pdu[0])
+            {
+                case 3:
+                    return new[] { (byte)3, (byte)(value * 2) }
+                        .Concat(registers.Skip(address).Take(value).SelectMany(r => new[] { (byte)(r >> 8), (byte)r })).ToArray();
+                case 6:
+                    registers[address] = (ushort)value;
+                    return pdu;
+                case 16:
+                    for (int i = 0; i < value; i++) registers[address + i] = (ushort)(pdu[6 + 2 * i] << 8 | pdu[7 + 2 * i]);
+                    return pdu.Take(5).ToArray();
+                default:
+                    return new[] { (byte)(pdu[0] | 0x80), (byte)1 };
+            }
+        }
+    }
+}
