@@ -8,6 +8,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace FundamentalLib
@@ -25,6 +26,19 @@ namespace FundamentalLib
             {
                 using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
                 return handler(Bind(sample, request.QueryString), reader.ReadToEnd());
+            });
+        }
+
+        /// <summary>
+        /// Answers GETs to route with the handler's result for the query bound onto sample: text
+        /// as it is, anything else as JSON.
+        /// </summary>
+        public static void AddGetHandler<TRequest, TResponse>(string route, TRequest sample, Func<TRequest, TResponse> handler)
+        {
+            Add(route, request =>
+            {
+                object response = handler(Bind(sample, request.QueryString));
+                return response as string ?? JsonConvert.SerializeObject(response);
             });
         }
 

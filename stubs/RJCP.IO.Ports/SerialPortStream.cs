@@ -1,5 +1,6 @@
 // Stands in for RJCP.SerialPortStream (not served): the members the code calls, handed on to
 // System.IO.Ports.SerialPort. The enums carry System.IO.Ports' values.
+using System;
 using System.IO.Ports;
 
 namespace RJCP.IO.Ports
@@ -14,15 +15,27 @@ namespace RJCP.IO.Ports
         One = 1
     }
 
+    public enum Handshake
+    {
+        None = 0
+    }
+
+    public class SerialDataReceivedEventArgs : EventArgs
+    {
+    }
+
     public class SerialPortStream
     {
         private readonly SerialPort _port = new();
 
+        public event EventHandler<SerialDataReceivedEventArgs> DataReceived;
+
         public SerialPortStream()
         {
+            _port.DataReceived += (_, _) => DataReceived?.Invoke(this, new SerialDataReceivedEventArgs());
         }
 
-        public SerialPortStream(string portName)
+        public SerialPortStream(string portName) : this()
         {
             _port.PortName = portName;
         }
@@ -32,6 +45,7 @@ namespace RJCP.IO.Ports
         public int DataBits { get => _port.DataBits; set => _port.DataBits = value; }
         public StopBits StopBits { get => (StopBits)_port.StopBits; set => _port.StopBits = (System.IO.Ports.StopBits)value; }
         public Parity Parity { get => (Parity)_port.Parity; set => _port.Parity = (System.IO.Ports.Parity)value; }
+        public Handshake Handshake { get => (Handshake)_port.Handshake; set => _port.Handshake = (System.IO.Ports.Handshake)value; }
         public int ReadTimeout { get => _port.ReadTimeout; set => _port.ReadTimeout = value; }
         public int WriteTimeout { get => _port.WriteTimeout; set => _port.WriteTimeout = value; }
         public bool IsOpen => _port.IsOpen;

@@ -30,7 +30,7 @@ namespace DaldaVel.Medulla.Chassis
             _actualPos = pos + (float)(DateTime.Now - this._lastTime).TotalMilliseconds / 1000f * (float)(UpperIOFieldInfo.GetValue(CartDefinition));
             // Wraps the integrated value back into range so a continuously turning position does
             // not run past ±180.
-            _actualPos = (float)MathTools.RoundTh(_actualPos);  // 加入循环
+            _actualPos = (float)CommonMath.RoundTh(_actualPos);  // 加入循环
             ComponentFieldInfo.SetValue(CartDefinition, _actualPos);
             // Taken after the write so the next step measures only the time since this update.
             _lastTime = DateTime.Now;

@@ -148,20 +148,4 @@ namespace DaldaVel.Medulla.Chassis.DiffWheel
             }
         }
     }
-    /// <summary>
-    /// Hardware access for a differential drive: per-wheel speed, encoder and error, plus gyro
-    /// heading.
-    /// </summary>
-    public abstract class DiffWheelComponentAdapter : ComponentAdapter
-    {
-        public abstract void WriteLeftWheelSpeed(float speed);
-        public abstract void WriteRightWheelSpeed(float speed);
-        public abstract float ReadLeftWheelSpeed();
-        public abstract float ReadRightWheelSpeed();
-        public abstract float ReadLeftWheelEncoder();
-        public abstract float ReadRightWheelEncoder();
-        public abstract int ReadLeftMotorError();
-        public abstract int ReadRightMotorError();
-        public abstract float ReadGyrosTheta();
-    }
 }

@@ -1,5 +1,6 @@
 using System;
 using CommonUsage.Chassis;
+using CommonUsage.Mathematics;
 using CartActivator;
 using CommonUsage.RobotControllers;
 using DaldaVel.Commons;
@@ -27,7 +28,7 @@ namespace DaldaVel.Medulla.Chassis.DiffWheel
                 // get the centre's travel, so changes of 10 and 14 give 12.
                 float deltaDistance = (cart.ActualPosLeft - _lastLeftWheelEncoder) + (cart.ActualPosRight - _lastRightWheelEncoder);
                 float dr = deltaDistance / 2;
-                float dth = MathTools.thDiff((float)cart.GyrosTh, (float)_lastGyro);
+                float dth = CommonMath.ThDiff((float)cart.GyrosTh, (float)_lastGyro);
 
                 // There is no lateral component, because a differential cart only moves along its
                 // heading.
@@ -35,7 +36,7 @@ namespace DaldaVel.Medulla.Chassis.DiffWheel
 
                 var navMode = cart.NavigationMode;
 
-                var newRect = MathTools.Transform2D(new Tuple<float, float, float>(cart.InertialNavigationX, cart.InertialNavigationY, cart.InertialNavigationTh), localDelta);
+                var newRect = CommonMath.Transform2D(new Tuple<float, float, float>(cart.InertialNavigationX, cart.InertialNavigationY, cart.InertialNavigationTh), localDelta);
 
                 cart.InertialNavigationX = newRect.Item1;
                 cart.InertialNavigationY = newRect.Item2;
@@ -83,10 +84,10 @@ namespace DaldaVel.Medulla.Chassis.DiffWheel
             var speedL = 0f;
             var speedR = 0f;
 
-            if (cart.ChassisMode != default(ChassisMode) && CartDefinition.testPriority(5, "ManualController"))
+            if ((ChassisMode)cart.ChassisMode != default(ChassisMode) && CartDefinition.testPriority(5, "ManualController"))
             {
                 // Slow mode uses ManualSpeed in full; other modes cap it at 0.2.
-                var maxSpeed = cart.ChassisMode == ChassisMode.Slow ? cart.ManualSpeed : Math.Min(0.2f, cart.ManualSpeed);
+                var maxSpeed = (ChassisMode)cart.ChassisMode == ChassisMode.Slow ? cart.ManualSpeed : Math.Min(0.2f, cart.ManualSpeed);
                 // Forward wins over back, then left, then right. With no button pressed, a stop is
                 // sent.
                 if (cart.ManualForward)
@@ -144,7 +145,7 @@ namespace DaldaVel.Medulla.Chassis.DiffWheel
 
             // HardwareRemotePara is exempt from the level-2 stop; the other conditions stop output
             // in every mode.
-            if ((cart.AlarmLevel == 2 && cart.ChassisMode != ChassisMode.HardwareRemotePara) ||
+            if ((cart.AlarmLevel == 2 && (ChassisMode)cart.ChassisMode != ChassisMode.HardwareRemotePara) ||
                 (cart.WaitStart || cart.PreparaStart || cart.ISRelease == 1))
             {
                 speedL = speedR = 0;

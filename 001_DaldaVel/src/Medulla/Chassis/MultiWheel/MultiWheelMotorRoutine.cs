@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CartActivator;
 using CommonUsage;
-using CommonUsage.Others;
 using FundamentalLib;
 using DaldaVel.Commons.Controllers;
 using System.Numerics;

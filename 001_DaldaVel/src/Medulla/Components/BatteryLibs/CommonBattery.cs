@@ -15,13 +15,12 @@ namespace DaldaVel.Medulla.Components.BatteryLibs
         public byte SocStartId = 2;
 
         /// <summary>
-        /// The port is opened here with the field defaults. Values set in an object initializer are
-        /// assigned after this constructor has run, so they do not change the open port.
+        /// The port opens on the first read, so Com and BaudRate set in an object initializer
+        /// apply.
         /// </summary>
         public CommonBattery()
         {
             _batteryRtu = new ModbusRtu();
-            _batteryRtu.StartCom(Com, BaudRate, Parity.None, StopBits.One, 500);
         }
 
         /// <summary>
@@ -30,6 +29,7 @@ namespace DaldaVel.Medulla.Components.BatteryLibs
         /// <returns>电流,电压,SOC</returns>
         public (float current, float voltage, float soc) ReadBattery()
         {
+            if (!_batteryRtu.isConnected) _batteryRtu.StartCom(Com, BaudRate, Parity.None, StopBits.One, 500);
             // Three separate single-register reads. Current and voltage are scaled by 0.01, so a
             // raw 2450 gives 24.50.
             var r = _batteryRtu.ReadRegisterBuffer_03(StationId, CurrentStartId, 1)[0];

@@ -10,12 +10,12 @@ namespace DaldaVel.Medulla.Components.BatteryLibs
         public int BaudRate = 9600;
 
         /// <summary>
-        /// Com and BaudRate are used here before any initializer can change them.
+        /// The port opens on the first read, so Com and BaudRate set in an object initializer
+        /// apply.
         /// </summary>
         public StandardBattery()
         {
             _batteryRtu = new ModbusRtu();
-            _batteryRtu.StartCom(Com, BaudRate, Parity.None, StopBits.One, 500);
         }
 
         /// <summary>
@@ -24,6 +24,7 @@ namespace DaldaVel.Medulla.Components.BatteryLibs
         /// <returns></returns>
         public (float current, float voltage, float soc) ReadBattery()
         {
+            if (!_batteryRtu.isConnected) _batteryRtu.StartCom(Com, BaudRate, Parity.None, StopBits.One, 500);
             // One read of three consecutive registers from station 1, starting at 0. They hold
             // current, voltage and SOC in that order.
             var r = _batteryRtu.ReadRegisterBuffer_03(1, 0, 3);

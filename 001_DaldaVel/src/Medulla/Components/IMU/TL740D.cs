@@ -137,6 +137,7 @@ namespace DaldaVel.Medulla.Components.IMU
                                                   ((fullData[12] & 0x0F) * 0.01);
                                     _th = k * (float)thetaDouble;
                                     _updateTime = DateTime.Now;
+                                    _imuState = 1;
                                     if (thetaDouble == 0)
                                     {
                                         Hedingben.ToastText(BitConverter.ToString(fullData), "TL740D");
