@@ -59,15 +59,8 @@ namespace Tests
             Assert.True(allowed.GetResponse(10, false, false, true) > 19);
         }
 
-        /// <summary>Runs in a fresh folder, so the initializers find or write ../chassis.json there.</summary>
-        static void InFreshFolder(Action<string> test)
-        {
-            var home = Directory.GetCurrentDirectory();
-            var dir = Directory.CreateTempSubdirectory("chassis").FullName;
-            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(dir, "run")).FullName);
-            try { test(Path.Combine(dir, "chassis.json")); }
-            finally { Directory.SetCurrentDirectory(home); }
-        }
+        static void InFreshFolder(Action<string> test) =>
+            Folder.Fresh(() => { test(Path.Combine(Directory.GetCurrentDirectory(), "..", "chassis.json")); return 0; });
 
         [Fact]
         public void ChassisInitializersWriteDefaultsThenReadTheFile()

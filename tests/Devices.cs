@@ -82,3 +82,36 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>The one port the host's HTTP server listens on for the whole test run.</summary>
+    static class Pico
+    {
+        public static readonly int Port = FundamentalLib.PicoHttpServer.Port = VDA5050Tests.FreePort();
+    }
+
+    static class Wait
+    {
+        /// <summary>Polls until the condition holds, for up to five seconds.</summary>
+        public static bool Until(Func<bool> condition)
+        {
+            for (var until = DateTime.Now.AddSeconds(5); DateTime.Now < until; Thread.Sleep(10))
+                if (condition()) return true;
+            return condition();
+        }
+    }
+
+    static class Folder
+    {
+        /// <summary>Runs in a fresh folder, whose parent then holds the chassis file.</summary>
+        public static T Fresh<T>(Func<T> run)
+        {
+            var home = Directory.GetCurrentDirectory();
+            var dir = Directory.CreateTempSubdirectory("cart").FullName;
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(dir, "run")).FullName);
+            try { return run(); }
+            finally { Directory.SetCurrentDirectory(home); }
+        }
+    }
+}

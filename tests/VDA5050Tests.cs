@@ -121,11 +121,11 @@ namespace Tests
             context.Response.Close();
             await send;
 
-            PicoHttpServer.Port = FreePort();
+            int pico = Pico.Port;
             var orders = new BlockingCollection<orderMessage>();
             proto.SetupOrderListener(orders.Add);
             using var http = new HttpClient();
-            var response = await http.PostAsync($"http://127.0.0.1:{PicoHttpServer.Port}/order",
+            var response = await http.PostAsync($"http://127.0.0.1:{pico}/order",
                 new StringContent("{\"orderId\":\"o9\"}", Encoding.UTF8, "application/json"));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.True(orders.TryTake(out var order, Wait));

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using CartActivator;
 
 namespace AgvHost
 {
@@ -13,6 +14,7 @@ namespace AgvHost
         static readonly string[] ProjectAssemblies = { "MedullaAdapter", "MultiWheelC", "DaldaVel" };
 
         public readonly Type CartType, PilotType;
+        public readonly CartHost Cart;
         readonly TextWriter output;
         readonly Dictionary<string, Action<string[]>> commands = new();
         bool running = true;
@@ -25,10 +27,19 @@ namespace AgvHost
             output.WriteLine("cart definition: " + (CartType?.FullName ?? "none (" + cartName + " is not built)"));
             output.WriteLine("pilot definition: " + (PilotType?.FullName ?? "none (" + pilotName + " is not built)"));
             commands["quit"] = _ => running = false;
+            if (CartType == null) return;
+            Cart = new CartHost(CartType);
+            commands["get"] = w => output.WriteLine(CartField(w[1]).GetValue(Cart.Cart));
+            commands["set"] = w => CartField(w[1]).SetValue(Cart.Cart, Convert.ChangeType(w[2], CartField(w[1]).FieldType));
+            commands["utility"] = w => CartType.GetMethods().Single(m => m.Name == w[1] && m.IsDefined(typeof(IOObjectUtilityAttribute))).Invoke(Cart.Cart, null);
+            if (Cart.Panel != null)
+                commands["control"] = w => Cart.Control(w[1], w.Skip(2).ToArray());
         }
 
+        FieldInfo CartField(string name) => CartType.GetField(name) ?? throw new ArgumentException("no cart field " + name);
+
         public static Type FindType(string name) =>
-            ProjectAssemblies.Select(a => Assembly.Load(a).GetType(name)).FirstOrDefault(t => t != null);
+            ProjectAssemblies.Select(a => Assembly.Load(a).GetType(name)).FirstOrDefault(t => t != null) ?? Type.GetType(name);
 
         /// <summary>Reads commands until "quit" or the end of the input.</summary>
         public void Run(TextReader input)
@@ -38,10 +49,19 @@ namespace AgvHost
             {
                 var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0) continue;
-                if (commands.TryGetValue(words[0], out var command))
-                    command(words);
-                else
+                if (!commands.TryGetValue(words[0], out var command))
+                {
                     output.WriteLine("commands: " + string.Join(", ", commands.Keys));
+                    continue;
+                }
+                try
+                {
+                    command(words);
+                }
+                catch (Exception e)
+                {
+                    output.WriteLine(words[0] + " failed: " + (e.InnerException ?? e).Message);
+                }
             }
         }
 
