@@ -179,12 +179,12 @@ namespace Tests
             listener.Stop();
         }
 
-        [DllImport("CanCmd.dll")] static extern void CAN_StandInInject(uint channel, ref LAIKECAN.CAN_DataFrame frame);
-        [DllImport("CanCmd.dll")] static extern uint CAN_StandInTakeSent(uint channel, out LAIKECAN.CAN_DataFrame frame);
+        [DllImport("CanCmd.dll")] internal static extern void CAN_StandInInject(uint channel, ref LAIKECAN.CAN_DataFrame frame);
+        [DllImport("CanCmd.dll")] internal static extern uint CAN_StandInTakeSent(uint channel, out LAIKECAN.CAN_DataFrame frame);
         [DllImport("controlcan.dll")] static extern void VCI_StandInInject(uint channel, ref ZLGCAN.VCI_CAN_OBJ frame);
         [DllImport("controlcan.dll")] static extern uint VCI_StandInTakeSent(uint channel, out ZLGCAN.VCI_CAN_OBJ frame);
 
-        static T Eventually<T>(Func<T> get) where T : class
+        internal static T Eventually<T>(Func<T> get) where T : class
         {
             for (int i = 0; i < 200; i++)
             {
@@ -198,7 +198,7 @@ namespace Tests
         [Fact]
         public unsafe void LaikeCanSendsAndReceivesFrames()
         {
-            var can = new LAIKECAN(500, 250);
+            var can = CanCards.Laike;
             Assert.Equal(1, can.SendCan1(0x201, new byte[] { 1, 2, 3 }));
             Assert.Equal(1u, CAN_StandInTakeSent(0, out var sent));
             Assert.Equal((0x201u, (byte)3, (byte)2), (sent.uID, sent.nDataLen, sent.arryData[1]));

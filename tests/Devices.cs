@@ -24,8 +24,10 @@ namespace Tests
 
         public PtyPair(int baud = 9600)
         {
-            _socat = Process.Start(new ProcessStartInfo("socat",
-                $"pty,raw,echo=0,link={Agv} pty,raw,echo=0,link={Path.Combine(_dir, "device")}") { RedirectStandardError = true });
+            // socat ends with the test process, also when that is killed.
+            _socat = Process.Start("bash", new[] { "-c",
+                $"socat pty,raw,echo=0,link={Agv} pty,raw,echo=0,link={Path.Combine(_dir, "device")} & " +
+                $"while kill -0 {Environment.ProcessId} 2>/dev/null; do sleep 1; done; kill $!" });
             for (int i = 0; i < 100 && !(File.Exists(Agv) && File.Exists(Path.Combine(_dir, "device"))); i++)
                 Thread.Sleep(20);
             Device = new SerialPort(Path.Combine(_dir, "device"), baud) { ReadTimeout = 3000 };
@@ -42,8 +44,11 @@ namespace Tests
         public void Dispose()
         {
             Device.Close();
-            _socat.Kill();
+            _socat.Kill(true);
         }
+
+        /// <summary>For code whose threads never stop and do not survive a closed port: the pair lives as long as the test process.</summary>
+        public PtyPair KeptUntilExit() => this;
     }
 
     static class Modbus
@@ -113,5 +118,14 @@ namespace Tests
             try { return run(); }
             finally { Directory.SetCurrentDirectory(home); }
         }
+    }
+}
+
+namespace Tests
+{
+    static class CanCards
+    {
+        /// <summary>One card for the run: each LAIKECAN starts a reader that drains the same channels.</summary>
+        public static readonly DaldaVel.Commons.Communications.CAN.LAIKECAN Laike = new(500, 250);
     }
 }
