@@ -10,6 +10,7 @@ using DaldaVel.Medulla.Chassis.DiffWheel;
 using DaldaVel.Medulla.Chassis.MultiWheel;
 using DaldaVel.Medulla.Chassis.SteerWheel;
 using Newtonsoft.Json;
+using NSubstitute;
 using Xunit;
 
 namespace Tests
@@ -32,6 +33,13 @@ namespace Tests
     public class SteerCart : SteerWheelCartDefinition
     {
         public override void CommunicationInit() { }
+    }
+
+    // A hardware adapter of the cart author's with two timestamped devices.
+    public abstract class TimedAdapter : ComponentAdapter
+    {
+        [CanTimeout("lidar", 100)] public DateTime Lidar;
+        [CanTimeout("imu")] public DateTime Imu;
     }
 
     public class MedullaCartTests
@@ -141,6 +149,36 @@ namespace Tests
             Assert.Equal(3, cart.Transmitter_SC);
             Assert.Equal(BasicCartDefinition.TransmitterState.Mode1, cart.Transmitter_SD);
             Assert.Equal(16, cart.Transmitter_T3);
+        }
+
+        [Fact]
+        public void MotorRoutineCapsAndRampsTheSpeedLimitAndConvertsRpm()
+        {
+            var cart = Folder.Fresh(() => { var c = new MultiCart { GhostMode = false, State = 0 }; c.ChassisInit(); return c; });
+            var adapter = Substitute.For<MultiWheelComponentAdapter>();
+            cart.MultiWheelComponentAdapter = adapter;
+            float rpmPerMps = 1 / (MathF.PI * 150) * 20 * 60 * 1000; // wheel 150 mm, reduction 20
+            adapter.ReadLeftFrontWheelSpeed().Returns(0.5f * rpmPerMps);
+            (cart.SpeedLeftFront, cart.SpeedLeftRear, cart.SpeedRightFront, cart.SpeedRightRear) = (1, 0.5f, 0.5f, 0.5f);
+            (cart.ThresSpeed, cart.SendThresSpeed) = (1, 0.3f);
+            new MultiWheelMotorRoutine<MultiCart> { cart = cart }.Operation(0);
+
+            // The limit ramps toward ThresSpeed; the wheels keep their ratios under it.
+            Assert.InRange(cart.SendThresSpeed, 0.3f, 0.4f);
+            adapter.Received().WriteLeftFrontWheelSpeed(Arg.Is<float>(v => Math.Abs(v - 0.3f * rpmPerMps) < 0.1f * rpmPerMps));
+            adapter.Received().WriteLeftRearWheelSpeed(Arg.Is<float>(v => Math.Abs(v - 0.15f * rpmPerMps) < 0.05f * rpmPerMps));
+            Assert.Equal(0.5f, cart.ActualSpeedLeftFront, 3);
+        }
+
+        [Fact]
+        public void AdapterListsTheDevicesWhoseTimestampIsTooOld()
+        {
+            var adapter = Substitute.ForPartsOf<TimedAdapter>();
+            adapter.Lidar = DateTime.Now.AddSeconds(-1);
+            adapter.Imu = DateTime.Now;
+            Assert.Equal("lidar", adapter.ReadTimeOutDevices());
+            adapter.Imu = DateTime.Now.AddSeconds(-1);
+            Assert.Equal("lidar, imu", adapter.ReadTimeOutDevices());
         }
     }
 }
