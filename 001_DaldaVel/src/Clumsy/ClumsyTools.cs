@@ -90,8 +90,8 @@ namespace DaldaVel.Clumsy
                 // normal and the cart heading. Exactly 90 keeps the left side.
                 var loc = DetourInterface.getCartLocation();
                 var th1 = Math.Atan2(norm.Y, norm.X) / Math.PI * 180; // 角度制
-                var th2 = MathTools.RoundTh(loc.th);
-                var th3 = Math.Abs(MathTools.ThDiff(th1, th2));
+                var th2 = CommonUsage.Mathematics.CommonMath.RoundTh(loc.th);
+                var th3 = Math.Abs(CommonUsage.Mathematics.CommonMath.ThDiff(th1, th2));
                 if (th3 > 90)
                 {
                     norm *= -1;

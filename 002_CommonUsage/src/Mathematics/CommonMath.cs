@@ -26,6 +26,8 @@ namespace CommonUsage.Mathematics
         /// </summary>
         public static float ThDiff(float a, float b) => RoundTh(a - b);
 
+        public static double ThDiff(double a, double b) => RoundTh(a - b);
+
         /// <summary>
         /// Maps a point given in a frame at origin, turned by th (+ thBias), into the outer frame.
         /// </summary>

@@ -9,7 +9,7 @@ using CommonUsage.Mathematics;
 using ClumsyCore;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Utilities;
-using ClumsyCore.Configuration;
+using static ClumsyCore.Configuration;
 using FundamentalLib;
 
 namespace DaldaVel.Clumsy.AgvInterfaces

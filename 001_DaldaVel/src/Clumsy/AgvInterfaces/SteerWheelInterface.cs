@@ -4,7 +4,6 @@ using ClumsyCore.Utilities;
 using FundamentalLib;
 using DaldaVel.Clumsy.MotionControllers;
 using DaldaVel.Medulla.Chassis;
-using DaldaVel.Medulla.MotionControllers;
 using OpenCvSharp;
 using System.Numerics;
 

@@ -6,6 +6,7 @@ using ClumsyCore;
 using ClumsyCore.DTools;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Utilities;
+using LineSegment = ClumsyCore.Utilities.LineSegment;
 using DaldaVel.Clumsy.Tracks;
 using System;
 using System.Collections.Generic;
@@ -897,10 +898,12 @@ namespace DaldaVel.Clumsy.MotionControllers
                 // from dividing by zero. The result is never below SpeedLimitCurveMin.
                 _curvatureInfo[index].SpeedLimitCurva = System.Math.Max(
                     (float)(MaxRotateSpeed / 180f * System.Math.PI) / (curvatureMaxed[index] + 1e-12f), SpeedLimitCurveMin);
-                // This uses MaxRotateAcc but the same windowed maximum curvature as the line
-                // above. The result is never below SpeedLimitCurveDiffMin.
+                // Speed limit from the angular acceleration cap: the turn rate changes by v² times
+                // the curvature change per metre, which is the windowed maximum change per sample
+                // over CurvatureResolution/1000 m, so v = sqrt(acc / rate). The result is never
+                // below SpeedLimitCurveDiffMin.
                 _curvatureInfo[index].SpeedLimitCurvaDiff = System.Math.Max(
-                    (float)(MaxRotateAcc / 180f * System.Math.PI) / (curvatureMaxed[index] + 1e-12f), SpeedLimitCurveDiffMin);
+                    (float)System.Math.Sqrt((MaxRotateAcc / 180f * System.Math.PI) / (curvatureForwardMaxed[index] + 1e-12f) * CurvatureResolution / 1000.0), SpeedLimitCurveDiffMin);
                 _curvatureInfo[index].SpeedLimit = System.Math.Min(
                     _curvatureInfo[index].SpeedLimitCurva, _curvatureInfo[index].SpeedLimitCurvaDiff);
                 _curvatureInfo[index].MaxDiff = curvatureForwardMaxed[index];

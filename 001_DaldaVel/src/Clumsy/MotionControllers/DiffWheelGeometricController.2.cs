@@ -100,7 +100,7 @@ namespace DaldaVel.Clumsy.MotionControllers
             }
 
             this._lastControlTime = DateTime.Now;
-            float QE = this.QE + addAngle;
+            float QE = (float)(this.QE + addAngle);
             int max = 1000;
             // The lateral weight is capped at 50 when |bias| > 500 or vx > 1.5, and at 1000
             // otherwise. Bias 500 becomes 0.5 in _e.

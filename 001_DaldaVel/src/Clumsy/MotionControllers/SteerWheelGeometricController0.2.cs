@@ -1,13 +1,9 @@
 using CommonUsage;
 using CommonUsage.Chassis;
-using CommonUsage.Hardware.IOBoards;
 using CommonUsage.Mathematics;
 using ClumsyCore.Interfaces;
 using ClumsyCore.Utilities;
 using FundamentalLib;
-using DaldaVel.Clumsy.CoreTools;
-using DaldaVel.Clumsy.MotionControllers.ChassisControls;
-using DaldaVel.Clumsy.MotionPredictors;
 using DaldaVel.Clumsy.Tracks;
 using System;
 using System.Collections.Generic;
@@ -57,7 +53,7 @@ namespace DaldaVel.Clumsy.MotionControllers
             var (tangentPoint, tangentPointTh, distOfTan, _) = track.QueryTangentPoint(posVec2);
             var mappedPos = CommonMath.Transform2D(posVec2, carThWithBias, gcp.Position);
             var mappedTangentPoint = CommonMath.Transform2D(tangentPoint, tangentPointTh, gcp.Position);
-            var (projectedX, projectedY) = CommonMath.Project2DLine(mappedPos, tangentPoint, mappedTangentPoint);
+            var (projectedX, projectedY, _) = CommonMath.Project2DLine(mappedPos, tangentPoint, mappedTangentPoint);
             var absSendSpeed = Math.Abs(sendSpeed);
             // Speed factor that falls off as the projected or tangent offset grows but never drops
             // below SpeedDecayMinValueBias. For example, an offset of 0 gives 1, and with a large

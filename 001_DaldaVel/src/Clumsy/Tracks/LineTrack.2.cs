@@ -34,7 +34,7 @@ namespace DaldaVel.Clumsy.Tracks
         {
             painter.DrawLine(System.Drawing.Color.Red, Src, Dst);
         }
-        public override (Vector2 Tangent, float TangentDegree, float Position, float Error) QueryTangentPoint(Vector2 query)
+        public override (Vector2, float, float, float) QueryTangentPoint(Vector2 query)
         {
             (float t, Vector2 projPos, float perp) = LessMath.Project2DLine(query, SrcVal, DstVal);
             // The position returned is the projected point, and the heading is the same constant
