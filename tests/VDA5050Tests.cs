@@ -88,7 +88,7 @@ namespace Tests
             // A dropped link leaves the retained last will on the connection topic.
             await broker.DisconnectClientAsync("AGV-Client-jallerelAGV", new MqttServerClientDisconnectOptions());
             var (_, late) = await Subscribe(port);
-            Assert.Contains("CONNECTIONBROKEN", Next(late, Prefix + "connection"));
+            while (!Next(late, Prefix + "connection").Contains("CONNECTIONBROKEN")) { } // the retained ONLINE may come first
         }
 
         [Fact]

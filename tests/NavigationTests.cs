@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Numerics;
+using System.Threading;
+using ClumsyCore;
+using ClumsyCore.Interfaces;
+using CommonUsage.Chassis;
+using CommonUsage.Geometries;
+using DaldaVel.Clumsy.MotionControllers;
+using DaldaVel.Clumsy.Tracks;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The test plays the vehicle: it moves the pose by the chassis's commanded speeds, and the
+    /// host's localisation reports that pose.
+    /// </summary>
+    sealed class Vehicle : IDisposable
+    {
+        public float X, Y, Th;
+        volatile bool _running = true;
+
+        public Vehicle(AbstractChassis chassis, float x = 0, float y = 0, float th = 0)
+        {
+            (X, Y, Th) = (x, y, th);
+            DetourInterface.locationGetter = () => new Location { x = X, y = Y, th = Th };
+            new Thread(() =>
+            {
+                var last = DateTime.Now;
+                while (_running)
+                {
+                    Thread.Sleep(10);
+                    var now = DateTime.Now;
+                    float dt = (float)(now - last).TotalSeconds;
+                    last = now;
+                    var v = chassis.GetCarSpeed(true);
+                    var (s, c) = MathF.SinCos(Th / 180 * MathF.PI);
+                    X += (v.Vx * c - v.Vy * s) * 1000 * dt;
+                    Y += (v.Vx * s + v.Vy * c) * 1000 * dt;
+                    Th += v.Vw * dt;
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            _running = false;
+            DetourInterface.locationGetter = null;
+        }
+    }
+
+    /// <summary>A controller that only notes the curvature limits it is handed on the arc.</summary>
+    class CurvatureProbe : AbstractGeometricController
+    {
+        public CurvatureInfo OnArc;
+
+        protected override void PerformGoing(float sendSpeed, int direction, float remainDistance, bool stopAndGo,
+            List<AbstractTrack> remainTracks, CurvatureInfo curvature, ClumsyCore.Utilities.CoordinateSystem coordinateSystem)
+        {
+            if (remainTracks[0] is CircularArcTrack) OnArc = curvature;
+        }
+    }
+
+    public class NavigationTests
+    {
+        static MultiWheelChassis FourWheels()
+        {
+            var chassis = new MultiWheelChassis { AccPerSecond = 1, DeAccPerSecond = 1, MaxSpeed = 1 };
+            foreach (var p in new[] { new Vector2(600, 400), new Vector2(600, -400), new Vector2(-600, 400), new Vector2(-600, -400) })
+            {
+                float speed = 0, angle = 0;
+                chassis.AddWheel(new SteerWheel(p, -170, 170, v => speed = v, () => speed, a => angle = a, () => angle));
+            }
+            chassis.Initialize();
+            return chassis;
+        }
+
+        static bool Drive(AbstractGeometricController controller, params AbstractTrack[] tracks)
+        {
+            int finished = 0;
+            foreach (var track in tracks)
+            {
+                track.Speed = 0.5f;
+                track.Finish = () => finished++;
+                controller.AddTrack(track);
+            }
+            var task = new Thread(() => new DriveTask(controller.Track()).Wait());
+            task.Start();
+            return task.Join(TimeSpan.FromSeconds(30)) && finished == tracks.Length;
+        }
+
+        [Fact]
+        public void MultiWheelControllerFollowsALineThenAnArcToTheEnd()
+        {
+            var chassis = FourWheels();
+            using var vehicle = new Vehicle(chassis);
+            Assert.True(Drive(new MultiWheelGeometricController { Chassis = chassis, BaseSpeed = 0.5f },
+                new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)),
+                new CircularArcTrack(new Vector2(1000, 1000), 1000, -90, 0, 1)));
+            Assert.InRange(vehicle.X, 1950, 2050);
+            Assert.InRange(vehicle.Y, 950, 1050);
+        }
+
+        [Fact]
+        public void DifferentialControllerFollowsALineThenAnArcToTheEnd()
+        {
+            float l = 0, r = 0;
+            var chassis = new DifferentialChassis { AccPerSecond = 1, DeAccPerSecond = 1, MaxSpeed = 1 };
+            chassis.SetLeftRightWheels(new Wheel(new Vector2(0, 300), v => l = v, () => l), new Wheel(new Vector2(0, -300), v => r = v, () => r));
+            chassis.Initialize();
+            using var vehicle = new Vehicle(chassis);
+            Assert.True(Drive(new DiffWheelGeometricController { Chassis = chassis, BaseSpeed = 0.5f },
+                new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)),
+                new CircularArcTrack(new Vector2(1000, 1000), 1000, -90, 0, 1)));
+            Assert.InRange(vehicle.X, 1950, 2050);
+            Assert.InRange(vehicle.Y, 950, 1050);
+        }
+
+        [Fact]
+        public void SteerControllerFollowsALineThenAnArcToTheEnd()
+        {
+            float speed = 0, angle = 0;
+            var chassis = new SingleSteerChassis { AccPerSecond = 1, DeAccPerSecond = 1, MaxSpeed = 1 };
+            chassis.SetSteerWheel(new SteerWheel(new Vector2(1000, 0), -90, 90, v => speed = v, () => speed, a => angle = a, () => angle));
+            chassis.Initialize();
+            using var vehicle = new Vehicle(chassis);
+            Assert.True(Drive(new SteerWheelGeometricController { Chassis = chassis, BaseSpeed = 0.5f },
+                new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)),
+                new CircularArcTrack(new Vector2(1000, 1000), 1000, -90, 0, 1)));
+            Assert.InRange(vehicle.X, 1950, 2050);
+            Assert.InRange(vehicle.Y, 950, 1050);
+        }
+
+        [Fact]
+        public void CurvatureChangeLimitFollowsTheChangeNotTheCurvature()
+        {
+            var probe = new CurvatureProbe { Chassis = FourWheels(), BaseSpeed = 0.5f };
+            probe.AddTrack(new LineTrack(new Vector2(0, 0), new Vector2(300, 0)));
+            probe.AddTrack(new CircularArcTrack(new Vector2(300, 500), 500, -90, 90, 1));
+            // Halfway round the arc, 785 mm from either end, the curvature does not change.
+            DetourInterface.locationGetter = () => new Location { x = 800, y = 500, th = 90 };
+            try
+            {
+                using var steps = probe.Track().GetEnumerator();
+                for (int i = 0; i < 200 && probe.OnArc == null && steps.MoveNext(); i++) { }
+            }
+            finally { DetourInterface.locationGetter = null; }
+            Assert.Equal(2, probe.OnArc.MaxCurva, 3);
+            Assert.True(probe.OnArc.SpeedLimitCurvaDiff > 10); // acc / curvature would give 0.26
+        }
+
+        [Fact]
+        public void TracksAnswerPositionHeadingCurvatureAndLength()
+        {
+            var line = new QrLineTrack(new Vector2(0, 0), new Vector2(1000, 0), 1, 2);
+            Assert.Equal((new Vector2(400, 0), 0f, 30f, 400f), line.QueryTangentPoint(new Vector2(400, 30)));
+            Assert.Equal((1000f, 0f, 2), (line.Length(), line.QueryCurvature(500), line.DstTag));
+
+            var arc = new CircularArcTrack(new Vector2(0, 1000), 1000, -90, 0, 1);
+            Assert.True(Vector2.Distance(arc.Src, Vector2.Zero) < 1e-3);
+            Assert.Equal((0f, 90f), (arc.TangentSrc, arc.TangentDst));
+            Assert.Equal(500 * MathF.PI, arc.Length(), 1);
+            Assert.Equal(1, arc.QueryCurvature(100));
+            Assert.Equal(-100, arc.QueryTangentPoint(new Vector2(-100, 0)).Item4, 1); // on the line before it
+            arc.Padding = Padding.EndExtend;
+            Assert.NotEqual(-100, arc.QueryTangentPoint(new Vector2(-100, 0)).Item4, 1);
+
+            var points = new List<Vector2> { new(0, 0), new(1000, 0), new(1000, 1000) };
+            var bezier = new BezierTrack(points);
+            var nurbs = new NurbsTrack(new List<Vector2>(points), new List<float> { 1, 1, 1 });
+            Assert.Equal((points[0], points[2]), (bezier.Src, bezier.Dst));
+            Assert.Equal((points[0], points[2]), (nurbs.Src, nurbs.Dst));
+            Assert.Equal(bezier.Length(), nurbs.Length(), 0);
+            Assert.InRange(nurbs.QueryTangentPoint(new Vector2(750, 250)).Item2, 44, 47);
+        }
+    }
+}
