@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Numerics;
 using System.Threading;
 using ClumsyCore;
 using ClumsyCore.Interfaces;
 using CommonUsage.Chassis;
 using CommonUsage.Geometries;
+using DaldaVel.Clumsy;
+using DaldaVel.Clumsy.Helpers;
 using DaldaVel.Clumsy.MotionControllers;
+using ClumsyDance.ClumsyWalk.Detectors;
 using DaldaVel.Clumsy.Tracks;
 using Xunit;
 
@@ -173,6 +177,61 @@ namespace Tests
             Assert.Equal((points[0], points[2]), (nurbs.Src, nurbs.Dst));
             Assert.Equal(bezier.Length(), nurbs.Length(), 0);
             Assert.InRange(nurbs.QueryTangentPoint(new Vector2(750, 250)).Item2, 44, 47);
+        }
+
+        [Fact]
+        public void NaiveMagnetControllerRunsToEachMarkerAndCreepsToTheLast()
+        {
+            int qr = -1;
+            float remain = 100;
+            var sent = new List<float>();
+            var done = new List<int>();
+            var magnet = new NaiveMagnetController
+            {
+                SlowSpeed = 0.1f, FinishDistance = 20, ReadQrId = () => qr, ReadQrRemainDistance = () => remain,
+                ChassisExecute = (mag, speed) => sent.Add(speed)
+            };
+            magnet.AddPath(1, 0, 0.5f, false, 5, new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)), null, () => done.Add(1));
+            magnet.AddPath(2, 0, 0.5f, true, 7, new LineTrack(new Vector2(1000, 0), new Vector2(2000, 0)), null, () => done.Add(2));
+            using var steps = magnet.Track().GetEnumerator();
+            steps.MoveNext();
+            steps.MoveNext();
+            Assert.Equal(0.5f, sent[^1]); // cruising to marker 5
+            qr = 5;
+            steps.MoveNext();
+            steps.MoveNext();
+            Assert.Equal(new[] { 1 }, done);
+            Assert.Equal(0.1f, sent[^1]); // the last run creeps
+            qr = 7;
+            steps.MoveNext();
+            Assert.Equal(0.1f, sent[^1]);
+            remain = 10;
+            Assert.False(steps.MoveNext());
+            Assert.Equal((0f, 2), (sent[^1], done[^1]));
+        }
+
+        [Fact]
+        public void SegmentationControlPicksTheValueOfTheInterval()
+        {
+            Assert.Equal(new[] { 0f, 1, 1, 2, 0 }, new[] { 0f, 5, 10, 15, 25 }.Select(t => ClumsyTools.SegmentationControl(t, "0,1,10,2,20")));
+            Assert.Throws<ArgumentException>(() => ClumsyTools.SegmentationControl(1, "0,1"));
+        }
+
+        [Fact]
+        public void MovementHelperPlacesTheTrayAndAveragesDetections()
+        {
+            DetourInterface.locationGetter = () => new Location { x = 3, y = 2 };
+            try
+            {
+                var tray = MvmtHelper.GuessTrayPos(new ClumsyCore.Utilities.LineSegment(0, 0, 10, 0), 1.5);
+                Assert.Equal((new Vector2(4.5f, 0), new Vector2(3, 0)), (tray.Src, tray.Dst));
+            }
+            finally { DetourInterface.locationGetter = null; }
+
+            int n = 0;
+            var (found, average) = MvmtHelper.GetAveragePos(() => new PathResult { WorldPath = new ClumsyCore.Utilities.LineSegment(n, 0, 100, n++) }, 3);
+            Assert.True(found);
+            Assert.Equal((new Vector2(1, 0), new Vector2(100, 1)), (average.Src, average.Dst));
         }
     }
 }
