@@ -67,9 +67,14 @@ namespace AgvHost
 
         public static void Main(string[] args)
         {
+            // The program's files (settings, cart parameters, ../chassis.json, logs) live beside it.
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            FundamentalLib.PicoHttpServer.Port = ClumsyCore.Configuration.conf.HttpPort;
             var host = new Host(args.ElementAtOrDefault(0) ?? "MedullaAdapter.DiverCartDefinition",
                 args.ElementAtOrDefault(1) ?? "MultiWheelC.PilotDefinition", Console.Out);
             host.Run(Console.In);
+            // The plug-ins' threads run for as long as the host does.
+            Environment.Exit(0);
         }
     }
 }

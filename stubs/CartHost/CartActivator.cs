@@ -111,7 +111,13 @@ namespace CartActivator
 
         /// <summary>Steps value through states, one step every ms milliseconds.</summary>
         public void FlipFlop(ref string value, int ms, string[] states,
-            [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
+            [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) => value = Flip(ms, states, file, line);
+
+        /// <summary>Alternates value between a and b every ms milliseconds.</summary>
+        public void FlipFlop(ref int value, int ms, int a, int b,
+            [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) => value = Flip(ms, new[] { a, b }, file, line);
+
+        private V Flip<V>(int ms, V[] states, string file, int line)
         {
             var site = At(file, line);
             site.Since ??= DateTime.Now;
@@ -120,7 +126,7 @@ namespace CartActivator
                 site.Index = (site.Index + 1) % states.Length;
                 site.Since = DateTime.Now;
             }
-            value = states[site.Index % states.Length];
+            return states[site.Index % states.Length];
         }
     }
 

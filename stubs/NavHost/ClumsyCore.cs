@@ -22,6 +22,8 @@ namespace ClumsyCore
         public int DriveTaskInterval = 50;
         /// <summary>Milliseconds without a step after which the pilot stops the chassis.</summary>
         public int DriveTaskTimeout = 500;
+        /// <summary>Port of the host's HTTP server on 127.0.0.1.</summary>
+        public int HttpPort = 8007;
 
         private static Configuration Load()
         {

@@ -895,7 +895,7 @@ namespace MedullaAdapter
 						var payload = msg.Payload;
 						// The guard requires 4 bytes, but the current reads bytes 5 and 6 as a
 						// 0.001-scaled value.
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.LeftFrontLeftStateCode = BitConverter.ToInt16(payload, 0);
@@ -907,7 +907,7 @@ namespace MedullaAdapter
 				{ 0x182, msg =>
 					{
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.LeftFrontRightStateCode = BitConverter.ToInt16(payload, 0);
@@ -919,7 +919,7 @@ namespace MedullaAdapter
 					{
 
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.RightFrontLeftStateCode = BitConverter.ToInt16(payload, 0);
@@ -931,7 +931,7 @@ namespace MedullaAdapter
 					{
 
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.RightFrontRightStateCode = BitConverter.ToInt16(payload, 0);
@@ -942,7 +942,7 @@ namespace MedullaAdapter
 				{ 0x185, msg =>
 					{
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.LeftRearLeftStateCode = BitConverter.ToInt16(payload, 0);
@@ -954,7 +954,7 @@ namespace MedullaAdapter
 					{
 
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.LeftRearRightStateCode = BitConverter.ToInt16(payload, 0);
@@ -966,7 +966,7 @@ namespace MedullaAdapter
 					{
 
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.RightRearLeftStateCode = BitConverter.ToInt16(payload, 0);
@@ -977,7 +977,7 @@ namespace MedullaAdapter
 				{ 0x188, msg =>
 					{
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.RightRearRightStateCode = BitConverter.ToInt16(payload, 0);
@@ -990,7 +990,7 @@ namespace MedullaAdapter
 					{
 
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.LeftArmStateCode = BitConverter.ToInt16(payload, 0);
@@ -1002,7 +1002,7 @@ namespace MedullaAdapter
 					{
 
 						var payload = msg.Payload;
-						if (payload == null || payload.Length < 4)
+						if (payload == null || payload.Length < 7)
 							return;
 
 						cart.RightArmStateCode = BitConverter.ToInt16(payload, 0);

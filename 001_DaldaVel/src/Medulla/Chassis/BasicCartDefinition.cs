@@ -380,6 +380,9 @@ namespace DaldaVel.Medulla.Chassis
             Mode1=1,//中
             Mode2=2,//D
             Unknown=-1,//未知
+            Left = Mode0,
+            Middle = Mode1,
+            Right = Mode2,
         }
         [IOObjectMonitor]
         public TransmitterState Transmitter_SB;
@@ -618,15 +621,13 @@ namespace DaldaVel.Medulla.Chassis
             CustomInit();
             if (!GhostMode)
             {
+                // Ready is set before the link comes up, so a CommunicationInit that fails can
+                // leave State at -1.
+                ExecutePreparation();
                 Console.WriteLine("CommunicationInit start");
                 CommunicationInit();
                 CustomStartTasks();
                 Console.WriteLine("CommunicationInit finish");
-            }
-
-            if (!GhostMode)
-            {
-                new Thread(ExecutePreparation).Start();
             }
 
             bool useXInput = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Numerics;
 using CommonUsage.Chassis;
 
@@ -49,6 +50,20 @@ namespace GallaZa.Shared
         /// 与MultiWheelChassis内部继续使用的HalfTrackWidthMeters含义一致
         /// </summary>
         public double HalfTrackWidthMeters { get; }
+
+        /// <summary>
+        /// The geometry comes from where the steer wheels are mounted: the largest |X|, |Y| and
+        /// distance from the origin, mm to m.
+        /// </summary>
+        public MultiWheelChassisAdapter(MultiWheelChassis chassis, int vehicleId)
+        {
+            _chassis = chassis;
+            VehicleId = vehicleId;
+            var mounts = chassis.GetSteerWheels().Select(w => w.PhysicalPosition).ToList();
+            HalfWheelBaseMeters = mounts.Max(p => Math.Abs(p.X)) / 1000d;
+            HalfTrackWidthMeters = mounts.Max(p => Math.Abs(p.Y)) / 1000d;
+            MaximumWheelRadiusMeters = mounts.Max(p => p.Length()) / 1000d;
+        }
 
         /// <summary>
         /// 运动控制参考点到本体系原点的距离，米
