@@ -38,6 +38,16 @@ namespace Tests
             host.StandardInput.WriteLine("control SpeedPad 0 1");
             Thread.Sleep(3000);
             Assert.Equal(0.5f, float.Parse(Ask("get ActualSpeedLeftFront", l => float.TryParse(l, out _))), 1);
+            host.StandardInput.WriteLine("control ArmSpeed 0.5");
+            host.StandardInput.WriteLine("control Open true");
+            Thread.Sleep(300);
+            var opening = float.Parse(Ask("get SpeedLeftArm", l => float.TryParse(l, out _)));
+            host.StandardInput.WriteLine("control Open false");
+            host.StandardInput.WriteLine("control Close true");
+            Thread.Sleep(300);
+            Assert.True(opening < 0 && float.Parse(Ask("get SpeedLeftArm", l => float.TryParse(l, out _))) == -opening);
+            host.StandardInput.WriteLine("utility WheelReset");
+            Assert.Equal("True", Ask("get ResetFromM", l => l == "True" || l == "False"));
             Assert.Contains("utility", Ask("help", l => l.StartsWith("commands:")));
             host.StandardInput.WriteLine("quit");
             Assert.True(host.WaitForExit(10000));
