@@ -114,6 +114,14 @@ namespace Tests
             var files = Directory.GetFiles(cart.WheelSpeedDiagnosticDirectory, "*.csv");
             Assert.Equal(2, files.Length);
             Assert.All(files, f => Assert.True(File.ReadAllLines(f).Length > 1));
+
+            // The RC transmitter takes over while its enable switch is on and it addresses this car.
+            cart.TransmitterConnected = true;
+            cart.Transmitter_SC = cart.CarNum;
+            cart.Transmitter_SA = true;
+            Assert.True(Wait.Until(() => cart.TransmitterControlEnable && cart.CarStatu == "实体遥控器控制"));
+            cart.Transmitter_SA = false;
+            Assert.True(Wait.Until(() => !cart.TransmitterControlEnable && cart.CarStatu == "正常运行"));
         }
     }
 }
