@@ -80,10 +80,14 @@ namespace Tests
             return chassis;
         }
 
-        static bool Drive(AbstractGeometricController controller, params AbstractTrack[] tracks)
+        /// <summary>The controller drives the vehicle along a 1 m line and a quarter arc of 1 m radius.</summary>
+        static void FollowsALineThenAnArc(AbstractChassis chassis, AbstractGeometricController controller)
         {
+            using var vehicle = new Vehicle(chassis);
+            controller.Chassis = chassis;
+            controller.BaseSpeed = 0.5f;
             int finished = 0;
-            foreach (var track in tracks)
+            foreach (var track in new AbstractTrack[] { new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)), new CircularArcTrack(new Vector2(1000, 1000), 1000, -90, 0, 1) })
             {
                 track.Speed = 0.5f;
                 track.Finish = () => finished++;
@@ -91,20 +95,14 @@ namespace Tests
             }
             var task = new Thread(() => new DriveTask(controller.Track()).Wait());
             task.Start();
-            return task.Join(TimeSpan.FromSeconds(30)) && finished == tracks.Length;
-        }
-
-        [Fact]
-        public void MultiWheelControllerFollowsALineThenAnArcToTheEnd()
-        {
-            var chassis = FourWheels();
-            using var vehicle = new Vehicle(chassis);
-            Assert.True(Drive(new MultiWheelGeometricController { Chassis = chassis, BaseSpeed = 0.5f },
-                new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)),
-                new CircularArcTrack(new Vector2(1000, 1000), 1000, -90, 0, 1)));
+            Assert.True(task.Join(TimeSpan.FromSeconds(30)) && finished == 2);
             Assert.InRange(vehicle.X, 1950, 2050);
             Assert.InRange(vehicle.Y, 950, 1050);
         }
+
+        [Fact]
+        public void MultiWheelControllerFollowsALineThenAnArcToTheEnd() =>
+            FollowsALineThenAnArc(FourWheels(), new MultiWheelGeometricController());
 
         [Fact]
         public void DifferentialControllerFollowsALineThenAnArcToTheEnd()
@@ -113,12 +111,7 @@ namespace Tests
             var chassis = new DifferentialChassis { AccPerSecond = 1, DeAccPerSecond = 1, MaxSpeed = 1 };
             chassis.SetLeftRightWheels(new Wheel(new Vector2(0, 300), v => l = v, () => l), new Wheel(new Vector2(0, -300), v => r = v, () => r));
             chassis.Initialize();
-            using var vehicle = new Vehicle(chassis);
-            Assert.True(Drive(new DiffWheelGeometricController { Chassis = chassis, BaseSpeed = 0.5f },
-                new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)),
-                new CircularArcTrack(new Vector2(1000, 1000), 1000, -90, 0, 1)));
-            Assert.InRange(vehicle.X, 1950, 2050);
-            Assert.InRange(vehicle.Y, 950, 1050);
+            FollowsALineThenAnArc(chassis, new DiffWheelGeometricController());
         }
 
         [Fact]
@@ -128,12 +121,7 @@ namespace Tests
             var chassis = new SingleSteerChassis { AccPerSecond = 1, DeAccPerSecond = 1, MaxSpeed = 1 };
             chassis.SetSteerWheel(new SteerWheel(new Vector2(1000, 0), -90, 90, v => speed = v, () => speed, a => angle = a, () => angle));
             chassis.Initialize();
-            using var vehicle = new Vehicle(chassis);
-            Assert.True(Drive(new SteerWheelGeometricController { Chassis = chassis, BaseSpeed = 0.5f },
-                new LineTrack(new Vector2(0, 0), new Vector2(1000, 0)),
-                new CircularArcTrack(new Vector2(1000, 1000), 1000, -90, 0, 1)));
-            Assert.InRange(vehicle.X, 1950, 2050);
-            Assert.InRange(vehicle.Y, 950, 1050);
+            FollowsALineThenAnArc(chassis, new SteerWheelGeometricController());
         }
 
         [Fact]
