@@ -893,8 +893,8 @@ namespace MedullaAdapter
 				{ 0x181, msg =>
 					{
 						var payload = msg.Payload;
-						// The guard requires 4 bytes, but the current reads bytes 5 and 6 as a
-						// 0.001-scaled value.
+						// The current is read from bytes 5 and 6 as a 0.001-scaled value, so 7 bytes
+						// are needed.
 						if (payload == null || payload.Length < 7)
 							return;
 
