@@ -118,13 +118,18 @@ namespace MQTTnet.Extensions.ManagedClient
 
         private async Task RunAsync()
         {
+            bool connectedBefore = false;
             while (true)
             {
                 try
                 {
                     if (!_client.IsConnected)
                     {
+                        // After a drop the link waits before it comes back, as the broker needs
+                        // that time to end the old session and publish its last will.
+                        if (connectedBefore) await Task.Delay(_options.AutoReconnectDelay);
                         await _client.ConnectAsync(_options.ClientOptions);
+                        connectedBefore = true;
                         KeyValuePair<string, MqttQualityOfServiceLevel>[] subscriptions;
                         lock (_subscriptions) subscriptions = _subscriptions.ToArray();
                         foreach (var s in subscriptions)
