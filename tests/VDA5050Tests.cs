@@ -85,10 +85,40 @@ namespace Tests
             Assert.True(actions.TryTake(out var action, Wait));
             Assert.Equal("pick", action.actions[0].actionType);
 
-            // A dropped link leaves the retained last will on the connection topic.
-            await broker.DisconnectClientAsync("AGV-Client-jallerelAGV", new MqttServerClientDisconnectOptions());
-            var (_, late) = await Subscribe(port);
-            while (!Next(late, Prefix + "connection").Contains("CONNECTIONBROKEN")) { } // the retained ONLINE may come first
+        }
+
+        [Fact]
+        public void MqttLinkLeavesARetainedLastWill()
+        {
+            // A listener of the test's own reads the CONNECT packets the two clients send.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            CommunicationProtocolFactory.CreateProtocol("mqtt", "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            for (int i = 0; i < 2; i++)
+            {
+                using var client = listener.AcceptTcpClient();
+                var stream = client.GetStream();
+                stream.ReadByte(); // CONNECT
+                int length = 0;
+                for (int shift = 0, b = 0x80; (b & 0x80) != 0; shift += 7)
+                    length |= ((b = stream.ReadByte()) & 0x7F) << shift;
+                var packet = new byte[length];
+                stream.ReadExactly(packet);
+                int at = 8; // protocol name "MQTT" and level
+                byte flags = packet[at - 1];
+                string Text() { int n = packet[at] << 8 | packet[at + 1]; at += 2 + n; return Encoding.UTF8.GetString(packet, at - n, n); }
+                at += 2; // keep-alive
+                int Properties() { int n = 0; for (int shift = 0, b = 0x80; (b & 0x80) != 0; shift += 7) n |= ((b = packet[at++]) & 0x7F) << shift; return at += n; }
+                if (packet[6] == 5) Properties(); // MQTT 5 connect properties
+                if (Text() != "AGV-Client-jallerelAGV") continue;
+                if (packet[6] == 5) Properties(); // will properties
+                Assert.Equal(0x24, flags & 0x24); // will, retained
+                Assert.Equal(Prefix + "connection", Text());
+                Assert.Contains("\"connectionState\":\"CONNECTIONBROKEN\"", Text());
+                listener.Stop();
+                return;
+            }
+            Assert.Fail("the protocol client never connected");
         }
 
         [Fact]
