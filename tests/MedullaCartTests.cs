@@ -76,6 +76,7 @@ namespace Tests
             Assert.True(Wait.Until(() => Math.Abs(CommonMath.ThDiff(cart.ThLeftFront, -56.31f)) < 1));
             host.Control("SpinMode", "false");
             host.Control("SpeedPad", "0", "0");
+            cart.GhostMode = false; // its ghost thread stops simulating, for the carts of later tests
         }
 
         [Fact]
@@ -97,6 +98,7 @@ namespace Tests
             Assert.True(Wait.Until(() => cart.ChargePort && cart.Soc > 55));
             cart.SpeedX = 0.1f;
             Assert.True(Wait.Until(() => !cart.ChargePort));
+            cart.GhostMode = false;
         }
 
         /// <summary>
@@ -149,6 +151,7 @@ namespace Tests
             Assert.Equal(3, cart.Transmitter_SC);
             Assert.Equal(BasicCartDefinition.TransmitterState.Mode1, cart.Transmitter_SD);
             Assert.Equal(16, cart.Transmitter_T3);
+            cart.GhostMode = false;
         }
 
         [Fact]
