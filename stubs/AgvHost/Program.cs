@@ -34,6 +34,13 @@ namespace AgvHost
             commands["utility"] = w => CartType.GetMethods().Single(m => m.Name == w[1] && m.IsDefined(typeof(IOObjectUtilityAttribute))).Invoke(Cart.Cart, null);
             if (Cart.Panel != null)
                 commands["control"] = w => Cart.Control(w[1], w.Skip(2).ToArray());
+            // The pilot side's commands, "cart <method> <args…>", call a method of the cart.
+            ClumsyCore.Pilot.PilotBase.CommandHandler = line =>
+            {
+                var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var method = CartType.GetMethods().Single(m => m.Name == w[1] && m.GetParameters().Length == w.Length - 2);
+                method.Invoke(Cart.Cart, method.GetParameters().Select((p, i) => Convert.ChangeType(w[i + 2], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
+            };
         }
 
         FieldInfo CartField(string name) => CartType.GetField(name) ?? throw new ArgumentException("no cart field " + name);
@@ -70,6 +77,14 @@ namespace AgvHost
             // The program's files (settings, cart parameters, ../chassis.json, logs) live beside it.
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             FundamentalLib.PicoHttpServer.Port = ClumsyCore.Configuration.conf.HttpPort;
+            try
+            {
+                ClumsyCore.LocalisationService.Start();
+            }
+            catch (System.Net.HttpListenerException e)
+            {
+                Console.WriteLine("localisation service not started: " + e.Message);
+            }
             var host = new Host(args.ElementAtOrDefault(0) ?? "MedullaAdapter.DiverCartDefinition",
                 args.ElementAtOrDefault(1) ?? "MultiWheelC.PilotDefinition", Console.Out);
             host.Run(Console.In);

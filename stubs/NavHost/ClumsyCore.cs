@@ -1,9 +1,10 @@
 // Stands in for the navigation host (ClumsyCore): its settings (Configuration.conf, read from
 // host_settings.json beside the program), the drive task that steps a movement, and the operator
-// UI's painters.
+// UI's painters, its clock and drivers, and the attribute of operator-tunable fields.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using ClumsyCore.DTools;
@@ -24,12 +25,15 @@ namespace ClumsyCore
         public int DriveTaskTimeout = 500;
         /// <summary>Port of the host's HTTP server on 127.0.0.1.</summary>
         public int HttpPort = 8007;
+        /// <summary>The sensors on the cart and its outline.</summary>
+        public LayoutDefinition.Layout layout = new();
 
         private static Configuration Load()
         {
             var file = Path.Combine(AppContext.BaseDirectory, "host_settings.json");
             var settings = new Configuration();
-            if (File.Exists(file)) JsonConvert.PopulateObject(File.ReadAllText(file), settings);
+            if (File.Exists(file))
+                JsonConvert.PopulateObject(File.ReadAllText(file), settings, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
             return settings;
         }
     }
@@ -42,7 +46,8 @@ namespace ClumsyCore
     public class DriveTask
     {
         private readonly Thread _thread;
-        private volatile bool _stop;
+        /// <summary>Set once the task is stopped or its steps have ended.</summary>
+        public volatile bool stopToken;
 
         public DriveTask(IEnumerable<bool> steps, object owner = null, bool background = false)
         {
@@ -51,13 +56,14 @@ namespace ClumsyCore
                 using var step = steps.GetEnumerator();
                 try
                 {
-                    while (!_stop && step.MoveNext() && step.Current)
+                    while (!stopToken && step.MoveNext() && step.Current)
                         Thread.Sleep(Configuration.conf.DriveTaskInterval);
                 }
                 catch (Exception e)
                 {
                     DLog.Log(e.ToString(), "DriveTask");
                 }
+                stopToken = true;
             }) { IsBackground = true, Name = "DriveTask" };
             _thread.Start();
         }
@@ -66,7 +72,7 @@ namespace ClumsyCore
 
         public void Stop()
         {
-            _stop = true;
+            stopToken = true;
             if (Thread.CurrentThread != _thread) _thread.Join();
         }
     }
@@ -78,5 +84,41 @@ namespace ClumsyCore
         /// <summary>The painter of that name; worldCoords says it draws in map coordinates.</summary>
         public static Painter GetPainter(string name, bool worldCoords = false) =>
             Painters.GetOrAdd(name, _ => new Painter());
+
+        public static void ClearAllPainters()
+        {
+            foreach (var painter in Painters.Values) painter.Clear();
+        }
+    }
+
+    /// <summary>The host's shared clock and the drivers that move the cart directly.</summary>
+    public static class G
+    {
+        public static readonly Stopwatch watch = Stopwatch.StartNew();
+        public static readonly Driver lrDriver = new(), oDriver = new();
+
+        /// <summary>A driver keeps the last speeds it was told (left/right, or x/y/w).</summary>
+        public class Driver
+        {
+            public float[] Speeds = new float[3];
+
+            public void MoveCart(params float[] speeds) => Speeds = speeds;
+        }
+    }
+
+    public static class ClumsyLib
+    {
+        /// <summary>The host ties the calling plug-in's output to its console; this one has a single console.</summary>
+        public static void Capture()
+        {
+        }
+    }
+
+    /// <summary>A field the operator sees and tunes; upload says the host reports it.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public class FieldMemberAttribute : Attribute
+    {
+        public string desc;
+        public bool upload;
     }
 }

@@ -7,10 +7,13 @@ using System.Threading.Tasks;
 
 namespace ClumsyCore.Interfaces
 {
-    /// <summary>A pose on the map: mm, mm, degrees; tick is when it was taken (DateTime ticks).</summary>
+    /// <summary>
+    /// A pose on the map: mm, mm, degrees; tick is when it was taken (DateTime ticks), l_step how
+    /// far (mm) the localisation's last correction moved it.
+    /// </summary>
     public class Location
     {
-        public float x, y, th;
+        public float x, y, th, l_step;
         public long tick;
     }
 

@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Numerics;
+using System.Threading.Tasks;
 using ClumsyCore.Utilities;
 
 namespace ClumsyCore.DTools
@@ -27,6 +28,19 @@ namespace ClumsyCore.DTools
         {
             lock (_shapes) _shapes.Clear();
         }
+
+        /// <summary>Clears the painter once the given milliseconds have passed.</summary>
+        public void Clear(int afterMs) => Task.Delay(afterMs).ContinueWith(_ => Clear());
+
+        /// <summary>An image laid on the map with its centre at x, y and turned by th.</summary>
+        public class Picture2D
+        {
+            public Bitmap bmp;
+            public int width, height;
+            public float x, y, th;
+        }
+
+        public void Add(Picture2D picture) => Add(new Shape("picture", Color.Empty, new[] { picture.x, picture.y, picture.th, picture.width, picture.height }));
 
         public void DrawLine(Color color, Vector2 src, Vector2 dst, bool startArrow = false, bool endArrow = false, int width = 1) =>
             DrawLine(color, src.X, src.Y, dst.X, dst.Y, startArrow, endArrow, width);

@@ -122,7 +122,7 @@ namespace DaldaVel.Clumsy.Calibration
                 {
                     if (Cv2.PointPolygonTest(originPoints, new Point2f(x, y), false) < 0)
                     {
-                        cannyImage.Set(y, x, 1);
+                        cannyImage.Set<byte>(y, x, 1);
                     }
                 }
             }

@@ -109,6 +109,7 @@ namespace DaldaVel.Clumsy.Calibration
             LineTrack track = new LineTrack(new Vector2(SrcX, SrcY), new Vector2(DstX, DstY));
             track.CarDirectionBias = 180;
             track.Speed = 0.2f; 
+            _controller.Chassis = Chassis;
             _controller.AddTrack(track);
             //静态轨迹规划
             task = new DriveTask(_controller.Track(false, CoordinateSystem.OpenCV));

@@ -1,6 +1,6 @@
 namespace DaldaVel.Clumsy.Helpers
 {
-    using ClumsyCore.Configuration;
+    using static ClumsyCore.Configuration;
     using ClumsyCore.Sensors.Camera;
     using ClumsyDance.Sensors;
     using FundamentalLib;

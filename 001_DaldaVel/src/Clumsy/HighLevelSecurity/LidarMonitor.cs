@@ -1,5 +1,5 @@
 using ClumsyCore;
-using ClumsyCore.Configuration;
+using static ClumsyCore.Configuration;
 using ClumsyCore.Sensors.Lidar;
 
 

@@ -5,6 +5,7 @@ using ClumsyCore.Utilities;
 using ClumsyDance.ClumsyWalk.Detectors;
 using DaldaVel.Clumsy.MotionControllers;
 using ClumsyCore;
+using FundamentalLib;
 using ClumsyCore.DTools;
 using DaldaVel.Clumsy.Tracks;
 using ClumsyCore.Pilot;

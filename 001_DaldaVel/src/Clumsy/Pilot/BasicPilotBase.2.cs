@@ -223,6 +223,7 @@ namespace DaldaVel.Clumsy.Pilot
             #region 安规模块初始化：
 
             AutoAvoidance();
+            CameraAvoidance();
 
             #endregion
             CAlarmReset();
@@ -297,7 +298,7 @@ namespace DaldaVel.Clumsy.Pilot
                     RiskValueStopThreshold = () => conf.GroundLossThreshold,//地感导航丢失的风险阈值。
                     RiskValueSlowThreshold = () => conf.RiskSlowdownThreshold,
                     LastLocationSetpErrorValue = () => conf.LaserLossThreshold, //最近两次定位距离大的阈值。
-                    IsMoving = () => ActualSpeedX == 0 && ActualSpeedY == 0 && ActualSpeedW == 0,
+                    IsMoving = () => ActualSpeedX != 0 || ActualSpeedY != 0 || ActualSpeedW != 0,
                     IsPositionRisk = (risk) => RiskPositionAlarm = risk,
                     IsRiskSlow = (risk_slow) => RiskPositionSlow = risk_slow,
                     IsRelocalizing = (ir) => RiskPositionPause = ir

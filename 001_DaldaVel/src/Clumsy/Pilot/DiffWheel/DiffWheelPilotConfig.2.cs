@@ -1,5 +1,4 @@
 using CommonUsage.Chassis;
-using CommonUsage.Constants;
 
 namespace DaldaVel.Clumsy.Pilot.DiffWheel
 {

@@ -1,8 +1,5 @@
 using ClumsyCore.Pilot;
-using CommonUsage.Constants;
-using CommonUsage.Devices;
 using CommonUsage.Mathematics;
-using CommonUsage.Navigator;
 using ClumsyCore;
 using System;
 using CommonUsage.Chassis;
@@ -81,7 +78,7 @@ namespace DaldaVel.Clumsy.Pilot.DiffWheel
             Chassis = chassis;
             // Wheel commands and feedback go through the upper and lower IO fields, so the chassis
             // never talks to the drives directly.
-            new DiffWheelChassisInitializer().Initialize<CommonUsage.Chassis.DifferentialChassis>(
+            new DiffWheelChassisInitializer().Initialize(
                 chassis,
                 (speed) => this.SpeedLeft = speed,
                 () => this.ActualSpeedLeft,

@@ -18,6 +18,7 @@ using MedullaCore;
 
 namespace DaldaVel.Clumsy.Pilot.MultiWheel
 {
+    using SteerWheel = CommonUsage.Chassis.SteerWheel;
     /// <summary>
     /// 多轮转向底盘Pilot定义，支持多车联动时在车队坐标系下进行可视化
     /// </summary>
@@ -181,7 +182,7 @@ namespace DaldaVel.Clumsy.Pilot.MultiWheel
 
         private DateTime _curTime = DateTime.Now;
         private DateTime _lastTime = DateTime.Now;
-        public sealed override (float x, float y, float th) DefineGhostLogic(Painter painter, float x, float y, float th)
+        public sealed override (float, float, float) DefineGhostLogic(Painter painter, float x, float y, float th)
         {
             // The step is timed by the wall clock between calls, so the first call measures from
             // construction and a long pause between calls turns into one large jump.
