@@ -77,7 +77,8 @@ namespace ClumsyCore.Sensors.Lidar
     public class LidarSSC : Component
     {
         public string usingLidars = "";
-        public float[] contour = Array.Empty<float>();
+        /// <summary>x0, y0, x1, y1, ... in mm; a new zone is the single point at its origin.</summary>
+        public float[] contour = { 0, 0 };
         public int thresDot = 1;
         private string[] _lidars = Array.Empty<string>();
 
