@@ -68,7 +68,7 @@ namespace Tests
 
     public class NavigationTests
     {
-        static MultiWheelChassis FourWheels()
+        internal static MultiWheelChassis FourWheels()
         {
             var chassis = new MultiWheelChassis { AccPerSecond = 1, DeAccPerSecond = 1, MaxSpeed = 1 };
             foreach (var p in new[] { new Vector2(600, 400), new Vector2(600, -400), new Vector2(-600, 400), new Vector2(-600, -400) })

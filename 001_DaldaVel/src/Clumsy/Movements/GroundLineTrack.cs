@@ -179,7 +179,7 @@ namespace DaldaVel.Clumsy.Movements
             var res3 = LessMath.SolveTransform2D(Tuple.Create(0f, 0f, LineTh), Tuple.Create(half_w, half_h, 0f));
             var res4 = LessMath.SolveTransform2D(Tuple.Create(0f, 0f, LineTh), Tuple.Create(0f, 0f, th_all));
             //距离偏差
-            var th = (res1.Item2 + res2.Item2) * 0.5f - res3.Item2;
+            var th = (res1.Item1 + res2.Item1) * 0.5f - res3.Item1;
 
             if (debug)
             {
