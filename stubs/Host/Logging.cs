@@ -1,8 +1,9 @@
 // Stands in for the hosts' logging and toast services (Foundation.Chronicle, FundamentalLib.Hedingben,
-// FundamentalLib.DLog, FundamentalLib.Zalsazo): one sink that appends every line to Logs/host.log.
-// Toasts without a tag and critical lines also go to the console; a tagged toast is a status line
-// that the host redraws in place, so it only goes to the file.
+// FundamentalLib.DLog, FundamentalLib.Zalsazo): one sink that appends log lines and untagged toasts
+// to Logs/host.log. Toasts without a tag and critical lines also go to the console; a tagged toast
+// is a status line that the host redraws in place, so only its latest text is kept.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 
 namespace Foundation
@@ -35,10 +36,17 @@ namespace FundamentalLib
     public static class HostLog
     {
         public static string FilePath = Path.Combine("Logs", "host.log");
+        /// <summary>The latest text of each tagged toast.</summary>
+        public static readonly ConcurrentDictionary<string, string> Status = new();
         static readonly object Gate = new();
 
         public static void Write(string kind, string msg, string tag)
         {
+            if (kind == "toast" && !string.IsNullOrEmpty(tag))
+            {
+                Status[tag] = msg;
+                return;
+            }
             lock (Gate)
             {
                 var line = $"{DateTime.Now:HH:mm:ss.fff} {kind} [{tag}] {msg}";

@@ -15,6 +15,8 @@ namespace ClumsyCore.Interfaces
     {
         public float x, y, th, l_step;
         public long tick;
+
+        public Location Copy() => (Location)MemberwiseClone();
     }
 
     public static class DetourInterface
@@ -25,7 +27,8 @@ namespace ClumsyCore.Interfaces
         /// <summary>The pose the host's localisation last set.</summary>
         public static Location Pose = new Location();
 
-        public static Location getCartLocation() => locationGetter?.Invoke() ?? Pose;
+        /// <summary>The pose now, a copy that later moves leave as it is.</summary>
+        public static Location getCartLocation() => locationGetter?.Invoke() ?? (Location)Pose.Copy();
     }
 
     /// <summary>

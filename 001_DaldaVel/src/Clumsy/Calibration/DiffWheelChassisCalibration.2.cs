@@ -65,6 +65,7 @@ namespace DaldaVel.Clumsy.Calibration
             track.CarDirectionBias = 180;
             track.Speed = 0.2f ;//车转速
             _controller.Chassis = Chassis;
+            _controller.BaseSpeed = Configuration.conf.basicSpeed;
             _controller.AddTrack(track);
             //静态轨迹规划
             task = new DriveTask(_controller.Track(false, CoordinateSystem.OpenCV));

@@ -110,6 +110,7 @@ namespace DaldaVel.Clumsy.Calibration
             track.CarDirectionBias = 180;
             track.Speed = 0.2f; 
             _controller.Chassis = Chassis;
+            _controller.BaseSpeed = Configuration.conf.basicSpeed;
             _controller.AddTrack(track);
             //静态轨迹规划
             task = new DriveTask(_controller.Track(false, CoordinateSystem.OpenCV));
