@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Threading;
 using ClumsyCore;
 using ClumsyCore.Interfaces;
-using ClumsyCore.LayoutDefinition;
 using ClumsyCore.Sensors.Lidar;
 using ClumsyDance.Sensors;
 using CommonUsage.Chassis;
@@ -39,12 +38,8 @@ namespace Tests
         {
             _ = Pico.Port;
             LocalisationService.Start();
-            var layout = Configuration.conf.layout;
-            layout.components.AddRange(new Component[]
-            {
-                new LidarSSC { name = "autoStop" }, new LidarSSC { name = "autoSlow" }, new Lidar2D { name = "frontlidar" },
-                new Camera3DSSC { name = "frontcam", group = new[] { "0", "stop" } }
-            });
+            // The host settings lay out the front lidar and the avoidance zones; the test adds a 3-D camera zone.
+            Configuration.conf.layout.components.Add(new Camera3DSSC { name = "frontcam", group = new[] { "0", "stop" } });
 #pragma warning disable CS0612 // the host sets the pilot's config
             MultiPilot.conf = new MultiWheelPilotConfig { UseSimpleDetector = true, LoseConnectionTime = 600, UseAutoAvoidance = true, UseCameraAvoidance = true, UseManualContorolAvoidance = false };
 #pragma warning restore CS0612
