@@ -27,6 +27,7 @@ namespace AgvHost
             output.WriteLine("cart definition: " + (CartType?.FullName ?? "none (" + cartName + " is not built)"));
             output.WriteLine("pilot definition: " + (PilotType?.FullName ?? "none (" + pilotName + " is not built)"));
             commands["quit"] = _ => running = false;
+            FleetHost.AddCommands(commands, output);
             if (CartType == null) return;
             Cart = new CartHost(CartType);
             commands["get"] = w => output.WriteLine(CartField(w[1]).GetValue(Cart.Cart));

@@ -1065,7 +1065,7 @@ namespace DaldaVel.Simple.MissionTypes
                             }
                         }
 
-                        if (!MeetSelectorKey((Car)c, currentDelivery.selectorKeys))
+                        if (!MeetSelectorKey((Car)c, delivery.selectorKeys))
                         {
                             continue;
                         }
@@ -1755,8 +1755,6 @@ namespace DaldaVel.Simple.MissionTypes
         [SimpleCore.MethodMember(Name = "关闭进程", Description = "开始处理充电维护进程")]
         public void Stop()
         {
-            // Thread.Abort is not supported on .NET Core and throws there.
-            myThread.Abort();
             started = false;
             status.status = "已关闭";
         }

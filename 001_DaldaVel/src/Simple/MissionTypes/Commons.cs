@@ -54,11 +54,11 @@ namespace DaldaVel.Simple.MissionTypes
                     // A site is skipped when another car has it as its "dest" tag or holds its
                     // lock.
                     if (v != car) if ((v.tags.Contains("dest") && v.tags.IsEqual("dest", dest.id.ToString())) || v.status.holdingLocks.Contains(dest.id)) lockConflict = true;
-                    if (!car.name.Contains("模拟")/*如果目标车是模拟车就无所谓其他的情况*/) if (!((Car)car).haveCoordination/*和协调控制上下线冲突的情况*/) continue;
+                    if (!car.name.Contains("模拟")/*如果目标车是模拟车就无所谓其他的情况*/) if (!((Car)car).haveCoordination/*和协调控制上下线冲突的情况*/) lockConflict = true;
                     if (((Car)car).fields.ContainsKey("areaCar"))/*和库区工单冲突的情况*/
                     {
                         string destArea = dest.fields.ContainsKey("areaSite") ? dest.fields["areaSite"] : "-1";
-                        if (((Car)car).fields["areaCar"] != destArea && destArea != "-1"/*-1表示无需判断*/&&!car.name.Contains("模拟车")) continue;
+                        if (((Car)car).fields["areaCar"] != destArea && destArea != "-1"/*-1表示无需判断*/&&!car.name.Contains("模拟车")) lockConflict = true;
                     }
                 }
                 // A new plan per destination keeps the plan returned separate from the rejected
