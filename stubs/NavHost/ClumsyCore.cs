@@ -5,7 +5,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Numerics;
 using System.Threading;
 using ClumsyCore.DTools;
 using FundamentalLib;
@@ -85,10 +87,41 @@ namespace ClumsyCore
         public static Painter GetPainter(string name, bool worldCoords = false) =>
             Painters.GetOrAdd(name, _ => new Painter());
 
+        /// <summary>The painter of that name, drawn in a window of the given kind.</summary>
+        public static Painter GetPainter(string name, bool worldCoords, object owner, ClumsyWindowType window, object options) =>
+            GetPainter(name, worldCoords);
+
+        /// <summary>Asks the operator; the host sets where the answer comes from (its console by default).</summary>
+        public static Func<string, string> ReadLine = prompt =>
+        {
+            Console.WriteLine(prompt);
+            return Console.ReadLine();
+        };
+
+        /// <summary>The operator's answer, or defaultValue when the answer is empty.</summary>
+        public static string GetInput(string prompt, string defaultValue = "")
+        {
+            var answer = ReadLine(prompt);
+            return string.IsNullOrEmpty(answer) ? defaultValue : answer;
+        }
+
+        /// <summary>A point on the map the operator gives as "x y" (mm).</summary>
+        public static Vector2 GetPoint(string prompt)
+        {
+            var xy = ReadLine(prompt).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            return new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+        }
+
         public static void ClearAllPainters()
         {
             foreach (var painter in Painters.Values) painter.Clear();
         }
+    }
+
+    public enum ClumsyWindowType
+    {
+        Normal,
+        DefaultClose
     }
 
     /// <summary>The host's shared clock and the drivers that move the cart directly.</summary>

@@ -81,11 +81,11 @@ namespace MultiWheelC {
             Vector2 referenceEnd,
             float referenceSpeed,
             float referenceAngularSpeed=0.0f,
-            int sampleIntervalMs=50,
-            float referenceMotionFrameYawDegrees=0.0f,
-            float referenceAccelerationMetersPerSecondSquared=0.0f,
-            float referenceDecelerationMetersPerSecondSquared=0.0f,
-            CommonUsage.Chassis.MultiWheelChassis diagnosticChassis=null)
+            int frequency=50,
+            float desiredBodyAngleDegrees=0.0f,
+            float profileAccelerationMetersPerSecondSquared=0.0f,
+            float profileDecelerationMetersPerSecondSquared=0.0f,
+            CommonUsage.Chassis.MultiWheelChassis chassis=null)
         {
             if(string.IsNullOrWhiteSpace(controllerName))
             {
@@ -99,9 +99,9 @@ namespace MultiWheelC {
                     nameof(trajectoryName));
             }
 
-            if(sampleIntervalMs<=0)
+            if(frequency<=0)
             {
-                throw new System.ArgumentOutOfRangeException(nameof(sampleIntervalMs),
+                throw new System.ArgumentOutOfRangeException(nameof(frequency),
                     "采样周期必须大于零。");
             }
 
@@ -112,11 +112,11 @@ namespace MultiWheelC {
             _referenceEnd=referenceEnd;
             _referenceSpeed=referenceSpeed;
             _referenceAngularSpeed=referenceAngularSpeed;
-            _referenceMotionFrameYawDegrees=referenceMotionFrameYawDegrees;
-            _referenceAccelerationMetersPerSecondSquared=referenceAccelerationMetersPerSecondSquared;
-            _referenceDecelerationMetersPerSecondSquared=referenceDecelerationMetersPerSecondSquared;
-            _sampleIntervalMs=sampleIntervalMs;
-            _diagnosticChassis = diagnosticChassis;
+            _referenceMotionFrameYawDegrees=desiredBodyAngleDegrees;
+            _referenceAccelerationMetersPerSecondSquared=profileAccelerationMetersPerSecondSquared;
+            _referenceDecelerationMetersPerSecondSquared=profileDecelerationMetersPerSecondSquared;
+            _sampleIntervalMs=frequency;
+            _diagnosticChassis = chassis;
         }
 
         public string SavedFilePath{get;private set;}
@@ -190,13 +190,13 @@ namespace MultiWheelC {
         /// </summary>
         public void RecordControlCycleTiming(
             MultiWheelC.Control.Execution.ParkingControlCycleTiming timing,
-            int motionSegmentIndex=-1,
+            int commandSequence=-1,
             MultiWheelC.Control.Allocation.GcpMotionCommand? requestedCommand=null,
             MultiWheelC.Control.Allocation.GcpMotionCommand? sentCommand=null)
         {
             var record=new ControlCycleTimingRecord(
                 _stopwatch.Elapsed.TotalSeconds,
-                motionSegmentIndex,
+                commandSequence,
                 timing,
                 requestedCommand,
                 sentCommand);
@@ -608,6 +608,17 @@ namespace MultiWheelC {
             sample.ActualSteerLeftRearDegrees=leftRear.ReadAngle();
             sample.ActualSteerRightFrontDegrees=rightFront.ReadAngle();
             sample.ActualSteerRightRearDegrees=rightRear.ReadAngle();
+        }
+
+        /// <summary>
+        /// The wheel mounted at that corner: front means ahead of the origin, left means on its
+        /// left; null when no wheel sits there.
+        /// </summary>
+        private static CommonUsage.Chassis.SteerWheel FindWheel(
+            List<CommonUsage.Chassis.SteerWheel> wheels,bool front,bool left)
+        {
+            return wheels.Find(w=>(w.PhysicalPosition.X>0)==front &&
+                (w.PhysicalPosition.Y>0)==left);
         }
 
         /// <summary>

@@ -234,9 +234,9 @@ namespace MultiWheelC
                                 : Controller.LastFailureReason,
                             Controller.LastException);
                     }
-                    // Idle before Completed means the controller stopped on its own. That is
+                    // Inactive before Completed means the controller stopped on its own. That is
                     // treated as an error and does not count as success.
-                    if (cycleResult == MultiWheelC.Control.Execution.ParkingControlCycleResult.Idle)
+                    if (cycleResult == MultiWheelC.Control.Execution.ParkingControlCycleResult.Inactive)
                     {
                         throw new System.InvalidOperationException(
                             "新版轨迹跟踪控制器在轨迹完成前意外停止活动。");

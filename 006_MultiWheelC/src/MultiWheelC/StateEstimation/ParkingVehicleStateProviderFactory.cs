@@ -29,8 +29,8 @@ public static class ParkingVehicleStateProviderFactory
         // The configured filter time constants control how strongly velocities derived from poses
         // are smoothed.
         var detourVelocityEstimator = new VelocityEstimator2D(
-            linearVelocityFilterSeconds: config.ParkingDetourLinearVelocityFilterSeconds,
-            angularVelocityFilterSeconds: config.ParkingDetourAngularVelocityFilterSeconds);
+            linearFilterTimeConstantSeconds: config.ParkingDetourLinearVelocityFilterSeconds,
+            angularFilterTimeConstantSeconds: config.ParkingDetourAngularVelocityFilterSeconds);
 
         // The config gives angular limits in degrees, and they are converted to radians here.
         // Linear limits are passed through in meters.
@@ -53,6 +53,6 @@ public static class ParkingVehicleStateProviderFactory
         return new WheelFeedbackVehicleStateProvider(
             detourProvider,
             chassis,
-            wheelAngularVelocityFilterSeconds: config.ParkingWheelVelocityFilterSeconds);
+            velocityFilterTimeConstantSeconds: config.ParkingWheelVelocityFilterSeconds);
     }
 }
