@@ -129,3 +129,52 @@ namespace Tests
         public static readonly DaldaVel.Commons.Communications.CAN.LAIKECAN Laike = new(500, 250);
     }
 }
+
+namespace Tests
+{
+    /// <summary>The start program run as the operator runs it, its output read line by line.</summary>
+    public sealed class HostProcess : IDisposable
+    {
+        readonly System.Diagnostics.Process _host;
+        readonly System.Collections.Concurrent.BlockingCollection<string> _lines = new();
+
+        public HostProcess(string arguments = "")
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "AgvHost.dll") + " " + arguments)
+            { RedirectStandardInput = true, RedirectStandardOutput = true };
+            _host = System.Diagnostics.Process.Start(start);
+            _host.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
+            _host.BeginOutputReadLine();
+        }
+
+        public void Send(string line) => _host.StandardInput.WriteLine(line);
+
+        /// <summary>Sends the line, then reads output until a line fits the answer.</summary>
+        public string Ask(string command, Func<string, bool> answer, int seconds = 10)
+        {
+            Send(command);
+            while (_lines.TryTake(out var line, seconds * 1000))
+                if (answer(line)) return line;
+            throw new TimeoutException(command);
+        }
+
+        /// <summary>x, y (mm) and heading (degrees) of the vehicle.</summary>
+        public (float x, float y, float th) Pose()
+        {
+            var w = Ask("pose", l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^-?[0-9.]+ -?[0-9.]+ -?[0-9.]+$")).Split(' ');
+            return (float.Parse(w[0]), float.Parse(w[1]), float.Parse(w[2]));
+        }
+
+        public bool Quit()
+        {
+            Send("quit");
+            return _host.WaitForExit(10000);
+        }
+
+        public void Dispose()
+        {
+            if (!_host.HasExited) _host.Kill();
+            _host.Dispose();
+        }
+    }
+}

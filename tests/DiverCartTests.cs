@@ -14,43 +14,30 @@ namespace Tests
 {
     public class DiverCartTests
     {
-        /// <summary>The start program, run as the operator runs it, with its default Diver cart.</summary>
+        /// <summary>The start program, run as the operator runs it, with its default Diver cart and no pilot.</summary>
         [Fact]
         public void StartProgramRunsTheGhostDiverCartFromItsCommands()
         {
-            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "AgvHost.dll"))
-            { RedirectStandardInput = true, RedirectStandardOutput = true };
-            using var host = Process.Start(start);
-            var lines = new System.Collections.Concurrent.BlockingCollection<string>();
-            host.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-            host.BeginOutputReadLine();
-            string Ask(string command, Func<string, bool> answer)
-            {
-                host.StandardInput.WriteLine(command);
-                while (lines.TryTake(out var line, 10000))
-                    if (answer(line)) return line;
-                throw new TimeoutException(command);
-            }
-            Assert.Contains("MedullaAdapter.DiverCartDefinition", Ask("", l => l.StartsWith("cart definition")));
-            Ask("", l => l == "cart Init finish");
-            Assert.Equal("True", Ask("get GhostMode", l => l == "True" || l == "False"));
-            host.StandardInput.WriteLine("control SpeedThreshold 0.5");
-            host.StandardInput.WriteLine("control SpeedPad 0 1");
+            using var host = new HostProcess("MedullaAdapter.DiverCartDefinition none");
+            Assert.Contains("MedullaAdapter.DiverCartDefinition", host.Ask("", l => l.StartsWith("cart definition")));
+            host.Ask("", l => l == "cart Init finish");
+            Assert.Equal("True", host.Ask("get GhostMode", l => l == "True" || l == "False"));
+            host.Send("control SpeedThreshold 0.5");
+            host.Send("control SpeedPad 0 1");
             Thread.Sleep(3000);
-            Assert.Equal(0.5f, float.Parse(Ask("get ActualSpeedLeftFront", l => float.TryParse(l, out _))), 1);
-            host.StandardInput.WriteLine("control ArmSpeed 0.5");
-            host.StandardInput.WriteLine("control Open true");
+            Assert.Equal(0.5f, float.Parse(host.Ask("get ActualSpeedLeftFront", l => float.TryParse(l, out _))), 1);
+            host.Send("control ArmSpeed 0.5");
+            host.Send("control Open true");
             Thread.Sleep(300);
-            var opening = float.Parse(Ask("get SpeedLeftArm", l => float.TryParse(l, out _)));
-            host.StandardInput.WriteLine("control Open false");
-            host.StandardInput.WriteLine("control Close true");
+            var opening = float.Parse(host.Ask("get SpeedLeftArm", l => float.TryParse(l, out _)));
+            host.Send("control Open false");
+            host.Send("control Close true");
             Thread.Sleep(300);
-            Assert.True(opening < 0 && float.Parse(Ask("get SpeedLeftArm", l => float.TryParse(l, out _))) == -opening);
-            host.StandardInput.WriteLine("utility WheelReset");
-            Assert.Equal("True", Ask("get ResetFromM", l => l == "True" || l == "False"));
-            Assert.Contains("utility", Ask("help", l => l.StartsWith("commands:")));
-            host.StandardInput.WriteLine("quit");
-            Assert.True(host.WaitForExit(10000));
+            Assert.True(opening < 0 && float.Parse(host.Ask("get SpeedLeftArm", l => float.TryParse(l, out _))) == -opening);
+            host.Send("utility WheelReset");
+            Assert.Equal("True", host.Ask("get ResetFromM", l => l == "True" || l == "False"));
+            Assert.Contains("utility", host.Ask("help", l => l.StartsWith("commands:")));
+            Assert.True(host.Quit());
         }
 
         /// <summary>A Diver cart in the cart host, its MCU the in-memory stand-in.</summary>

@@ -1,20 +1,28 @@
 // The start: stands in for the host programs that load the project's cart definition and pilot
 // definition, link them and take the operator's commands, one per line.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using CartActivator;
 
 namespace AgvHost
 {
     public class Host
     {
-        static readonly string[] ProjectAssemblies = { "MedullaAdapter", "MultiWheelC", "DaldaVel" };
+        public static readonly string[] ProjectAssemblies = { "MedullaAdapter", "MultiWheelC", "DaldaVel" };
 
         public readonly Type CartType, PilotType;
         public readonly CartHost Cart;
+        public PilotHost Pilot { get; private set; }
+        // A running movement test's prompts take the next input lines.
+        readonly BlockingCollection<string> answers = new();
+        int asked, answered;
+        Thread testThread;
+        ClumsyCore.Pilot.MovementTest test;
         readonly TextWriter output;
         readonly Dictionary<string, Action<string[]>> commands = new();
         bool running = true;
@@ -28,8 +36,9 @@ namespace AgvHost
             output.WriteLine("pilot definition: " + (PilotType?.FullName ?? "none (" + pilotName + " is not built)"));
             commands["quit"] = _ => running = false;
             FleetHost.AddCommands(commands, output);
+            if (CartType != null) Cart = new CartHost(CartType);
+            if (PilotType != null) StartPilot();
             if (CartType == null) return;
-            Cart = new CartHost(CartType);
             commands["get"] = w => output.WriteLine(CartField(w[1]).GetValue(Cart.Cart));
             commands["set"] = w => CartField(w[1]).SetValue(Cart.Cart, Convert.ChangeType(w[2], CartField(w[1]).FieldType));
             commands["utility"] = w => CartType.GetMethods().Single(m => m.Name == w[1] && m.IsDefined(typeof(IOObjectUtilityAttribute))).Invoke(Cart.Cart, null);
@@ -44,6 +53,64 @@ namespace AgvHost
             };
         }
 
+        void StartPilot()
+        {
+            ClumsyCore.UI.ReadLine = prompt =>
+            {
+                output.WriteLine(prompt);
+                Interlocked.Increment(ref asked);
+                return answers.Take();
+            };
+            Pilot = new PilotHost(PilotType, Cart?.Cart);
+            var tests = PilotHost.MovementTests();
+            var agv = FindType("MultiWheelC.AGV");
+            var orders = agv == null ? null : Activator.CreateInstance(agv);
+            commands["tests"] = _ => output.WriteLine(string.Join(Environment.NewLine, tests.Keys));
+            commands["test"] = w =>
+            {
+                var name = string.Join(' ', w.Skip(1));
+                test = (ClumsyCore.Pilot.MovementTest)Activator.CreateInstance(tests[name]);
+                var running = test;
+                testThread = new Thread(() =>
+                {
+                    try
+                    {
+                        running.Test();
+                        output.WriteLine($"test {name} done");
+                    }
+                    catch (Exception e)
+                    {
+                        output.WriteLine($"test {name} ended: {e.Message}");
+                    }
+                }) { IsBackground = true };
+                testThread.Start();
+                AwaitTest();
+            };
+            commands["stop"] = _ => test?.TestStop();
+            commands["pose"] = _ =>
+            {
+                var pose = ClumsyCore.Interfaces.DetourInterface.getCartLocation();
+                output.WriteLine($"{pose.x:0.0} {pose.y:0.0} {pose.th:0.0}");
+            };
+            // The fleet's orders to the vehicle: "agv <order> <arguments…>", the last ones filling a params array.
+            if (orders != null)
+                commands["agv"] = w =>
+                {
+                    var order = agv.GetMethods().Single(m => m.Name == w[1]);
+                    var parameters = order.GetParameters();
+                    var args = parameters.Select((p, i) => p.ParameterType.IsArray
+                        ? w.Skip(i + 2).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()
+                        : Convert.ChangeType(w[i + 2], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    order.Invoke(orders, args);
+                };
+        }
+
+        /// <summary>Gives a running test up to half a second to ask for its next answer.</summary>
+        void AwaitTest()
+        {
+            for (int i = 0; i < 50 && asked == answered && testThread.IsAlive; i++) Thread.Sleep(10);
+        }
+
         FieldInfo CartField(string name) => CartType.GetField(name) ?? throw new ArgumentException("no cart field " + name);
 
         public static Type FindType(string name) =>
@@ -55,6 +122,13 @@ namespace AgvHost
             string line;
             while (running && (line = input.ReadLine()) != null)
             {
+                if (asked > answered)
+                {
+                    answered++;
+                    answers.Add(line);
+                    AwaitTest();
+                    continue;
+                }
                 var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0) continue;
                 if (!commands.TryGetValue(words[0], out var command))

@@ -1,7 +1,7 @@
 namespace MultiWheelC
 {
     /// <summary>
-    /// Despite the class name, Close returns false here, which drives both arms to their lower
+    /// Closes both arms: like the remote's close button, it drives them up to their upper
     /// positions.
     /// </summary>
     [ClumsyCore.Pilot.MovementTest(name="夹臂关闭测试")]
@@ -9,20 +9,19 @@ namespace MultiWheelC
     {
         protected override bool Close
         {
-            get { return false; }
+            get { return true; }
         }
     }
 
     /// <summary>
-    /// Despite the class name, Close returns true here, which drives both arms to their upper
-    /// positions.
+    /// Opens both arms down to their lower positions.
     /// </summary>
     [ClumsyCore.Pilot.MovementTest(name="夹臂启动测试")]
     public sealed class TestClampOpenMovement : ClampMovementTestBase
     {
         protected override bool Close
         {
-            get { return true; }
+            get { return false; }
         }
     }
 
