@@ -16,46 +16,6 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>
-    /// The test plays the vehicle and its lidar localisation: the chassis moves the cart, with time
-    /// running scale times faster (turnScale for turning), and the host pose tells where a sensor
-    /// mounted on the cart at mount is, in the frame the localisation service last set.
-    /// </summary>
-    sealed class LocalisedVehicle : IDisposable
-    {
-        public Tuple<float, float, float> Cart = Tuple.Create(0f, 0f, 0f);
-        Tuple<float, float, float> _frame = Tuple.Create(0f, 0f, 0f);
-        (float, float, float) _written;
-        volatile bool _running = true;
-
-        public LocalisedVehicle(AbstractChassis chassis, float scale, Tuple<float, float, float> mount = null, float turnScale = 0)
-        {
-            mount ??= Tuple.Create(0f, 0f, 0f);
-            LocalisationService.Start();
-            var pose = DetourInterface.Pose;
-            (pose.x, pose.y, pose.th, pose.l_step) = (0, 0, 0, 0);
-            new Thread(() =>
-            {
-                var last = DateTime.Now;
-                while (_running)
-                {
-                    Thread.Sleep(5);
-                    float dt = (float)(DateTime.Now - last).TotalSeconds;
-                    last = DateTime.Now;
-                    var v = chassis.GetCarSpeed(true);
-                    Cart = LessMath.Transform2D(Cart, Tuple.Create(v.Vx * 1000 * dt * scale, v.Vy * 1000 * dt * scale, v.Vw * dt * (turnScale > 0 ? turnScale : scale)));
-                    var sensor = LessMath.Transform2D(Cart, mount);
-                    if ((pose.x, pose.y, pose.th) != _written) // the service set the location
-                        _frame = LessMath.ReverseTransform(sensor, Tuple.Create(pose.x, pose.y, pose.th));
-                    var seen = LessMath.SolveTransform2D(_frame, sensor);
-                    (pose.x, pose.y, pose.th) = _written = (seen.Item1, seen.Item2, seen.Item3);
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        public void Dispose() => _running = false;
-    }
-
     public class CalibrationTests
     {
         readonly List<string> _commands = new();

@@ -17,41 +17,43 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The test plays the vehicle: it moves the pose by the chassis's commanded speeds, and the
-    /// host's localisation reports that pose.
+    /// The test plays the vehicle and its lidar localisation: the chassis moves the cart, with time
+    /// running scale times faster (turnScale for turning), and the host pose tells where a sensor
+    /// mounted on the cart at mount is, in the frame the localisation service last set.
     /// </summary>
-    sealed class Vehicle : IDisposable
+    sealed class LocalisedVehicle : IDisposable
     {
-        public float X, Y, Th;
+        public Tuple<float, float, float> Cart = Tuple.Create(0f, 0f, 0f);
+        Tuple<float, float, float> _frame = Tuple.Create(0f, 0f, 0f);
+        (float, float, float) _written;
         volatile bool _running = true;
 
-        public Vehicle(AbstractChassis chassis, float x = 0, float y = 0, float th = 0)
+        public LocalisedVehicle(AbstractChassis chassis, float scale, Tuple<float, float, float> mount = null, float turnScale = 0)
         {
-            (X, Y, Th) = (x, y, th);
-            DetourInterface.locationGetter = () => new Location { x = X, y = Y, th = Th };
+            mount ??= Tuple.Create(0f, 0f, 0f);
+            LocalisationService.Start();
+            var pose = DetourInterface.Pose;
+            (pose.x, pose.y, pose.th, pose.l_step) = (0, 0, 0, 0);
             new Thread(() =>
             {
                 var last = DateTime.Now;
                 while (_running)
                 {
-                    Thread.Sleep(10);
-                    var now = DateTime.Now;
-                    float dt = (float)(now - last).TotalSeconds;
-                    last = now;
+                    Thread.Sleep(5);
+                    float dt = (float)(DateTime.Now - last).TotalSeconds;
+                    last = DateTime.Now;
                     var v = chassis.GetCarSpeed(true);
-                    var (s, c) = MathF.SinCos(Th / 180 * MathF.PI);
-                    X += (v.Vx * c - v.Vy * s) * 1000 * dt;
-                    Y += (v.Vx * s + v.Vy * c) * 1000 * dt;
-                    Th += v.Vw * dt;
+                    Cart = ClumsyCore.Utilities.LessMath.Transform2D(Cart, Tuple.Create(v.Vx * 1000 * dt * scale, v.Vy * 1000 * dt * scale, v.Vw * dt * (turnScale > 0 ? turnScale : scale)));
+                    var sensor = ClumsyCore.Utilities.LessMath.Transform2D(Cart, mount);
+                    if ((pose.x, pose.y, pose.th) != _written) // the service set the location
+                        _frame = ClumsyCore.Utilities.LessMath.ReverseTransform(sensor, Tuple.Create(pose.x, pose.y, pose.th));
+                    var seen = ClumsyCore.Utilities.LessMath.SolveTransform2D(_frame, sensor);
+                    (pose.x, pose.y, pose.th) = _written = (seen.Item1, seen.Item2, seen.Item3);
                 }
             }) { IsBackground = true }.Start();
         }
 
-        public void Dispose()
-        {
-            _running = false;
-            DetourInterface.locationGetter = null;
-        }
+        public void Dispose() => _running = false;
     }
 
     /// <summary>A controller that only notes the curvature limits it is handed on the arc.</summary>
@@ -83,7 +85,7 @@ namespace Tests
         /// <summary>The controller drives the vehicle along a 1 m line and a quarter arc of 1 m radius.</summary>
         static void FollowsALineThenAnArc(AbstractChassis chassis, AbstractGeometricController controller)
         {
-            using var vehicle = new Vehicle(chassis);
+            using var vehicle = new LocalisedVehicle(chassis, 1);
             controller.Chassis = chassis;
             controller.BaseSpeed = 0.5f;
             int finished = 0;
@@ -96,8 +98,8 @@ namespace Tests
             var task = new Thread(() => new DriveTask(controller.Track()).Wait());
             task.Start();
             Assert.True(task.Join(TimeSpan.FromSeconds(30)) && finished == 2);
-            Assert.InRange(vehicle.X, 1950, 2050);
-            Assert.InRange(vehicle.Y, 950, 1050);
+            Assert.InRange(vehicle.Cart.Item1, 1950, 2050);
+            Assert.InRange(vehicle.Cart.Item2, 950, 1050);
         }
 
         [Fact]

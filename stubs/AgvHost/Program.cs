@@ -17,7 +17,6 @@ namespace AgvHost
 
         public readonly Type CartType, PilotType;
         public readonly CartHost Cart;
-        public PilotHost Pilot { get; private set; }
         // A running movement test's prompts take the next input lines.
         readonly BlockingCollection<string> answers = new();
         int asked, answered;
@@ -49,8 +48,17 @@ namespace AgvHost
             {
                 var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 var method = CartType.GetMethods().Single(m => m.Name == w[1] && m.GetParameters().Length == w.Length - 2);
-                method.Invoke(Cart.Cart, method.GetParameters().Select((p, i) => Convert.ChangeType(w[i + 2], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
+                method.Invoke(Cart.Cart, Arguments(method, w.Skip(2).ToArray()));
             };
+        }
+
+        /// <summary>The method's arguments read from words; a float[] (params) takes the remaining words.</summary>
+        static object[] Arguments(MethodInfo method, string[] words)
+        {
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            return method.GetParameters().Select((p, i) => p.ParameterType == typeof(float[])
+                ? words.Skip(i).Select(v => float.Parse(v, culture)).ToArray()
+                : Convert.ChangeType(words[i], p.ParameterType, culture)).ToArray();
         }
 
         void StartPilot()
@@ -61,10 +69,9 @@ namespace AgvHost
                 Interlocked.Increment(ref asked);
                 return answers.Take();
             };
-            Pilot = new PilotHost(PilotType, Cart?.Cart);
+            new PilotHost(PilotType, Cart?.Cart); // it runs on its own threads
             var tests = PilotHost.MovementTests();
             var agv = FindType("MultiWheelC.AGV");
-            var orders = agv == null ? null : Activator.CreateInstance(agv);
             commands["tests"] = _ => output.WriteLine(string.Join(Environment.NewLine, tests.Keys));
             commands["test"] = w =>
             {
@@ -93,16 +100,13 @@ namespace AgvHost
                 output.WriteLine($"{pose.x:0.0} {pose.y:0.0} {pose.th:0.0}");
             };
             // The fleet's orders to the vehicle: "agv <order> <arguments…>", the last ones filling a params array.
-            if (orders != null)
-                commands["agv"] = w =>
-                {
-                    var order = agv.GetMethods().Single(m => m.Name == w[1]);
-                    var parameters = order.GetParameters();
-                    var args = parameters.Select((p, i) => p.ParameterType.IsArray
-                        ? w.Skip(i + 2).Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()
-                        : Convert.ChangeType(w[i + 2], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-                    order.Invoke(orders, args);
-                };
+            if (agv == null) return;
+            var orders = Activator.CreateInstance(agv);
+            commands["agv"] = w =>
+            {
+                var order = agv.GetMethods().Single(m => m.Name == w[1]);
+                order.Invoke(orders, Arguments(order, w.Skip(2).ToArray()));
+            };
         }
 
         /// <summary>Gives a running test up to half a second to ask for its next answer.</summary>
