@@ -48,7 +48,7 @@ namespace Tests
             using var vehicle = new LocalisedVehicle(chassis, 10);
             Run(new DiffWheelChassisCalibration { Chassis = chassis, WheelDistance = 600, SrcX = 4700, DstX = 0 }.Get());
             Assert.Equal("cart SetRight 1", _commands[0]);
-            Assert.InRange(float.Parse(_commands[1].Split(' ')[2]), 1.003, 1.02); // the slow right wheel is sped up
+            Assert.InRange(float.Parse(_commands[1].Split(' ')[2]), 1.015, 1.025); // the right wheel at 0.98 is sped up by 1/0.98
             Assert.True(Asked("/call?cmd=mainmap.Clear()") && Asked("/saveMap") && Asked("/relocalize"));
             var pose = DetourInterface.getCartLocation();
             Assert.InRange(pose.x, -50, 50);
@@ -63,9 +63,9 @@ namespace Tests
             chassis.SetSteerWheel(new SteerWheel(new Vector2(1000, 0), -90, 90, v => speed = v, () => speed, a => angle = a, () => angle + 0.3f));
             chassis.Initialize();
             using var vehicle = new LocalisedVehicle(chassis, 10);
-            Run(new SteerWheelChassisCalibration { Chassis = chassis, SrcX = 4700, DstX = 0 }.Get());
+            Run(new SteerWheelChassisCalibration { Chassis = chassis, WheelDistance = 1000, SrcX = 4700, DstX = 0 }.Get());
             Assert.Single(_commands);
-            Assert.InRange(float.Parse(_commands[0].Split(' ')[2]), 0.002, 0.007); // the wheel's 0.3° is 0.005 rad
+            Assert.InRange(float.Parse(_commands[0].Split(' ')[2]), -0.33, -0.27); // the bias (degrees) takes back the wheel's 0.3°
             var pose = DetourInterface.getCartLocation();
             Assert.InRange(pose.x, -50, 50);
         }
@@ -79,8 +79,7 @@ namespace Tests
             layout.components.Add(lidar);
             try
             {
-                // A half turn at the calibration's 0.5°/s would take 6 minutes.
-                using var vehicle = new LocalisedVehicle(chassis, 10, Tuple.Create(300f, 100f, 2f), 100);
+                using var vehicle = new LocalisedVehicle(chassis, 10, Tuple.Create(300f, 100f, 2f));
                 Run(new DiffWheelLidarCalibration { Chassis = chassis, SrcX = 4700, DstX = 0 }.Get(), 120);
                 Assert.InRange(lidar.th, 1.7, 2.3);
                 Assert.InRange(lidar.x, 280, 320);

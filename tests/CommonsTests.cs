@@ -234,10 +234,11 @@ namespace Tests
             var can = new GCANTCP("127.0.0.1", ((IPEndPoint)ports[0].LocalEndpoint).Port, ((IPEndPoint)ports[1].LocalEndpoint).Port);
             Gateway.AddRange(ports.Select(l => l.AcceptSocket()));
 
+            can.SendCAN1(0x10, new byte[] { 0xAA, 0xBB }); // a short frame is padded to eight data bytes
             can.SendCAN1(0x123, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, externFlat: 1);
-            var frame = new byte[13];
-            for (int n = 0; n < 13;) n += Gateway[^2].Receive(frame, n, 13 - n, SocketFlags.None);
-            Assert.Equal(new byte[] { 0x88, 0, 0, 1, 0x23, 1, 2, 3, 4, 5, 6, 7, 8 }, frame);
+            var frame = new byte[26];
+            for (int n = 0; n < 26;) n += Gateway[^2].Receive(frame, n, 26 - n, SocketFlags.None);
+            Assert.Equal(new byte[] { 0x08, 0, 0, 0, 0x10, 0xAA, 0xBB, 0, 0, 0, 0, 0, 0, 0x88, 0, 0, 1, 0x23, 1, 2, 3, 4, 5, 6, 7, 8 }, frame);
 
             Gateway[^1].Send(new byte[] { 0x08, 0, 0, 2, 0x81, 9, 8, 7, 6, 5, 4, 3, 2 });
             Assert.Equal(9, Eventually(() => can.canRecv.TryGetValue(0x281, out var t) ? t.Item1 : null)[0]);

@@ -69,8 +69,9 @@ namespace Tests
         }
 
         [Fact]
-        public void DeliveriesAreCancelledWhileWaitingAndRescheduledOnTheirWay()
+        public void DeliveriesAreCancelledWhileWaitingAndRescheduledOrCancelledOnTheirWay()
         {
+            SimpleLib.Load(Path.Combine(AppContext.BaseDirectory, "fleet_map.json")).hopMillis = 300; // a slow car
             var waiting = new ExampleDelivery.Delivery { src = 2, dst = 5, selectorKeys = { "lift" } }; // no car has a lift
             var moving = new ExampleDelivery.Delivery { src = 5, dst = 4, selectorKeys = { "fork" } };
             mission.Enqueue(waiting);
@@ -82,15 +83,31 @@ namespace Tests
             Assert.DoesNotContain(waiting, mission.GetDeliveries());
             Assert.Contains(waiting, mission.GetDeliveries(includeAborted: true));
 
+            // Rescheduled while fetching: the car is stopped, freed, and takes the delivery again.
             Assert.True(Eventually(() => Car(1).status.pendingLocks.Length > 0));
             Assert.True(moving.Reschedule());
             Assert.Equal(AbstractChainedDelivery.DeliveryStatus.Waiting, moving.GetStatus());
-            Assert.Equal(1, moving.preferCar.Single().carId); // fetching, so the same car is kept
-            // The car is stopped before its next site and its programs are dropped.
-            Assert.True(Eventually(() => Car(1).status.programs.now.status.state == CarProgram.StatusEnum.Error && !Car(1).scheduled));
-            Assert.NotEqual(5, Car(1).GetLastSite());
-            Thread.Sleep(1500);
-            Assert.Equal(AbstractChainedDelivery.DeliveryStatus.Waiting, moving.GetStatus());
+            Assert.Equal(1, moving.preferCar.Single().carId);
+            Assert.True(Eventually(() => moving.IsFinished()));
+            Assert.Equal((1, 4), (moving.usingCar.id, Car(1).GetLastSite()));
+
+            // Rescheduled while putting: it keeps its car and puts from where the car stands.
+            var putting = new ExampleDelivery.Delivery { src = 2, dst = 5, selectorKeys = { "fork" } };
+            mission.Enqueue(putting);
+            Assert.True(Eventually(() => putting.GetStatus() == AbstractChainedDelivery.DeliveryStatus.Putting && Car(1).status.pendingLocks.Length > 1));
+            Assert.True(putting.Reschedule());
+            Assert.True(Eventually(() => putting.IsFinished()));
+            Assert.Equal((1, 5), (putting.usingCar.id, Car(1).GetLastSite()));
+
+            // Cancelled on its way: the car is freed for the next delivery.
+            var cancelled = new ExampleDelivery.Delivery { src = 2, dst = 4, selectorKeys = { "fork" } };
+            mission.Enqueue(cancelled);
+            Assert.True(Eventually(() => cancelled.IsActive() && Car(1).status.pendingLocks.Length > 1));
+            Assert.True(cancelled.Cancel());
+            Assert.Equal(AbstractChainedDelivery.DeliveryStatus.Terminated, cancelled.GetStatus());
+            var next = new ExampleDelivery.Delivery { src = 3, dst = 5, selectorKeys = { "fork" } };
+            mission.Enqueue(next);
+            Assert.True(Eventually(() => next.IsFinished()));
         }
 
         [Fact]

@@ -115,11 +115,11 @@ namespace Tests
             var forks = new List<string>();
             IEnumerable<bool> Fork(string axis, double to)
             {
-                forks.Add(axis + to);
+                lock (forks) forks.Add(axis + to); // each fork moves on its own drive task
                 yield return true;
             }
             int detections = 0;
-            DetourInterface.locationGetter = () => new Location { x = 4000, y = 0 }; // at the bed, where the tracker ends
+            DetourInterface.locationGetter = () => new Location { x = 1000, y = 0 }; // short of the bed: the tracker runs until the stack ends
             try
             {
             Run(new AutoStack
@@ -132,6 +132,9 @@ namespace Tests
             }.Get());
             Assert.Equal(new[] { "x10", "y20", "z30" }, forks.OrderBy(f => f));
             Assert.Equal(8, detections); // two misses, the hit, then five to average
+            G.oDriver.MoveCart(0.2f, 0, 0);
+            Thread.Sleep(200);
+            Assert.Equal(0.2f, G.oDriver.Speeds[0]); // the tracker stopped with the movement
             }
             finally
             {

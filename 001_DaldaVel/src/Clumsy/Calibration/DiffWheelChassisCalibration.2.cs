@@ -47,9 +47,10 @@ namespace DaldaVel.Clumsy.Calibration
                 Console.WriteLine("底盘直线度不合格");
                 var dist = Math.Sqrt(lastPos.x * lastPos.x + lastPos.y * lastPos.y);
                 var angle = lastPos.th;
-                // Ratio of the two wheel paths, from the distance and the heading drift, e.g. dist
-                // 5000, WheelDistance 700, angle 36 gives 4930/5070, about 0.972.
-                var actualFac = (dist - WheelDistance * angle / 360) / (dist + WheelDistance * angle / 360);
+                // Ratio of the two wheel paths, from the distance and the heading drift (each wheel's
+                // path differs by the arc WheelDistance * angle * π / 360), e.g. dist 5000,
+                // WheelDistance 700, angle 36 gives 4780/5220, about 0.916.
+                var actualFac = (dist - WheelDistance * angle * Math.PI / 360) / (dist + WheelDistance * angle * Math.PI / 360);
                 PilotBase.Call($"cart SetRight {(float)actualFac}");
                 Console.WriteLine($"右轮速度补偿:{actualFac}");
             }

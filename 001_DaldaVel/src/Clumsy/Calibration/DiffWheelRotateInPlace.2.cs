@@ -48,11 +48,11 @@ namespace DaldaVel.Clumsy.Calibration
             // passed to the chassis.
             while (true)
             {
-                // PIDController would return a float in (0,1) indicates the spin speed ratio
+                // PIDController returns the spin speed in rad/s, up to MaxSpeed
                 float s = pid.GetResponse(targetAngle, true);
                 Console.WriteLine($"s:{s}");
-                // Chassis movement definition is defined on right hand rule, there is no need to conduct minus for reversed direction
-                Chassis.SendSpeed(0, s, DateTime.Now - lastTime);
+                // Chassis movement definition is defined on right hand rule, there is no need to conduct minus for reversed direction; it takes °/s
+                Chassis.SendSpeed(0, s * 180 / MathF.PI, DateTime.Now - lastTime);
                 // Set lastTime=Now
                 lastTime = DateTime.Now;
 

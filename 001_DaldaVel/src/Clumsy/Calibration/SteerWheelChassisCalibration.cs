@@ -47,11 +47,11 @@ namespace DaldaVel.Clumsy.Calibration
                 Console.WriteLine("底盘直线度不合格");
                 var s = Math.Sqrt(loc.x * loc.x + loc.y * loc.y);
                 var th = loc.th;
-                // th is converted from degrees, and the result is in radians. For example,
-                // WheelDistance=700, th=2 and s=5000 give atan(24.43/5000) ≈ 0.00489.
-                var angle = Math.Atan((WheelDistance * (th * Math.PI / 180)) / s);
-                // 所以我们需要增加一个补偿值来补偿这个角度
-                var finalAngleBias = AngleBias + angle;
+                // th is converted from degrees, and the steering error is in degrees, as the bias
+                // is. For example, WheelDistance=700, th=2 and s=5000 give atan(24.43/5000) ≈ 0.28°.
+                var angle = Math.Atan((WheelDistance * (th * Math.PI / 180)) / s) * 180 / Math.PI;
+                // 所以我们需要增加一个补偿值来补偿这个角度: a drift to the left (th > 0) takes the wheel back right
+                var finalAngleBias = AngleBias - angle;
                 PilotBase.Call($"cart SetAngleBias {(float)finalAngleBias}");
                 // Prints only the increment, not the total sent.
                 Console.WriteLine($"角度补偿:{angle}");

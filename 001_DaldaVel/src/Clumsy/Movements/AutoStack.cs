@@ -144,6 +144,7 @@ namespace DaldaVel.Clumsy.Movements
                 else
                     this._mDriver.basespeed = beforeBaseSpeed;
             }
+            this._motionDt.Stop();
         }
 
 

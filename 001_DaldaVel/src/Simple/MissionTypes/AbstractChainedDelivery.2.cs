@@ -893,8 +893,8 @@ namespace DaldaVel.Simple.MissionTypes
                     {
                         var exactEx = ex is AggregateException ae ? ae.GetExact() : ex;
                         // A "not allowed to lock" failure is what an intercept produces. When it
-                        // shows up as the first inner exception, the interceptor owns the cleanup,
-                        // so this handler returns without marking an error.
+                        // shows up as the first inner exception, the interceptor owns the delivery,
+                        // so this handler frees the car and returns without marking an error.
                         if (exactEx.Message.Contains("not allowed to lock"))
                         {
                             Hedingben.ToastText("after intercept going idle", "intercept");
@@ -907,6 +907,8 @@ namespace DaldaVel.Simple.MissionTypes
                             if (msg.Contains("not allowed to lock"))
                             {
                                 Hedingben.ToastText($"after block D{currentDelivery.id}", "block");
+                                ProcessIntercept(ucar, ex, $"car {ucar.name}({ucar.id}) D{currentDelivery.id} intercepted",
+                                    $"小车{ucar.id}未能执行任务{currentDelivery.id}", $"CDM_{currentDelivery.id}");
                                 return;
                             }
                         }
@@ -1559,7 +1561,8 @@ namespace DaldaVel.Simple.MissionTypes
                     
                     lock (syncStatus)
                     {
-                        usingCar = null;
+                        if (!putting)
+                            usingCar = null;
                         appendedEscape = null;
                         fetchPlan = null;
                         fetchCode = null;

@@ -33,10 +33,9 @@ namespace DaldaVel.Commons.Communications.CAN
             var msg = new byte[] { flag }
                 .Concat(BitConverter.GetBytes(id).Reverse())
                 .Concat(data)
+                .Concat(new byte[Math.Max(0, 8 - data.Length)]) // padded: the gateway reads fixed 13-byte frames
                 .ToArray();
             Hedingben.ToastText(String.Format("{0:X2}: {1}", id, String.Join(" ", data.Select(p => string.Format("{0:X2}", p)))), String.Format("can1Send:{0:x2}", id));
-            // The data is not padded, so the receive side's fixed 13-byte frame only lines up when
-            // data holds 8 bytes.
             can1ns.Write(msg, 0, msg.Length);
             can1ns.Flush();
         }
@@ -68,6 +67,7 @@ namespace DaldaVel.Commons.Communications.CAN
             var msg = new byte[] { flag }
                 .Concat(BitConverter.GetBytes(id).Reverse())
                 .Concat(data)
+                .Concat(new byte[Math.Max(0, 8 - data.Length)])
                 .ToArray();
             // The toast key reuses the "can1Send" prefix for channel 2, so both channels' sends
             // share the same toast keys.
