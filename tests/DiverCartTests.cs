@@ -41,7 +41,7 @@ namespace Tests
         }
 
         /// <summary>A Diver cart in the cart host, its MCU the in-memory stand-in.</summary>
-        static (DiverCartDefinition cart, InMemoryMcu mcu) Start(string port)
+        static (DiverCartDefinition cart, InMemoryMcu mcu, CartHost host) Start(string port)
         {
             Assert.NotEqual(0, Pico.Port);
             var host = Folder.Fresh(() =>
@@ -50,10 +50,20 @@ namespace Tests
                 return new CartHost(typeof(DiverCartDefinition));
             });
             MCUSerialBridge.Mcus.TryGetValue(port, out var mcu);
-            return ((DiverCartDefinition)host.Cart, mcu);
+            return ((DiverCartDefinition)host.Cart, mcu, host);
         }
 
         static CANMessage Frame(ushort id, params byte[] payload) => new() { ID = id, DLC = (byte)payload.Length, Payload = payload };
+
+        [Fact]
+        public void OffGhostThePanelDrivesAllEightWheelsOfItsDiffSteerModules()
+        {
+            var (cart, _, host) = Start("standin:eight");
+            host.Control("SpeedThreshold", "0.5");
+            host.Control("SpeedPad", "0", "1");
+            Assert.True(Wait.Until(() => new[] { cart.SpeedLFL, cart.SpeedLFR, cart.SpeedRFL, cart.SpeedRFR, cart.SpeedLRL, cart.SpeedLRR, cart.SpeedRRL, cart.SpeedRRR }.All(s => s > 0.1f)));
+            host.Control("SpeedPad", "0", "0");
+        }
 
         [Fact]
         public void BringUpReadsTheMcuAndItsRoutinesFollowInputsAndFeedback()
@@ -62,7 +72,7 @@ namespace Tests
             Thread.Sleep(300);
             Assert.Equal(-1, failed.State);
 
-            var (cart, mcu) = Start("standin:diver");
+            var (cart, mcu, _) = Start("standin:diver");
             Assert.Equal(0, cart.State);
             Assert.Equal((1, 4), (mcu.Resets, mcu.Ports.Count));
             Assert.IsType<CANPortConfig>(mcu.Ports[0]);

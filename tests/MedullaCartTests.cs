@@ -60,6 +60,8 @@ namespace Tests
             var reply = new HttpClient().GetStringAsync($"http://127.0.0.1:{port}/setCartProperty?FieldName=ManualSpeed&Value=0.3").Result;
             Assert.Contains("successfully updated", reply);
             Assert.Equal(0.3f, cart.ManualSpeed);
+            reply = new HttpClient().GetStringAsync($"http://127.0.0.1:{port}/setCartProperty?FieldName=ChargePort").Result;
+            Assert.Equal(("Missing fieldName or value", false), (reply, cart.ChargePort));
 
             // Panel modes: the sway turns front and rear alike, crab turns every wheel sideways,
             // spin puts each wheel across its radius.

@@ -87,7 +87,15 @@ namespace Tests
             Assert.Equal(0, host.Host.Pose().th, 0);
             Assert.EndsWith("done", host.Test("底盘旋转测试", "90"));
             Assert.InRange(host.Host.Pose().th, 86, 94);
+            // From 90 to -170 the short way turns left through 180, never back past 0.
+            host.Host.Send("test 底盘旋转测试");
+            host.Host.Send("-170");
+            for (string line; !(line = host.Host.Ask("pose", l => l.StartsWith("test 底盘旋转测试 ") || System.Text.RegularExpressions.Regex.IsMatch(l, @"^-?[0-9.]+ -?[0-9.]+ -?[0-9.]+$"), 60)).StartsWith("test "); Thread.Sleep(100))
+                Assert.True(Math.Abs(Heading(float.Parse(line.Split(' ')[2]))) > 80, line);
+            Assert.InRange(Heading(host.Settled().th), -174, -166);
         }
+
+        static float Heading(float th) => ((th % 360) + 540) % 360 - 180;
 
         [Fact]
         public void DestinationTrackerDrivesForwardThenBackward()
@@ -116,19 +124,30 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("新版控制器：4m直线轨迹跟踪", 4000)]
-        [InlineData("新版控制器：4m直线倒车轨迹跟踪", 4000)]
-        [InlineData("新版控制器：45°蟹行4m直线轨迹跟踪", 4000)]
-        [InlineData("新版控制器：直线-左半圆-直线轨迹跟踪", 1000)]
-        [InlineData("新版控制器：直线-圆弧-折线组合测试", 1000)]
-        public void NewControllerFollowsItsTrajectoryAndWritesItsRecords(string name, float leastTravel)
+        [InlineData("新版控制器：4m直线轨迹跟踪", 4000, 10)]
+        [InlineData("新版控制器：4m直线倒车轨迹跟踪", 4000, 10)]
+        [InlineData("新版控制器：4m直线倒车轨迹跟踪", 4000, -5)]
+        [InlineData("新版控制器：45°蟹行4m直线轨迹跟踪", 4000, 0)]
+        [InlineData("新版控制器：直线-左半圆-直线轨迹跟踪", 1000, 0)]
+        [InlineData("新版控制器：直线-圆弧-折线组合测试", 1000, 0)]
+        public void NewControllerFollowsItsTrajectoryAndWritesItsRecords(string name, float leastTravel, int offsetCentimeters)
         {
             var start = host.Settled();
             var records = Path.Combine(AppContext.BaseDirectory, "TrackingExperiments");
             int before = Directory.Exists(records) ? Directory.GetFiles(records, "*.csv").Length : 0;
-            Assert.EndsWith("done", host.Test(name, "0")); // no lateral offset
-            Assert.True(Distance(host.Host.Pose(), start.x, start.y) >= leastTravel - 100);
-            Assert.True(Directory.GetFiles(records, "*.csv").Length > before);
+            Assert.EndsWith("done", host.Test(name, offsetCentimeters.ToString()));
+            var end = host.Settled();
+            Assert.True(Distance(end, start.x, start.y) >= leastTravel - 100);
+            if (offsetCentimeters != 0) // the line lies that far left of the start, and the vehicle ends on it
+            {
+                float th = start.th * MathF.PI / 180;
+                float left = -(end.x - start.x) * MathF.Sin(th) + (end.y - start.y) * MathF.Cos(th);
+                Assert.InRange(left, offsetCentimeters * 10 - 30, offsetCentimeters * 10 + 30);
+            }
+            var files = Directory.GetFiles(records, "*.csv");
+            Assert.True(files.Length > before);
+            var rows = File.ReadAllLines(files.Where(f => !f.EndsWith("_timing.csv")).OrderBy(File.GetLastWriteTime).Last());
+            Assert.True(rows.Length - 1 > 40 * double.Parse(rows[^1].Split(',')[0], System.Globalization.CultureInfo.InvariantCulture)); // 50 samples a second
         }
 
         [Theory]
@@ -141,7 +160,9 @@ namespace Tests
             float speed = 0;
             for (int i = 0; i < 50 && speed == 0; i++, Thread.Sleep(100))
                 speed = float.Parse(host.Host.Ask("get SpeedLeftArm", l => float.TryParse(l, out _)));
-            Assert.Equal(direction, Math.Sign(speed));
+            // The command stays on the cart's field: nothing writes over it between two links.
+            for (int i = 0; i < 30; i++, Thread.Sleep(10))
+                Assert.Equal(direction, Math.Sign(float.Parse(host.Host.Ask("get SpeedLeftArm", l => float.TryParse(l, out _)))));
             host.Host.Send($"set ActualPosLeftArm {left}");
             host.Host.Send($"set ActualPosRightArm {right}");
             Assert.EndsWith("done", host.Host.Ask("", l => l.StartsWith($"test {name} "), 30));
@@ -163,12 +184,79 @@ namespace Tests
         }
 
         [Fact]
+        public void PanelDrivesWhileHeldThenLeavesTheCartToThePilot()
+        {
+            var start = host.Settled();
+            host.Host.Send("control SpeedThreshold 0.5");
+            host.Host.Send("control SpeedPad 0 1");
+            Thread.Sleep(2000);
+            Assert.True(float.Parse(host.Host.Ask("get ActualSpeedLeftFront", l => float.TryParse(l, out _))) > 0.3f);
+            host.Host.Send("control SpeedPad 0 0");
+            var stopped = host.Settled();
+            Assert.True(Distance(stopped, start.x, start.y) > 300, stopped.ToString());
+            Assert.EndsWith("done", host.Test("测试终点跟踪动作-前进", $"{stopped.x} {stopped.y}", $"{stopped.x + 800} {stopped.y}"));
+            Assert.True(Distance(host.Host.Pose(), stopped.x + 800, stopped.y) < 60);
+        }
+
+        [Fact]
+        public void StopEndsATrackerTestAtOnceAndTheVehicleHalts()
+        {
+            host.AtOrigin();
+            host.Host.Send("test 测试终点跟踪动作-前进");
+            host.Host.Send("0 0");
+            host.Host.Send("5000 0");
+            Thread.Sleep(2000);
+            var stop = DateTime.Now;
+            host.Host.Ask("stop", l => l.StartsWith("test 测试终点跟踪动作-前进 "), 30);
+            Assert.True(DateTime.Now - stop < TimeSpan.FromSeconds(3));
+            Assert.InRange(host.Settled().x, 100, 2500);
+
+            host.Host.Send("test 新版控制器：4m直线轨迹跟踪");
+            host.Host.Send("0");
+            Thread.Sleep(2000);
+            Assert.EndsWith("done", host.Host.Ask("stop", l => l.StartsWith("test 新版控制器：4m直线轨迹跟踪 "), 30));
+        }
+
+        [Fact]
+        public void QrOrderDrivesItsLineUntilItsDestinationTagIsRead()
+        {
+            host.AtOrigin();
+            host.Host.Send("set DownQrTagLower 7");
+            host.Host.Ask("agv QrGo 0 0 1 5 1000 0 2 7 3 -1 false 0 false 0", l => l == "sequential go task done...", 60);
+            host.Host.Send("set DownQrTagLower -1");
+            Assert.True(Distance(host.Settled(), 1000, 0) < 60);
+        }
+
+        [Fact]
         public void SleepOrderHoldsTheHostForItsSeconds()
         {
             var start = DateTime.Now;
             host.Host.Send("agv Sleep 1");
             host.Host.Pose();
             Assert.True(DateTime.Now - start >= TimeSpan.FromSeconds(1));
+        }
+    }
+
+    public class PilotSettingsFileTests
+    {
+        [Fact]
+        public void SettingsFileTurnsOnTheSchedulerHeartbeat()
+        {
+            var file = Path.Combine(AppContext.BaseDirectory, "pilot_config.json");
+            File.WriteAllText(file, "{ \"UseSimpleDetector\": true, \"LoseConnectionTime\": 600 }");
+            try
+            {
+                using var host = new HostProcess();
+                host.Ask("", l => l == "cart Init finish", 30);
+                host.Pose();
+                new HttpClient().GetStringAsync("http://127.0.0.1:8007/setValue?FieldName=SimpleSignal&Value=1").Wait();
+                Assert.True(Wait.Until(() => host.Ask("get LoseSimpleConnection", l => l == "True" || l == "False") == "True"));
+                host.Quit();
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }

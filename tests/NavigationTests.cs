@@ -167,6 +167,11 @@ namespace Tests
             Assert.Equal((points[0], points[2]), (nurbs.Src, nurbs.Dst));
             Assert.Equal(bezier.Length(), nurbs.Length(), 0);
             Assert.InRange(nurbs.QueryTangentPoint(new Vector2(750, 250)).Item2, 44, 47);
+            // Weighted, the same control points make a quarter circle of radius 1 m: its ends keep the circle's heading and curvature.
+            var quarter = new NurbsTrack(new List<Vector2>(points), new List<float> { 1, MathF.Sqrt(0.5f), 1 });
+            Assert.InRange(quarter.TangentDst, 89, 91);
+            Assert.Equal(1, quarter.QueryCurvature(0), 1);
+            Assert.Equal(1, quarter.QueryCurvature(quarter.Length()), 1);
         }
 
         [Fact]

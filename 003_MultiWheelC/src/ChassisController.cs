@@ -22,6 +22,8 @@ namespace MultiWheelC
             // The controller drives the shared pilot chassis, so every controller built here
             // commands the same hardware.
             c.Chassis = DaldaVel.Clumsy.Pilot.BasicPilotBase.Chassis;
+            // QR lines follow the tag the pilot's down reader last read.
+            c.CurTagGetFun = () => PilotDefinition.Self.DownQrTag;
             c.BaseSpeed = BaseSpeed;
             c.SlowDistance = PilotDefinition.Conf.SlowDistance;
             c.SlowingPow = PilotDefinition.Conf.SlowingPow;

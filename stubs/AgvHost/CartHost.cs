@@ -1,8 +1,9 @@
 // The cart host's part of the start: makes the cart definition, sets its parameters from the
 // parameter file, calls Init, scans each [UseLadderLogic] routine every scanInterval ms and runs
-// the [UseManualController] panel, whose control items the operator sets.
+// the [UseManualController] panel while the operator holds its control items.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -16,9 +17,15 @@ namespace AgvHost
         public readonly CartDefinition Cart;
         public readonly ManualController Panel;
         public readonly List<object> Routines = new();
+        /// <summary>The panel's claim on the controls: below the RC transmitter's 5.</summary>
+        public const int PanelPriority = 4;
 
         public CartHost(Type cartType)
         {
+            // A cart that ships its chassis file (<cart>.chassis.json beside the program) finds it
+            // where its chassis is read from, unless one is there already.
+            var chassis = Path.Combine(AppContext.BaseDirectory, cartType.Name + ".chassis.json");
+            if (File.Exists(chassis) && !File.Exists("../chassis.json")) File.Copy(chassis, "../chassis.json");
             Cart = (CartDefinition)Activator.CreateInstance(cartType);
             Cart.LoadParams();
             Cart.Init();
@@ -36,7 +43,17 @@ namespace AgvHost
             panel.manualController.GetField("cart").SetValue(Panel, Cart);
             foreach (var item in ControlItems(Panel))
                 item.SetValue(Panel, Activator.CreateInstance(item.FieldType));
-            Scan(panel.manualController.Name, (int)Panel.interval, _ => Panel.Operation());
+            // While its stick is off centre or a button is pressed the panel claims the controls and
+            // runs; once released it runs one last time (the stop) and leaves the cart alone.
+            bool held = false;
+            Scan(panel.manualController.Name, (int)Panel.interval, _ =>
+            {
+                bool wasHeld = held;
+                held = ControlItems(Panel).Select(f => f.GetValue(Panel)).Any(item =>
+                    item is Stick stick && (stick.x != 0 || stick.y != 0) || item is Button button && button.pressed);
+                if ((held || wasHeld) && CartDefinition.testPriority(PanelPriority, panel.manualController.Name))
+                    Panel.Operation();
+            });
         }
 
         public static IEnumerable<FieldInfo> ControlItems(object panel) =>

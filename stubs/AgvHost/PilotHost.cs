@@ -3,10 +3,12 @@
 // finds the movement tests the operator can run.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using ClumsyCore.Pilot;
+using Newtonsoft.Json;
 
 namespace AgvHost
 {
@@ -14,16 +16,22 @@ namespace AgvHost
     {
         /// <summary>Milliseconds between two IO links, and without a pilot round before the link stops.</summary>
         public const int LinkInterval = 20, LinkTimeout = 500;
+        /// <summary>The pilot's settings beside the program: the config fields it names replace their defaults.</summary>
+        public const string ConfigFile = "pilot_config.json";
 
         public readonly PilotBase Pilot;
         private DateTime _lastRound = DateTime.Now;
 
         public PilotHost(Type pilotType, object cart)
         {
-            // The host sets the pilot's config before making it.
+            // The host sets the pilot's config, read from its settings file, before making it.
             foreach (var conf in pilotType.GetFields(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
                          .Where(f => typeof(PilotConfig).IsAssignableFrom(f.FieldType)))
-                conf.SetValue(null, Activator.CreateInstance(conf.FieldType));
+            {
+                var config = Activator.CreateInstance(conf.FieldType);
+                if (File.Exists(ConfigFile)) JsonConvert.PopulateObject(File.ReadAllText(ConfigFile), config);
+                conf.SetValue(null, config);
+            }
             Pilot = (PilotBase)Activator.CreateInstance(pilotType);
             if (cart != null) Link(cart);
             Pilot.Init();

@@ -1,6 +1,6 @@
 // Stands in for the host's small HTTP server (FundamentalLib.PicoHttpServer): an HttpListener on
 // 127.0.0.1 at Port, which the host sets from its settings. It starts with the first handler; a
-// request's query string is bound onto a copy of the handler's sample object.
+// request's query string is bound onto a new, empty object of the handler's sample type.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -44,7 +44,7 @@ namespace FundamentalLib
 
         private static T Bind<T>(T sample, NameValueCollection query)
         {
-            var fields = JObject.FromObject(sample);
+            var fields = new JObject(); // the sample only shows the route's form; its values are no defaults
             foreach (string key in query.AllKeys)
                 if (key != null) fields[key] = query[key];
             return (T)fields.ToObject(sample.GetType());

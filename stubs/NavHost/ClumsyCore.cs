@@ -43,18 +43,23 @@ namespace ClumsyCore
     /// <summary>
     /// Runs a movement's steps on its own thread, one every DriveTaskInterval ms, until a step
     /// yields false, the steps end or Stop is called; the steps are then disposed, so their
-    /// finally blocks run.
+    /// finally blocks run. Stopping a task also stops the tasks its steps started.
     /// </summary>
     public class DriveTask
     {
         private readonly Thread _thread;
+        [ThreadStatic] private static DriveTask _running;
+        private readonly List<DriveTask> _started = new();
         /// <summary>Set once the task is stopped or its steps have ended.</summary>
         public volatile bool stopToken;
 
         public DriveTask(IEnumerable<bool> steps, object owner = null, bool background = false)
         {
+            if (_running != null)
+                lock (_running._started) _running._started.Add(this);
             _thread = new Thread(() =>
             {
+                _running = this;
                 using var step = steps.GetEnumerator();
                 try
                 {
@@ -75,6 +80,9 @@ namespace ClumsyCore
         public void Stop()
         {
             stopToken = true;
+            DriveTask[] started;
+            lock (_started) started = _started.ToArray();
+            foreach (var task in started) task.Stop();
             if (Thread.CurrentThread != _thread) _thread.Join();
         }
     }

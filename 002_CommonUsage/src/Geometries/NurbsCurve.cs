@@ -293,7 +293,7 @@ namespace CommonUsage.Geometries
                 var p2 = _nurbsPoints[i + 1];
 
                 // Segment heading from atan2 in degrees, in (-180, 180]. The last sample has no
-                // following segment and keeps 0.
+                // following segment and takes its neighbour's below.
                 var tangent = (float)Math.Atan2(p2.Y - p1.Y, p2.X - p1.X) * 180.0F / (float)Math.PI;
                 _tangents[i] = tangent;
                 if (i > 0)
@@ -308,6 +308,12 @@ namespace CommonUsage.Geometries
                     _curvatures[i] = curvature;
                 }
             }
+
+            // The end samples have no segment after (heading) or before (curvature) them, so
+            // they take their neighbours' values.
+            _tangents[^1] = _tangents[^2];
+            _curvatures[0] = _curvatures[1];
+            _curvatures[^1] = _curvatures[^2];
 
             // The list is shifted by one so that entry i averages the raw values at i-1 and i.
             // This centres the estimate on sample i. The list ends one entry longer than the

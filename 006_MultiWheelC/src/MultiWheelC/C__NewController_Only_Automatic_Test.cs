@@ -155,7 +155,7 @@ namespace MultiWheelC
                 // rest. A zero command then marks the stop in the log.
                 Thread.Sleep(400);
                 recorder.UpdateCommand(0.0f, 0.0f);
-                if (_stateProvider.TryGetState(out var endState))
+                if (stateProvider.TryGetState(out var endState))
                 {
                     recorder.UpdateProcessedState(endState);
                 }
@@ -476,7 +476,7 @@ namespace MultiWheelC
                 // Settling pause before the final zero command and end-state sample.
                 Thread.Sleep(400);
                 recorder.UpdateCommand(0.0f, 0.0f);
-                if (_stateProvider.TryGetState(out var endState))
+                if (stateProvider.TryGetState(out var endState))
                 {
                     recorder.UpdateProcessedState(endState);
                 }

@@ -173,7 +173,7 @@ namespace MultiWheelC
 
                     currentAngle = ReadCurrentAngleDegrees(stateProvider);
                     cachedCurrentAngle = currentAngle;
-                    float rawYawRate = thPid.GetResponse(targetAngle);
+                    float rawYawRate = thPid.GetResponse(targetAngle, true);
                     // The shortest signed difference handles wraparound, for example target 179
                     // and current -179 give 2 degrees, not 358.
                     float angleError = (float)AngleMath.ShortestDifferenceDegrees(

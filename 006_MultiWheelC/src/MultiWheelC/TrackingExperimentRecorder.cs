@@ -102,7 +102,7 @@ namespace MultiWheelC {
             if(frequency<=0)
             {
                 throw new System.ArgumentOutOfRangeException(nameof(frequency),
-                    "采样周期必须大于零。");
+                    "采样频率必须大于零。");
             }
 
             _controllerName=controllerName;
@@ -115,7 +115,7 @@ namespace MultiWheelC {
             _referenceMotionFrameYawDegrees=desiredBodyAngleDegrees;
             _referenceAccelerationMetersPerSecondSquared=profileAccelerationMetersPerSecondSquared;
             _referenceDecelerationMetersPerSecondSquared=profileDecelerationMetersPerSecondSquared;
-            _sampleIntervalMs=frequency;
+            _sampleIntervalMs=1000/frequency;
             _diagnosticChassis = chassis;
         }
 

@@ -62,7 +62,7 @@ namespace MultiWheelC.Control.Lateral
             // defaults to forward when both are near zero.
             double travelDirection = SelectTravelDirection(context);
 
-            // 控制量随行驶方向反号：后退时交叉跟踪、航向修正和曲率前馈都按行驶方向取符号。
+            // 航向修正和曲率前馈随行驶方向反号；横向误差已按行驶方向量取（TrajectoryProjector），交叉跟踪不再反号。
             double trajectoryCurvatureCorrection = travelDirection * Math.Atan(
                 context.FeedforwardCurvaturePerMeter * ControlPointRadiusMeters);
             // Example: k=1, e=0.2 m, v=0.5 m/s gives atan(0.4) ≈ 0.38 rad, which is then clamped
@@ -77,7 +77,7 @@ namespace MultiWheelC.Control.Lateral
             // The cross-track term steers front and rear the same way, which moves the vehicle
             // sideways; the heading and curvature terms steer them in opposite directions, which
             // turns it.
-            double commonSteeringMode = travelDirection * crossTrackSteering;
+            double commonSteeringMode = crossTrackSteering;
             double differentialSteeringMode =
                 trajectoryCurvatureCorrection +
                 travelDirection * headingCorrection;
