@@ -158,10 +158,13 @@ namespace Tests
             throw new TimeoutException(command);
         }
 
+        /// <summary>The answer to "pose": x y th.</summary>
+        public static readonly System.Text.RegularExpressions.Regex PoseLine = new(@"^-?[0-9.]+ -?[0-9.]+ -?[0-9.]+$");
+
         /// <summary>x, y (mm) and heading (degrees) of the vehicle.</summary>
         public (float x, float y, float th) Pose()
         {
-            var w = Ask("pose", l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^-?[0-9.]+ -?[0-9.]+ -?[0-9.]+$")).Split(' ');
+            var w = Ask("pose", PoseLine.IsMatch).Split(' ');
             return (float.Parse(w[0]), float.Parse(w[1]), float.Parse(w[2]));
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Numerics;
 using System.Threading;
+using CommonUsage.Mathematics;
 using Xunit;
 
 namespace Tests
@@ -90,12 +91,10 @@ namespace Tests
             // From 90 to -170 the short way turns left through 180, never back past 0.
             host.Host.Send("test 底盘旋转测试");
             host.Host.Send("-170");
-            for (string line; !(line = host.Host.Ask("pose", l => l.StartsWith("test 底盘旋转测试 ") || System.Text.RegularExpressions.Regex.IsMatch(l, @"^-?[0-9.]+ -?[0-9.]+ -?[0-9.]+$"), 60)).StartsWith("test "); Thread.Sleep(100))
-                Assert.True(Math.Abs(Heading(float.Parse(line.Split(' ')[2]))) > 80, line);
-            Assert.InRange(Heading(host.Settled().th), -174, -166);
+            for (string line; !(line = host.Host.Ask("pose", l => l.StartsWith("test 底盘旋转测试 ") || HostProcess.PoseLine.IsMatch(l), 60)).StartsWith("test "); Thread.Sleep(100))
+                Assert.True(Math.Abs(CommonMath.RoundTh(float.Parse(line.Split(' ')[2]))) > 80, line);
+            Assert.InRange(CommonMath.RoundTh(host.Settled().th), -174, -166);
         }
-
-        static float Heading(float th) => ((th % 360) + 540) % 360 - 180;
 
         [Fact]
         public void DestinationTrackerDrivesForwardThenBackward()

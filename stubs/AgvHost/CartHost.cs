@@ -46,10 +46,11 @@ namespace AgvHost
             // While its stick is off centre or a button is pressed the panel claims the controls and
             // runs; once released it runs one last time (the stop) and leaves the cart alone.
             bool held = false;
+            var items = ControlItems(Panel).Select(f => f.GetValue(Panel)).ToArray();
             Scan(panel.manualController.Name, (int)Panel.interval, _ =>
             {
                 bool wasHeld = held;
-                held = ControlItems(Panel).Select(f => f.GetValue(Panel)).Any(item =>
+                held = items.Any(item =>
                     item is Stick stick && (stick.x != 0 || stick.y != 0) || item is Button button && button.pressed);
                 if ((held || wasHeld) && CartDefinition.testPriority(PanelPriority, panel.manualController.Name))
                     Panel.Operation();
