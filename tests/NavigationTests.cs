@@ -172,6 +172,10 @@ namespace Tests
             Assert.InRange(quarter.TangentDst, 89, 91);
             Assert.Equal(1, quarter.QueryCurvature(0), 1);
             Assert.Equal(1, quarter.QueryCurvature(quarter.Length()), 1);
+            // An order's NURBS listed from its far end is turned round with its weights.
+            var order = new MultiWheelC.AGV().ProcessTrackTypeInfo(3000, 1000, 0, 0, 3, 4, 0, 0, 1000, 0, 1000, 1000, 3000, 1000, 1, 5, 1, 1);
+            var turned = new NurbsTrack(new List<Vector2> { new(3000, 1000), new(1000, 1000), new(1000, 0), new(0, 0) }, new List<float> { 1, 1, 5, 1 }, 100);
+            Assert.Equal(turned.Length(), order.Length(), 0);
         }
 
         [Fact]

@@ -105,11 +105,14 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                     float weight = trackTypeInfo[2 + nControlPoints * 2 + i];
                     weights.Add(weight);
                 }
-                // Only the control points are reversed here, not the weights, so weight i stays
-                // with whatever point lands at position i.
+                // The control points and the weights are reversed together, so weight i stays
+                // with its own point.
                 if (Vector2.Distance(new Vector2(srcX, srcY), controlPoints[0])
                     > Vector2.Distance(new Vector2(srcX, srcY), controlPoints.Last()))
+                {
                     controlPoints.Reverse();
+                    weights.Reverse();
+                }
                 newTrack = new NurbsTrack(controlPoints, weights, 100);
             }
             return newTrack;
