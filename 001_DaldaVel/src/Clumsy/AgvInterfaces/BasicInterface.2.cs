@@ -196,7 +196,7 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                             $"{newTrack.CarAbsoluteDirection} {reverse} {newTrack.CarDirectionBias} {carDirectionBias}"
                             , "MotionControl");
 
-                        bool res = _controller.AddTrack(newTrack, $"{trackId}");
+                        bool res = _controller?.AddTrack(newTrack, $"{trackId}") ?? false;
                         DLog.Log(
                             $"BasicGo AddPath result:{res} controller:{_controller?.GetType().Name} track:{newTrack.GetType().Name} " +
                             $"src:({newTrack.Src.X:F3},{newTrack.Src.Y:F3}) dst:({newTrack.Dst.X:F3},{newTrack.Dst.Y:F3}) " +
@@ -278,7 +278,7 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                             $"{track.EnableCarAbsoluteDirection} " +
                             $"{track.CarAbsoluteDirection} {reverse} {track.CarDirectionBias} {carDirectionBias}"
                             , "MotionControl");
-                        return _controller.AddTrack(track, $"{trackId}");
+                        return _controller?.AddTrack(track, $"{trackId}") ?? false;
                     }
 
                     void GenDriver()

@@ -17,6 +17,7 @@ namespace DaldaVel.Clumsy.AgvInterfaces
         /// finishes.
         /// </summary>
         protected AbstractGeometricController _controller = null;
+        private readonly object _controllerLock = new object();
         protected readonly float _baseSpeed = ClumsyCore.Configuration.conf.basicSpeed;
 
         public abstract AbstractGeometricController GetController();
@@ -158,7 +159,10 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                     // lets the next move start a fresh controller.
                     new ClumsyCore.DriveTask(_controller.Track()).Wait();
                     Console.WriteLine("sequential go task done...");
-                    _controller = null;
+                    lock (_controllerLock)
+                    {
+                        _controller = null;
+                    }
                 });
             }
 
@@ -171,15 +175,18 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                     await System.Threading.Tasks.Task.Delay(300);
                 }
 
-                if (_controller == null)
+                lock (_controllerLock)
                 {
-                    CreateNewMotionController();
-                    return;
-                }
+                    if (_controller == null)
+                    {
+                        CreateNewMotionController();
+                        return;
+                    }
 
-                // If the track was appended to the running drive, this move is done; otherwise
-                // wait for that drive to end and start a new one.
-                if (PrepareNewTrack()) return;
+                    // If the track was appended to the running drive, this move is done; otherwise
+                    // wait for that drive to end and start a new one.
+                    if (PrepareNewTrack()) return;
+                }
 
                 while (_controller != null)
                 {
@@ -246,7 +253,10 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                     Console.WriteLine("cart start moving");
                     new ClumsyCore.DriveTask(_controller.Track()).Wait();
                     Console.WriteLine("sequential go task done...");
-                    _controller = null;
+                    lock (_controllerLock)
+                    {
+                        _controller = null;
+                    }
                 });
             }
 
@@ -258,13 +268,16 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                     await System.Threading.Tasks.Task.Delay(300);
                 }
 
-                if (_controller == null)
+                lock (_controllerLock)
                 {
-                    CreateNewMotionController();
-                    return;
-                }
+                    if (_controller == null)
+                    {
+                        CreateNewMotionController();
+                        return;
+                    }
 
-                if (PrepareNewTrack()) return;
+                    if (PrepareNewTrack()) return;
+                }
 
                 while (_controller != null)
                 {
