@@ -40,19 +40,22 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                 while (!TryLock(dstId))
                     await Task.Delay(300);
 
-                if(_naiveMagController == null)
-                    task();
-                else
+                while (true)
                 {
-                    // While a track is still running, the segment is appended to it; if the append
-                    // is refused, the code waits for that track to end and then starts a new one.
-                    if (!ta())
+                    lock (_naiveMagLock)
                     {
-                        while (_naiveMagController != null)
-                            await Task.Delay(300);
-
-                        task();
+                        if(_naiveMagController == null)
+                        {
+                            task();
+                            break;
+                        }
+                        // While a track is still running, the segment is appended to it; if the append
+                        // is refused, the code retries until that track ends and then starts a new one.
+                        if (ta())
+                            break;
                     }
+
+                    await Task.Delay(300);
                 }
             }
 
@@ -71,7 +74,8 @@ namespace DaldaVel.Clumsy.AgvInterfaces
 
                     // Clearing the field marks the track as ended, so a waiting move can start its
                     // own track.
-                    _naiveMagController = null;
+                    lock (_naiveMagLock)
+                        _naiveMagController = null;
                 });
             }
 
@@ -98,6 +102,8 @@ namespace DaldaVel.Clumsy.AgvInterfaces
         }
 
         private NaiveMagnetController _naiveMagController;
+
+        private readonly object _naiveMagLock = new object();
 
         public abstract NaiveMagnetController GetNaiveMagnetController();
     }

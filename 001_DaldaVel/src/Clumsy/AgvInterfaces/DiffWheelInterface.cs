@@ -30,8 +30,8 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                 var track = ProcessTrackTypeInfo(srcX, srcY, dstX, dstY, trackTypeInfo);
                 // The last argument completes p when the path finishes, which lets Leave(srcId)
                 // run.
-                var cond = _naiveMagController.AddPath(trackId, magSelect, speed, shouldSlow, tagValue, track,
-                    null, () => p.SetResult(1));
+                var cond = _naiveMagController?.AddPath(trackId, magSelect, speed, shouldSlow, tagValue, track,
+                    null, () => p.SetResult(1)) ?? false;
 
                 return cond;
             }

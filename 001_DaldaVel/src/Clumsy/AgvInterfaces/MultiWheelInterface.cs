@@ -38,7 +38,7 @@ namespace DaldaVel.Clumsy.AgvInterfaces
             Func<bool> addPath = () =>
             {
                 var track = this.ProcessTrackTypeInfo(srcX, srcY, dstX, dstY, trackTypeInfo);
-                return this._naiveMagController.AddPath(trackId, magSelect, speed, shouldSlow, tagValue, track, null, () => { p.SetResult(1); });
+                return this._naiveMagController?.AddPath(trackId, magSelect, speed, shouldSlow, tagValue, track, null, () => { p.SetResult(1); }) ?? false;
             };
 
             Action startController = () =>
@@ -120,7 +120,7 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                 if (reverse)
                     bias += 180;
                 tmp.CarDirectionBias = bias;
-                return _magController.AddTrack(tmp, $"{trackId}", magSelect);
+                return _magController?.AddTrack(tmp, $"{trackId}", magSelect) ?? false;
             };
 
             Action startController = () =>
