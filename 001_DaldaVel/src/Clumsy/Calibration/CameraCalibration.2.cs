@@ -51,6 +51,8 @@ namespace DaldaVel.Clumsy.Calibration
         {
             //http客户端
             _hc = new HttpClient();
+            clickedPoints.Clear();
+            originPoints.Clear();
             var imageBmp = DaldaVel.Clumsy.Helpers.SensorHelper.GetDownBitmap(CamName);
             Mat image = imageBmp.ToMat();
             Mat colorMat = new Mat();
@@ -93,6 +95,7 @@ namespace DaldaVel.Clumsy.Calibration
 
                 // A 1 ms wait keeps the window refreshing and picks up the Esc key (27).
                 int key = Cv2.WaitKey(1);
+                displayImage.Dispose();
                 if (key == 27) // Esc 结束标定
                 {
                     // 关闭所有窗口
@@ -119,7 +122,9 @@ namespace DaldaVel.Clumsy.Calibration
             //终止规则
             TermCriteria criteria = new TermCriteria(CriteriaTypes.MaxIter | CriteriaTypes.Eps, 30, 0.1);
             //计算得出亚像素级的角点坐标
-            Point2f[] subPixCorners = Cv2.CornerSubPix(image, corners, new OpenCvSharp.Size(10, 10), new OpenCvSharp.Size(-1, -1), criteria);
+            Mat grayMat = new Mat();
+            Cv2.CvtColor(image, grayMat, ColorConversionCodes.BGR2GRAY);
+            Point2f[] subPixCorners = Cv2.CornerSubPix(grayMat, corners, new OpenCvSharp.Size(10, 10), new OpenCvSharp.Size(-1, -1), criteria);
             // Corners come back in no fixed order; sorting by Y, cutting into groups of 8 and
             // sorting each group by X gives a row-major order, which assumes an 8-by-8 grid whose
             // rows are nearly level.

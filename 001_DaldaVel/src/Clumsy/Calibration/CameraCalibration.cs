@@ -57,6 +57,8 @@ namespace DaldaVel.Clumsy.Calibration
         public override IEnumerable<bool> Get()
         {
             _hc = new HttpClient();
+            clickedPoints.Clear();
+            originPoints.Clear();
 
             var bitmap = SensorHelper.GetDownBitmap(CamName);
             Mat image = bitmap.ToMat();
@@ -106,7 +108,9 @@ namespace DaldaVel.Clumsy.Calibration
                                 HersheyFonts.HersheyDuplex, 1, new Scalar(0, 255, 0), 1, LineTypes.Link8);
                 Cv2.ImShow("Scaled Image", displayImage);
 
-                if (Cv2.WaitKey(1) == 27)
+                int key = Cv2.WaitKey(1);
+                displayImage.Dispose();
+                if (key == 27)
                 {
                     break;
                 }
@@ -136,8 +140,10 @@ namespace DaldaVel.Clumsy.Calibration
             // Refinement stops after 30 iterations or a 0.1 px move. Size(10,10) gives a 21×21
             // search window, and (-1,-1) means no dead zone.
             var criteria = new TermCriteria(CriteriaTypes.Eps | CriteriaTypes.MaxIter, 30, 0.1);
+            Mat grayImage = new Mat();
+            Cv2.CvtColor(image, grayImage, ColorConversionCodes.BGR2GRAY);
             OpenCvSharp.Point2f[]
-            corners2 = Cv2.CornerSubPix(image, corners, new OpenCvSharp.Size(10, 10),
+            corners2 = Cv2.CornerSubPix(grayImage, corners, new OpenCvSharp.Size(10, 10),
                 new OpenCvSharp.Size(-1, -1), criteria);
 
             List<Point2f> bestCorners = new List<Point2f>();
