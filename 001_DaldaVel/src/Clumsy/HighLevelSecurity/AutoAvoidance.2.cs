@@ -368,7 +368,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
                             // 求点云中距离雷达最近的距离，并求出限幅速度
                             const double x = 0;
                             const double y = 0;
-                            var dist = consolePoints.Min(p => LessMath.dist(p.X, p.Y, x, y));
+                            var dist = consolePoints.Any() ? consolePoints.Min(p => LessMath.dist(p.X, p.Y, x, y)) : slowDistance;
                             // The limit scales with nearest distance over slowDistance raised to
                             // SlowPow. For example, dist 500 with slowDistance 2000 and SlowPow
                             // 0.5 gives 0.5 times targetSpeed.
