@@ -239,7 +239,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
                     foreach (var name in lidarName.Split(','))
                     {
                         var lidar = conf.layout.FindByName<Lidar2D>(name);
-                        var lidarPoints = (lidar.getStatus() as Lidar2DStat).lastFrame;
+                        var lidarPoints = (lidar?.getStatus() as Lidar2DStat)?.lastFrame;
                         if (lidarPoints == null || !lidarPoints.Any() || lidar == null)
                             continue;
                         foreach (var p in lidarPoints)
