@@ -67,8 +67,8 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
                         // above the clamped target.
                         thresSpeed = MaxSpeed();
                     }
-                    // lastTime moves only in this branch, so the first ramp step after a hold also
-                    // counts the time spent stopped or slowed.
+                    // lastTime also moves on every pass, so a ramp step after a hold counts only
+                    // the time since the previous pass.
                     lastTime = DateTime.Now;
                     Starting?.Invoke(false);
                 }
@@ -85,6 +85,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
 
 
                 AvoidanceStatus?.Invoke(res);
+                lastTime = DateTime.Now;
             }
         }
 
