@@ -25,6 +25,8 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
         }
 
         private readonly HttpClient _hc = new HttpClient();
+        private int _groundStreak = 0;
+        private int _slamStreak = 0;
 
         public Func<float> ActualSpeed = null;
         public Func<int> ChassisMode = null;
@@ -35,7 +37,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
         /// </summary>
         public (bool,bool) GroundLoseLocation(string camName = "maincam") {
             CameraStat stat = null ;
-            int streak = 0;
+            ref int streak = ref _groundStreak;
             bool regret = false;
             bool isRelocalize = false;
             int oldness = 0;
@@ -92,6 +94,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
                     // s. l_step <= 10 ends the loop, and above 10 it waits 5 s more. This blocks
                     // the caller.
                     while (DetourInterface.getCartLocation().l_step > 6) {
+                        actualSpeed = ActualSpeed();
                         if (Math.Abs(actualSpeed) < 0.1) {
                             _hc.GetStringAsync($"http://127.0.0.1:4321/relocalize").Wait();
                             Thread.Sleep(5000);
@@ -104,6 +107,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
                         else
                             Hedingben.ToastText("等待停车后重定位");
 
+                        Thread.Sleep(500);
                     }
 
                     isRelocalize = false;
@@ -111,7 +115,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
 
                 var localizing = isRelocalize && chassisMode == 0;
                 // Forced relocalization needs more than 3 consecutive calls with a jumpy laser
-                // fix, but streak is a local reset on every call. It also needs chassisMode 0.
+                // fix; streak persists across calls. It also needs chassisMode 0.
                 if (((oldness > 15 && DetourInterface.getCartLocation().l_step > 5) || DetourInterface.getCartLocation().l_step > 8888) && chassisMode == 0) {//这里是激光跳定位
                     streak++;
                     Hedingben.ToastText($"Lastlocation.lstep={DetourInterface.getCartLocation().l_step}, oldness:{oldness},streak={streak}");
@@ -155,11 +159,11 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
         }
 
         /// <summary>
-        /// Also returns after one pass. streak is rebuilt on each call, so regret can never turn
-        /// true here.
+        /// Also returns after one pass. streak persists across calls, so regret turns true after
+        /// more than 7 consecutive calls with l_step above 20.
         /// </summary>
         public (bool, bool) SlamLoseLocation() {
-            int streak = 0;
+            ref int streak = ref _slamStreak;
             bool regret = false;
             bool isRelocalize = false;
             float actualSpeed = 0;
