@@ -59,10 +59,10 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
             actualSpeed = ActualSpeed();
             var chassisMode = ChassisMode();
             // A camera frame older than 500 ms counts as the camera being offline.
-            if (G.watch.ElapsedMilliseconds - stat.ts > 500)
+            if (stat == null || G.watch.ElapsedMilliseconds - stat.ts > 500)
             {
                 isCamStop = true;
-                Chronicle.Toast($"地纹相机掉线，掉线时间{G.watch.ElapsedMilliseconds - stat.ts}", "camError");
+                Chronicle.Toast($"地纹相机掉线，掉线时间{G.watch.ElapsedMilliseconds - stat?.ts}", "camError");
             }
             else
                 isCamStop = false;
@@ -88,9 +88,10 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
             LadderLogic.TriggerOnce(!isCamStop || val > 6, 100, () =>
             {
                 isRelocalized = true;
-                // actualSpeed is sampled once before this loop. Each request waits 5 s, and the
+                // actualSpeed is resampled on each pass of this loop. Each request waits 5 s, and the
                 // loop ends once l_step is at most 10 after a request or at most 6 on recheck.
                 while (DetourInterface.getCartLocation().l_step > 6) {
+                    actualSpeed = ActualSpeed();
                     if (Math.Abs(actualSpeed) < 0.1)
                     {
                         _hc.GetStringAsync("http://127.0.0.1:4321/relocalize").Wait();
@@ -106,6 +107,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
                     else
                     {
                         Chronicle.Toast("等待停车后重定位");
+                        Thread.Sleep(500);
                     }
                 }
 
@@ -130,6 +132,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
                         while (DetourInterface.getCartLocation().l_step > 6)
                         {
                             isRelocalized = true;
+                            actualSpeed = ActualSpeed();
                             if (Math.Abs(actualSpeed) < 0.1)
                             {
                                 _hc.GetStringAsync("http://127.0.0.1:4321/relocalize").Wait();
