@@ -544,6 +544,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
                         // a 0.1 floor. The slow branch does not restart the recovery timer.
                         thresSpeed = (float)Math.Max(0, thresSpeed - 0.1);
                         lastTrigger = DateTime.Now;
+                        triggerRecover = true;
                     }
                     else if (!ShieldObstacle.Invoke()
                         && (groups.Contains("slow") || (groups.Contains("fslow") && vx > 0) ||
@@ -555,6 +556,8 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
                     }
                     else if ((DateTime.Now - lastTrigger).TotalMilliseconds > RecoveryTime.Invoke())
                     {
+                        if (triggerRecover) lastFreedomTriggered = DateTime.Now;
+                        triggerRecover = false;
                         if (Math.Abs(targetSpeed) > Math.Abs(thresSpeed))
                         {
                             //避免恢复过猛
