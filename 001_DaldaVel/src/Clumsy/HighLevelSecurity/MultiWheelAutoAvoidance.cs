@@ -471,6 +471,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
                             // cycle.
                             thresSpeed = (float)Math.Max(0, thresSpeed - 0.1);
                             brakeTm = DateTime.Now;
+                            emergencyBrake = true;
                             continue;
                         }
                     }
@@ -483,10 +484,13 @@ namespace DaldaVel.Clumsy.HighLevelSecurity {
                             // restart the recovery timer.
                             thresSpeed = (float)Math.Max(0, thresSpeed - 0.05);
                             thresSpeed = Math.Max(thresSpeed, 0.1f);
+                            emergencyBrake = true;
                             continue;
                         }
                     }
                     if ((DateTime.Now - brakeTm).TotalMilliseconds > RecoveryTime()) {
+                        if (emergencyBrake) recoveryTm = DateTime.Now;
+                        emergencyBrake = false;
                         if (Math.Abs(targetSpeed) > Math.Abs(thresSpeed))
                             thresSpeed += targetSpeed / 5 * (float)(DateTime.Now - recoveryTm).TotalSeconds;
                         else
