@@ -38,8 +38,9 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
 
         public void StartRelocalization()
         {
-            // Both loops run forever on thread-pool threads and share the fields and callbacks
+            // Both loops run until StopRelocalization on thread-pool threads and share the fields and callbacks
             // without locking; the callbacks must be assigned before starting or they throw.
+            _cts = new CancellationTokenSource();
             Task.Run(() => MonitorRelocalization());
             Task.Run(() => ReleasePostionRisk());
 
@@ -47,13 +48,14 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
 
         public void StopRelocalization()
         {
-            // Neither loop reads _cts, so cancelling it does not end them.
+            // Both loops check _cts once per pass, so they end after their current pass.
             _cts?.Cancel();
         }
 
         private async Task ReleasePostionRisk()
         {
-            while (true)
+            CancellationToken token = _cts.Token;
+            while (!token.IsCancellationRequested)
             {
                 // Oldness and OutOfMap are refreshed only by this loop, so the monitor loop sees
                 // values at most one poll old.
@@ -97,7 +99,8 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
         {
             int locationCounter = 0;
             int OutOfMapCounter = 0;
-            while (true)
+            CancellationToken token = _cts.Token;
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
