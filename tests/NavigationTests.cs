@@ -142,6 +142,8 @@ namespace Tests
             finally { DetourInterface.locationGetter = null; }
             Assert.Equal(2, probe.OnArc.MaxCurva, 3);
             Assert.True(probe.OnArc.SpeedLimitCurvaDiff > 10); // acc / curvature would give 0.26
+            // Near the route's end the forward window still sees a curve ahead.
+            Assert.Equal(new[] { 5f, 5f, 5f, 0f }, AbstractGeometricController.GetMaxSlidingWindow(new[] { 0f, 0f, 5f, 0f }, 3));
         }
 
         [Fact]

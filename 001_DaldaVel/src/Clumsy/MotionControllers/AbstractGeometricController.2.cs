@@ -394,7 +394,13 @@ namespace DaldaVel.Clumsy.MotionControllers
                 float sendRotateSpeed = 0;
                 for (; !BreakAndHold;)
                 {
-                    path = _paths[seg];
+                    lock (this)
+                    {
+                        // A shorter replacement list from UpdateTracks moves the loop onto its last track.
+                        if (seg >= _nSeg)
+                            seg = _nSeg - 1;
+                        path = _paths[seg];
+                    }
                     var now = DateTime.Now;
                     spendTime = (float)(now - lastTime).TotalSeconds;
                     lastTime = now;
@@ -946,8 +952,8 @@ namespace DaldaVel.Clumsy.MotionControllers
         }
         /// <summary>
         /// Returns, for each index j, the maximum of nums[j..j+k-1], so the window looks forward.
-        /// The k-1 trailing slots are padded with the last element, so the result has the same
-        /// length as the input. Example: [1,3,2,5] with k=2 gives [3,3,5,5]. A null or empty input,
+        /// The trailing slots hold the maximum of the shorter window up to the end, so the result has
+        /// the same length as the input. Example: [1,3,2,5] with k=2 gives [3,3,5,5]. A null or empty input,
         /// or k &lt;= 0, gives an empty array.
         /// </summary>
         public static T[] GetMaxSlidingWindow<T>(T[] nums, int k) where T : IComparable<T>
@@ -990,9 +996,14 @@ namespace DaldaVel.Clumsy.MotionControllers
                     ret.Add(nums[indexQueue.First.Value]);
                 }
             }
-            // The padding keeps the output length equal to nums.Length, because callers index the
+            // The trailing entries keep the output length equal to nums.Length, because callers index the
             // result by sample position.
-            for (int i = 0; i < k - 1; ++i) ret.Add(nums.Last());
+            for (int j = ret.Count; j < nums.Length; ++j)
+            {
+                while (indexQueue.First.Value < j)
+                    indexQueue.RemoveFirst();
+                ret.Add(nums[indexQueue.First.Value]);
+            }
             return ret.ToArray();
         }
     }
