@@ -684,8 +684,8 @@ namespace DaldaVel.Clumsy.MotionControllers
         /// <summary>
         /// Returns, for each index i, the maximum of nums[i..i+k-1]. It keeps a deque of indices
         /// whose values fall from front to back, so each index is added and removed once. Example:
-        /// [1,3,2,5,4] with k=2 gives [3,3,5,5,4]. The last k-1 entries are filled with the final
-        /// element, not a window maximum. Output has the input's length only while k does not
+        /// [1,3,2,5,4] with k=2 gives [3,3,5,5,4]. The last k-1 entries take the maximum of the
+        /// shortened window that remains. Output has the input's length only while k does not
         /// exceed it; k ≤ 0 or empty input gives an empty array.
         /// </summary>
         public static T[] GetMaxSlidingWindow<T>(T[] nums, int k) where T : IComparable<T>
@@ -713,7 +713,10 @@ namespace DaldaVel.Clumsy.MotionControllers
 
             for (int i = 0; i < k - 1; i++)
             {
-                list.Add(nums.Last());
+                var start = Math.Max(0, nums.Length - k + 1) + i;
+                while (deque.Count > 0 && deque.First.Value < start)
+                    deque.RemoveFirst();
+                list.Add(deque.Count > 0 ? nums[deque.First.Value] : nums.Last());
             }
 
             return list.ToArray();
