@@ -161,9 +161,13 @@ namespace DaldaVel.Clumsy.MotionControllers
 
                 while (true)
                 {
-                    // Pause only issues a stop; the step still continues and recomputes wheel
-                    // commands below.
-                    if (PauseSend()) Chassis.DriveStop();
+                    // Pause issues a stop and skips this step's wheel commands.
+                    if (PauseSend())
+                    {
+                        Chassis.DriveStop();
+                        yield return true;
+                        continue;
+                    }
 
                     DateTime currentTime = DateTime.Now;
                     // Time since the previous step, shared across segments; it sizes the

@@ -149,6 +149,8 @@ namespace DaldaVel.Clumsy.MotionControllers
 					if (PauseSend())
 					{
 						Chassis.DriveStop();
+						yield return true;
+						continue;
 					}
 
 					DateTime now = DateTime.Now;
