@@ -255,7 +255,7 @@ namespace DaldaVel.Clumsy.MotionControllers
                         }
                     }
                     
-                    id = minId;
+                    id = (minId > 0 && valids.Item1 ? 1 : 0) + (minId > 1 && valids.Item2 ? 1 : 0);
                 }
             }
             else if(num == 3) {
