@@ -180,15 +180,14 @@ namespace DaldaVel.Clumsy.MotionControllers
         }
 
         /// <summary>
-        /// The heading is taken at Src or Dst depending on dst, but the reported position is always
-        /// the track's Dst point.
+        /// The position and heading are taken at Src or Dst depending on dst.
         /// </summary>
         private void ReportLocation(bool dst, NaiveMagnetTrack path)
         {
             var track = path.Track;
             Vector2 point = dst ? new Vector2(track.Dst.X, track.Dst.Y) : new Vector2(track.Src.X, track.Src.Y);
             var dir = track.QueryTangentPoint(point).Item2;
-            UpdateLocation?.Invoke(track.Dst.X, track.Dst.Y, dir);
+            UpdateLocation?.Invoke(point.X, point.Y, dir);
         }
 
         /// <summary>

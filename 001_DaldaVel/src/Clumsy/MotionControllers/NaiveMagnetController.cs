@@ -183,7 +183,7 @@ namespace DaldaVel.Clumsy.MotionControllers
 					var track = path.Track;
 					var point = dst ? new Vector2(track.Dst.X, track.Dst.Y) : new Vector2(track.Src.X, track.Src.Y);
 					var th = track.QueryTangentPoint(point).Item2;
-					this.UpdateLocation?.Invoke(track.Dst.X, track.Dst.Y, th);
+					this.UpdateLocation?.Invoke(point.X, point.Y, th);
 				}
 
 				path.Start?.Invoke();
@@ -194,6 +194,7 @@ namespace DaldaVel.Clumsy.MotionControllers
 					if (this.PauseSend())
 					{
 						this.ChassisExecute?.Invoke(path.MagSelect, 0);
+						continue;
 					}
 
 					// A segment without a tag ends at once unless it is the last one, which never
