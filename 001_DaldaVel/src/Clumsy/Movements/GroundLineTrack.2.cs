@@ -55,6 +55,9 @@ namespace DaldaVel.Clumsy.Movements {
             var lines = Cv2.HoughLines(gMat, 1, Math.PI / 180, this.HoughLinesThreshold, 0, 0);
 
             painter.Add(new Painter.Picture2D() { bmp = rgbMat.ToBitmap(), height = height, width = width, th = (float)loc.th, x = (float)loc.x, y = (float)loc.y });
+            gMat.Dispose();
+            rgbMat.Dispose();
+            bmp.Dispose();
             foreach (var line in lines) {
                 var rho = line.Rho;
                 var theta = line.Theta;
