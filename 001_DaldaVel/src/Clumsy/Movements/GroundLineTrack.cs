@@ -94,6 +94,7 @@ namespace DaldaVel.Clumsy.Movements
             drawer.Clear();
             //bitmap转Mat用于线段检测
             Mat src = BitmapConverter.ToMat(bmp0);
+            bmp0.Dispose();
             //获得小车当前位姿，并绘制到图上
             var pos = DetourInterface.getCartLocation();
 
@@ -109,8 +110,10 @@ namespace DaldaVel.Clumsy.Movements
             Cv2.Canny(src, mat2, CannyThreshold1, CannyThreshold2);
             // 霍夫线检测
             var lines = Cv2.HoughLines(mat2, 1, Math.PI / 180, HoughLinesThreshold);
+            mat2.Dispose();
             //绘图并输出计数
             drawer.Add(new Painter.Picture2D() { bmp = BitmapConverter.ToBitmap(src), height = h, width = w, th = (float)pos.th, x = (float)pos.x, y = (float)pos.y });
+            src.Dispose();
             foreach (var line in lines)
             {
                 double rho = line.Rho;
