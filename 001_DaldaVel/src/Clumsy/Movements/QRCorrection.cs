@@ -466,7 +466,7 @@ namespace DaldaVel.Clumsy.Movements
                     new DriveTask(GoDist(-AjustDistance, true, TagFunc)).Wait();
                 }
                 print?.Invoke($"精调x");
-                new DriveTask(GoDist(0, true, TagFunc)).Wait();
+                new DriveTask(GoDist(0, true, TagFunc, biasX)).Wait();
                 print?.Invoke($"精调角度");
                 // Stays assigned after this method, so a later TurnTo() without arguments keeps
                 // using this fused pose.
@@ -484,9 +484,9 @@ namespace DaldaVel.Clumsy.Movements
                     print?.Invoke($"数据无效,无法退出");
                 }
 
-                // The method finishes only with a valid tag and both x and y within xyPrecision.
-                // Otherwise it waits 1 s and repeats the y, x and angle passes.
-                if (Math.Abs(currentY) < xyPrecision && Math.Abs(currentX) < xyPrecision && validData)
+                // The method finishes only with a valid tag and both x and y within xyPrecision of
+                // biasX and biasY. Otherwise it waits 1 s and repeats the y, x and angle passes.
+                if (Math.Abs(currentY - biasY) < xyPrecision && Math.Abs(currentX - biasX) < xyPrecision && validData)
                 {
                     print?.Invoke($"满足退出条件 x:{currentX} y:{currentY} th{currentTh}");
                     break;
@@ -547,10 +547,10 @@ namespace DaldaVel.Clumsy.Movements
                         new DriveTask(TurnTo(() =>
                         {
                             var currentPos = TagFunc();
-                            // Bearing of the tag origin from the cart. If it is more than 90° off,
+                            // Bearing of the cart from the target. If it is more than 90° off,
                             // it is turned by 180 so the cart faces the point front or back, and
                             // GoDist can reach it either way.
-                            var angleTo = Math.Atan2(currentPos.Item3, currentPos.Item2) / Math.PI * 180;
+                            var angleTo = Math.Atan2(currentPos.Item3 - targetY, currentPos.Item2 - targetX) / Math.PI * 180;
                             if (Math.Abs(angleTo.RoundTh()) > 90)
                             {
                                 angleTo = (angleTo + 180).RoundTh();
@@ -565,14 +565,14 @@ namespace DaldaVel.Clumsy.Movements
                             bool validTag = pos.Item1;
                             float currentTx = pos.Item2;
                             float currentTy = pos.Item3;
-                            return validTag && (LessMath.dist(currentTx, currentTy, 0, 0) < 5 || Math.Abs(currentTy) < 1);
+                            return validTag && (LessMath.dist(currentTx, currentTy, targetX, targetY) < 5 || Math.Abs(currentTy - targetY) < 1);
 
                         })).Wait();
 
 
                         print?.Invoke("走向原点");
-                        // With onlyQr set, tag X is driven to 0 without reading lidar.
-                        new DriveTask(GoDist(0, true, TagFunc, 0, 0, true)).Wait();
+                        // With onlyQr set, tag X is driven to targetX without reading lidar.
+                        new DriveTask(GoDist(0, true, TagFunc, targetX, 0, true)).Wait();
                     }
                     else
                     {
@@ -582,8 +582,9 @@ namespace DaldaVel.Clumsy.Movements
 
                     fillData();
                     WaitQR();
-                    // Accepted within 6 of the target; otherwise the cart turns and drives again.
-                    if (LessMath.dist(currentX, currentY, targetX, targetY) <= 6)
+                    // Accepted within 6 of the target, or within the dead band if that is larger;
+                    // otherwise the cart turns and drives again.
+                    if (LessMath.dist(currentX, currentY, targetX, targetY) <= Math.Max(6f, stopDist))
                     {
                         break;
                     }
@@ -706,7 +707,7 @@ namespace DaldaVel.Clumsy.Movements
                     }
                     adjustXY = true;
                 }
-            } while (Math.Abs(currentTh - requiredAng) > anglePrecision)   ;
+            } while (Math.Abs(-currentTh - requiredAng) > anglePrecision)   ;
             print?.Invoke($"调整完成:当前({currentX:f2},{currentY:f2},{currentTh:f2}) ,目标:({targetX:f2},{targetY:f2},{targetTh:f2})");
         }
 
