@@ -688,7 +688,7 @@ namespace DaldaVel.Clumsy.Movements
 
                 //校准x,走到能看见码的位置
                 print("精调x");
-                new DriveTask(GoDist(0, true, TagFunc)).Wait();
+                new DriveTask(GoDist(0, true, TagFunc, biasX)).Wait();
 
                 //调整角度
                 print("精调角度");
@@ -711,7 +711,7 @@ namespace DaldaVel.Clumsy.Movements
                     print("数据无效,无法退出");
                 }
 
-                if (Math.Abs(currentY) < xyPrecision && Math.Abs(currentX) < xyPrecision && valid)
+                if (Math.Abs(currentY - biasY) < xyPrecision && Math.Abs(currentX - biasX) < xyPrecision && valid)
                 {
                     print($"满足退出条件 x:{currentX} y:{currentY} th{currentTh}");
                     break;
@@ -781,10 +781,10 @@ namespace DaldaVel.Clumsy.Movements
                         new DriveTask(TurnTo(() =>
                         {
                             var (valid, x, y, th, id) = TagFunc();
-                            // Bearing of the cart from the code. It is folded into ±90° so the
-                            // cart faces the origin either forward or backward, whichever needs
+                            // Bearing of the cart from the target. It is folded into ±90° so the
+                            // cart faces the target either forward or backward, whichever needs
                             // the smaller turn, and GoDist then drives along X.
-                            double angle = Math.Atan2(y, x) / Math.PI * 180;
+                            double angle = Math.Atan2(y - targetY, x - targetX) / Math.PI * 180;
                             if (Math.Abs(MathTools.RoundTh(angle)) > 90)
                                 angle = MathTools.RoundTh(angle + 180);
                             var target = (float)MathTools.RoundTh(angle + -th);
@@ -792,14 +792,14 @@ namespace DaldaVel.Clumsy.Movements
                         }, 3, () =>
                         {
                             var (valid, x, y, th, id) = TagFunc();
-                            // The turn ends early once the cart is within 5 of the origin or
-                            // already within 1 in y.
-                            return valid && (LessMath.dist(x, y, 0, 0) < 5 || Math.Abs(y) < 1);
+                            // The turn ends early once the cart is within 5 of the target or
+                            // already within 1 of it in y.
+                            return valid && (LessMath.dist(x, y, targetX, targetY) < 5 || Math.Abs(y - targetY) < 1);
                         })).Wait();
                         print("走向原点");
-                        // onlyQr = true, so the cart is driven on tag X toward 0 with no lidar
+                        // onlyQr = true, so the cart is driven on tag X toward targetX with no lidar
                         // start point.
-                        new DriveTask(GoDist(0, true, TagFunc, 0, 0, true)).Wait();
+                        new DriveTask(GoDist(0, true, TagFunc, targetX, 0, true)).Wait();
                     }
                     else
                         print($"位移误差在范围内 target({targetX:0.0},{targetY:0.0}) current({currentX:0.0},{currentY:0.0})");
@@ -954,9 +954,9 @@ namespace DaldaVel.Clumsy.Movements
 
                 if (onlyOnece)
                     break;
-                // Compares currentTh from the last FillData, taken in the code's sign convention,
-                // against requiredAng, which uses negated heading.
-                if (Math.Abs(currentTh - requiredAng) > anglePrecision)
+                // Compares currentTh from the last FillData, negated to match requiredAng,
+                // which uses negated heading.
+                if (Math.Abs(-currentTh - requiredAng) > anglePrecision)
                     continue;
                 print(
                     $"调整完成:当前({currentX:f2},{currentY:f2},{currentTh:f2}) ,目标:({targetX:f2},{targetY:f2},{targetTh:f2})");
