@@ -108,14 +108,16 @@ namespace Tests
             {
                 var map = new MyDict<int, (float, float, float)>();
                 map[5] = (1000f, 2000f, 90f);
+                (map[6], map[7]) = ((1000f, 2000f, 179f), (1000f, 2000f, -179f));
                 map.SaveToFile("./QrMap.json");
                 File.WriteAllText("./init_pos.txt", "10,20,30");
                 (bool, float, float, float, int) seen = (false, 0, 0, 0, -1);
-                bool qrMode = true;
+                bool qrMode = true, control = false;
                 var position = new QrPosition
                 {
                     GetTagFunc = () => seen, GetGyroscopeThFuc = () => 0, GetSpeedFuc = () => 0,
-                    GetQrModeFuc = () => qrMode, GetMagModeFuc = () => false, GetGhostModeFuc = () => true
+                    GetQrModeFuc = () => qrMode, GetMagModeFuc = () => false, GetGhostModeFuc = () => true,
+                    ClumsyControl = () => control
                 };
                 position.Start();
                 try
@@ -124,6 +126,11 @@ namespace Tests
                     seen = (true, 100, 0, 0, 5); // the tag is 100 mm ahead of the cart
                     Assert.True(Wait.Until(() => DetourInterface.getCartLocation() is { x: > 999 and < 1001, y: > 1899 and < 1901, th: 90 }));
                     Assert.True(Wait.Until(() => File.ReadAllText("./init_pos.txt").Split(',')[1].StartsWith("1900")));
+                    seen = (true, 100, 0, 0, 6);
+                    Assert.True(Wait.Until(() => DetourInterface.getCartLocation() is { th: > 178 and < 180 }));
+                    control = true; // while driving, a tag 2 degrees away across 180 is taken
+                    seen = (true, 100, 0, 0, 7);
+                    Assert.True(Wait.Until(() => DetourInterface.getCartLocation() is { th: > -180 and < -178 }));
                 }
                 finally
                 {

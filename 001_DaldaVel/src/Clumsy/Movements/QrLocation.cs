@@ -260,7 +260,7 @@ namespace DaldaVel.Clumsy.Movements
 
                 Console.WriteLine("二维码定位线程启动");
                 // The map is loaded on the worker thread before the loop. If loading fails, QrMap
-                // stays null, and the first tag seen in QR mode throws inside the thread.
+                // stays null, and tags seen in QR mode are treated as unmapped.
                 UpdateQrMap();
                 while (true)
                 {
@@ -370,7 +370,7 @@ namespace DaldaVel.Clumsy.Movements
 
                             // A tag missing from the map must be checked here, because the MyDict
                             // indexer throws for unknown keys.
-                            if (QrMap.ContainsKey(CurTag))
+                            if (QrMap != null && QrMap.ContainsKey(CurTag))
                             {
                                 var tarLoc = QrMap[CurTag];
                                 (float txTag, float tyTag, float tthTag) = tarLoc;
@@ -383,7 +383,7 @@ namespace DaldaVel.Clumsy.Movements
                                 ToastText($"_relateTh:{_relateTh:f2}", "QrLocation-relateTh");
                                 var err = LessMath.dist((double)loc1.Item1, (double)loc1.Item2, (double)x, (double)y);
 
-                                var matchThErr = Math.Abs(th - loc1.Item3) > 10;
+                                var matchThErr = Math.Abs(th.ThDiff(loc1.Item3)) > 10;
 
                                 // While ClumsyControl is active, a tag fix more than 500 from the
                                 // prediction, or more than 10 degrees off in heading, is rejected
@@ -498,13 +498,20 @@ namespace DaldaVel.Clumsy.Movements
             // The server map is saved to QrFilePath and then reloaded through UpdateQrMap, so the
             // file stays the single source. On a non-success status, the existing file is reloaded
             // unchanged.
-            var response = await hc.GetAsync($"http://{SimpleIp}:8222/api/QrMap");
-            Console.WriteLine("get map :"+ $"http://{SimpleIp}:8222/api/QrMap");
-            if (response.IsSuccessStatusCode)
+            try
             {
-                var responseBody = await response.Content.ReadAsStringAsync();
-                MyDict<int, (float x, float y, float th)> map = JsonConvert.DeserializeObject<MyDict<int, (float x, float y, float th)>>(responseBody);
-                map.SaveToFile(QrFilePath);
+                var response = await hc.GetAsync($"http://{SimpleIp}:8222/api/QrMap");
+                Console.WriteLine("get map :"+ $"http://{SimpleIp}:8222/api/QrMap");
+                if (response.IsSuccessStatusCode)
+                {
+                    var responseBody = await response.Content.ReadAsStringAsync();
+                    MyDict<int, (float x, float y, float th)> map = JsonConvert.DeserializeObject<MyDict<int, (float x, float y, float th)>>(responseBody);
+                    map.SaveToFile(QrFilePath);
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("get map ex:" + ex.ToString());
             }
 
             UpdateQrMap(); //最后更新一次
