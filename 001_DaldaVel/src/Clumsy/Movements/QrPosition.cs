@@ -211,7 +211,7 @@ namespace DaldaVel.Clumsy.Movements
 
                             Chronicle.Toast($"x:{xx:f2} y:{yy:f2} th:{thh:f2}", $"QrLocation-car2tag");
                             float tagX, tagY, tagTh;
-                            if (QrMap.ContainsKey(CurTag))
+                            if (QrMap != null && QrMap.ContainsKey(CurTag))
                             {
                                 (tagX, tagY, tagTh) = QrMap[CurTag];
                             }
@@ -283,13 +283,20 @@ namespace DaldaVel.Clumsy.Movements
 
             // The map is written to QrFilePath and then reloaded from it, so a failed request
             // still reloads the existing file.
-            var res = await client.GetAsync($@"http://{SimpleIp}:8222/api/QrMap");
-            Console.WriteLine("get map :" + $@"http://{SimpleIp}:8222/api/QrMap");
-            if(res.IsSuccessStatusCode)
+            try
             {
-                var ddd = await res.Content.ReadAsStringAsync();
-                var map = JsonConvert.DeserializeObject<MyDict<int, (float, float, float)>>(ddd);
-                map.SaveToFile(QrFilePath);
+                var res = await client.GetAsync($@"http://{SimpleIp}:8222/api/QrMap");
+                Console.WriteLine("get map :" + $@"http://{SimpleIp}:8222/api/QrMap");
+                if(res.IsSuccessStatusCode)
+                {
+                    var ddd = await res.Content.ReadAsStringAsync();
+                    var map = JsonConvert.DeserializeObject<MyDict<int, (float, float, float)>>(ddd);
+                    map.SaveToFile(QrFilePath);
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
             }
             UpdateQrMap();
         }
