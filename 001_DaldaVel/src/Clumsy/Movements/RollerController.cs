@@ -343,6 +343,7 @@ namespace DaldaVel.Clumsy.Movements
                 // the same time.
                 if (RollerState >= 10)
                     return;
+                RollerState = 10;
                 // Fire and forget. Progress is reported only through RollerState and the logs.
                 _ = Task.Run(() =>
                 {
