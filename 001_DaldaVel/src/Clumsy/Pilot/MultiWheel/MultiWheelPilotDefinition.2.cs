@@ -322,7 +322,7 @@ namespace DaldaVel.Clumsy.Pilot.MultiWheel
                 else //此时两轮角度一致, 说明是平动
                 {
                     var createdangle = Math.Atan2((wheel2.Position.Y - wheel1.Position.Y),
-                        (wheel2.Position.X - wheel1.Position.X));
+                        (wheel2.Position.X - wheel1.Position.X)) / Math.PI * 180;
                     var toAngleFix = Math.Abs(LessMath.ThDiff(th1, th2));
                     // 在两轮同向相对，且角度相同时，可以认为是两轮平移，此时是完全定向的
                     if (toAngleFix < 90 && Math.Sign(speed1) == Math.Sign(speed2) ||

@@ -347,7 +347,7 @@ namespace DaldaVel.Clumsy.Pilot.MultiWheel
         }
 
         // Reached only when the angles differ by at most 1 degree.
-        var steerTh = Math.Atan2( wheel2.Position.Y - wheel1.Position.Y, wheel2.Position.X - wheel1.Position.X );
+        var steerTh = Math.Atan2( wheel2.Position.Y - wheel1.Position.Y, wheel2.Position.X - wheel1.Position.X ) / Math.PI * 180;
         var wthDiff = Math.Abs( LessMath.ThDiff( th1, th2 ) );
         // Same direction with same speed sign, or opposite direction with opposite sign, counts as
         // translation. Both wheel vectors are kept.
