@@ -19,7 +19,7 @@ namespace DaldaVel.Clumsy.Tracks
             _direction = direction;
             // A direction of 0 is stored as 1, so the stored value is never 0.
             if (_direction == 0) _direction = 1;
-            _arc = new CircularArc(center, radius, angleStart, angleEnd, direction);
+            _arc = new CircularArc(center, radius, angleStart, angleEnd, _direction);
             SrcVal = _arc.Src;
             DstVal = _arc.Dst;
             TangentSrcVal = _arc.TangentSrc;
