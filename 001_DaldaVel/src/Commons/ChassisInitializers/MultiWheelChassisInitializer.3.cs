@@ -97,19 +97,18 @@ namespace DaldaVel.Commons.ChassisInitializers
         ackermann.ComputeRotateWheelAngle(GetAngle_LeftFront(), GetAngle_LeftRear(), GetAngle_RightFront(), GetAngle_RightRear(), out var a1, out var a2, out var a3, out var a4, speed * -3, chassis.Wheelbase, chassis.Tread);
         var timeInterval = (float)((TimeSpan)interval).TotalMilliseconds;
         var maxDelta = chassis.TurnSpeed * timeInterval / 1000;
-        // The target a1 is converted from degrees to radians before the clamp. The result is
-        // converted back to degrees at line 80.
-        var nextTh1 = GetAngle_LeftFront() + Math.Max(Math.Min(Math.PI * a1 / 180 - GetAngle_LeftFront(), maxDelta), -maxDelta);
-        var nextTh2 = GetAngle_LeftRear() + Math.Max(Math.Min(Math.PI * a2 / 180 - GetAngle_LeftRear(), maxDelta), -maxDelta);
-        var nextTh3 = GetAngle_RightFront() + Math.Max(Math.Min(Math.PI * a3 / 180 - GetAngle_RightFront(), maxDelta), -maxDelta);
-        var nextTh4 = GetAngle_RightRear() + Math.Max(Math.Min(Math.PI * a4 / 180 - GetAngle_RightRear(), maxDelta), -maxDelta);
-        Angle_LeftFront((float)nextTh1 * 180 / (float)Math.PI); Angle_LeftRear((float)nextTh2 * 180 / (float)Math.PI); Angle_RightFront((float)nextTh3 * 180 / (float)Math.PI); Angle_RightRear((float)nextTh4 * 180 / (float)Math.PI);
-        // Casting a null level to float throws InvalidOperationException, so every level passed
-        // here must have a value.
-        Speed_LeftFront(-chassis.MaxRotateSpeed * speed + (float)level1);
-        Speed_LeftRear(-chassis.MaxRotateSpeed * speed + (float)level2);
-        Speed_RightFront(-chassis.MaxRotateSpeed * speed + (float)level3);
-        Speed_RightRear(-chassis.MaxRotateSpeed * speed + (float)level4);
+        // The target a1 and the measured angles are both in degrees, so the clamp works in
+        // degrees.
+        var nextTh1 = GetAngle_LeftFront() + Math.Max(Math.Min(a1 - GetAngle_LeftFront(), maxDelta), -maxDelta);
+        var nextTh2 = GetAngle_LeftRear() + Math.Max(Math.Min(a2 - GetAngle_LeftRear(), maxDelta), -maxDelta);
+        var nextTh3 = GetAngle_RightFront() + Math.Max(Math.Min(a3 - GetAngle_RightFront(), maxDelta), -maxDelta);
+        var nextTh4 = GetAngle_RightRear() + Math.Max(Math.Min(a4 - GetAngle_RightRear(), maxDelta), -maxDelta);
+        Angle_LeftFront((float)nextTh1); Angle_LeftRear((float)nextTh2); Angle_RightFront((float)nextTh3); Angle_RightRear((float)nextTh4);
+        // A null level counts as 0, as in SendMotion.
+        Speed_LeftFront(-chassis.MaxRotateSpeed * speed + (level1 ?? 0f));
+        Speed_LeftRear(-chassis.MaxRotateSpeed * speed + (level2 ?? 0f));
+        Speed_RightFront(-chassis.MaxRotateSpeed * speed + (level3 ?? 0f));
+        Speed_RightRear(-chassis.MaxRotateSpeed * speed + (level4 ?? 0f));
       };
 
       // A variant of SendMotion with optional drift steering. It writes angles and speeds to the
@@ -156,9 +155,8 @@ namespace DaldaVel.Commons.ChassisInitializers
         }
 
         var timeInterval = (float)((TimeSpan)interval).TotalMilliseconds;
-        // Unlike the other delegates, this does not divide by 1000. TurnSpeed 90 over 20 ms gives
-        // a limit of 1800.
-        var maxDelta = chassis.TurnSpeed * timeInterval;
+        // TurnSpeed is per second. TurnSpeed 90 over 20 ms gives a limit of 1.8.
+        var maxDelta = chassis.TurnSpeed * timeInterval / 1000;
 
         var nextTh1 = GetAngle_LeftFront() + Math.Max(Math.Min(LeftFrontAngle - GetAngle_LeftFront(), maxDelta), -maxDelta);
         var nextTh2 = GetAngle_LeftRear() + Math.Max(Math.Min(LeftRearAngle - GetAngle_LeftRear(), maxDelta), -maxDelta);
