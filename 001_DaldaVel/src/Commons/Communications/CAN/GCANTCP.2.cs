@@ -141,7 +141,12 @@ namespace DaldaVel.Commons.Communications.CAN
                 int pos = 0;
                 // TCP may return a partial frame, so reading continues until all 13 bytes are in.
                 while (pos != 13)
-                    pos += ns.Read(all, pos, 13 - pos);
+                {
+                    int n = ns.Read(all, pos, 13 - pos);
+                    if (n == 0)
+                        return;
+                    pos += n;
+                }
                 // Byte 1 is the most significant, matching the reversed id written by the send
                 // methods.
                 uint id = (uint)all[1] << 24 |
