@@ -88,8 +88,8 @@ namespace DaldaVel.Commons.Communications.CAN
             can1 = new TcpClient(IP, port1);
             can1ns = can1.GetStream();
 
-            // New threads are foreground by default, so these endless readers keep the process
-            // running.
+            // New threads are foreground by default, so these readers keep the process
+            // running until their connection closes.
             new Thread(() =>
             {
                 loop(can1ns, "can1");
@@ -117,7 +117,10 @@ namespace DaldaVel.Commons.Communications.CAN
                 // bytes are in.
                 while (read != 13)
                 {
-                    read += ns.Read(buffer, read, (13 - read));
+                    var n = ns.Read(buffer, read, (13 - read));
+                    if (n == 0)
+                        return;
+                    read += n;
                 }
 
                 var canId = ((uint)buffer[1] << 24) + ((uint)buffer[2] << 16) + ((uint)buffer[3] << 8) + (uint)buffer[4];
