@@ -213,7 +213,7 @@ namespace DaldaVel.Commons.Communications.CAN
                     }
                 }
 
-            })).Start();
+            })) { IsBackground = true }.Start();
         }
 
         private CAN_DataFrame[] m_recobj = new CAN_DataFrame[1000];
@@ -248,7 +248,7 @@ namespace DaldaVel.Commons.Communications.CAN
             {
                 // The return value counts frames actually read, so only that many records from the
                 // buffer are decoded.
-                for (uint i = 0; i < dwRel; i++)
+                for (uint i = 0; i < dwRel && i < canLen; i++)
                 {
                     unsafe
                     {
@@ -303,7 +303,7 @@ namespace DaldaVel.Commons.Communications.CAN
             }
             else
             {
-                for (uint i = 0; i < dwRel; i++)
+                for (uint i = 0; i < dwRel && i < canLen; i++)
                 {
                     unsafe
                     {
