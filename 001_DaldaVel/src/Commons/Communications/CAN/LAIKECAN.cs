@@ -268,7 +268,7 @@ namespace DaldaVel.Commons.Communications.CAN
             m_canind = 0;
             char pDesc = '0';
             m_DeviceHandle = CanCmd.CAN_DeviceOpen(m_devtype, m_devind, ref pDesc);
-            if (CanCmd.CAN_DeviceOpen(m_devtype, m_devind, ref pDesc) == CanCmd.CAN_RESULT_ERROR)
+            if (m_DeviceHandle == CanCmd.CAN_RESULT_ERROR)
             {
                 throw new Exception("CAN打开设备失败,请检查设备类型和设备索引号是否正确");
             }
@@ -345,7 +345,7 @@ namespace DaldaVel.Commons.Communications.CAN
         public void CANRead()
         {
 
-            // One foreground thread polls both channels every 30 ms for the life of the process.
+            // One background thread polls both channels every 30 ms for the life of the process.
             // An exception in either read is printed, and the next pass continues.
             new Thread(new ThreadStart(() =>
             {
@@ -366,7 +366,7 @@ namespace DaldaVel.Commons.Communications.CAN
                     }
                 }
 
-            })).Start();
+            })) { IsBackground = true }.Start();
         }
         private unsafe void Read()
         {
