@@ -201,6 +201,8 @@ namespace DaldaVel.Commons.Communications.CAN
         /// </summary>
         private VCI_CAN_OBJ[] m_recobj = new VCI_CAN_OBJ[1000];
 
+        private volatile bool m_reading = false;
+
         [Obsolete]
         public unsafe int sendCan1(int id, byte[] data, byte remoteFlag = 0, byte externFlat = 0)
         {
@@ -363,10 +365,11 @@ namespace DaldaVel.Commons.Communications.CAN
         }
         
         /// <summary>
-        /// Closes the device but does not stop the read thread, which keeps calling VCI_Receive.
+        /// Stops the read loop and closes the device.
         /// </summary>
         public void CloseCan()
         {
+            m_reading = false;
             VCI_CloseDevice(m_devtype, m_devind);
         }
 
@@ -385,15 +388,16 @@ namespace DaldaVel.Commons.Communications.CAN
         }
 
         /// <summary>
-        /// Starts a foreground thread that loops forever, so the process cannot exit on its own
-        /// while it runs. Both channels are read one after the other through the same buffer.
+        /// Starts a background thread that loops until CloseCan is called. Both channels are read
+        /// one after the other through the same buffer.
         /// </summary>
         public unsafe void CANRead()
         {
+            m_reading = true;
             new Thread(() =>
             {
                 Console.WriteLine("start can read...");
-                while (true)
+                while (m_reading)
                 {
                     // Each pass sleeps 30 ms and may wait up to 100 ms per channel, so one pass
                     // can take up to about 230 ms.
@@ -433,7 +437,7 @@ namespace DaldaVel.Commons.Communications.CAN
                         DLog.Log($"can2Read:{p.ID:X2}: {string.Join(" ", d.Item1.Select(p => $"{p:X2}"))}", "CanDebug");
                     }
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
 
