@@ -270,8 +270,8 @@ namespace DaldaVel.Commons.Communications.CAN
 
         /// <summary>
         /// Baud rates are in kbit/s and must be exact keys of the table below (e.g. 500 or 33.33f);
-        /// any other value throws KeyNotFoundException, which the catch swallows, leaving the
-        /// device open but no channel started.
+        /// any other value throws KeyNotFoundException, which the catch writes to the console,
+        /// leaving the device open but no channel started.
         /// </summary>
         public ZLGCAN(float can1BaudRate, float can2BaudRate)
         {
@@ -360,7 +360,7 @@ namespace DaldaVel.Commons.Communications.CAN
             }
             catch(Exception e)
             {
-
+                Console.WriteLine("ZLGCAN init failed: " + e);
             }
         }
         

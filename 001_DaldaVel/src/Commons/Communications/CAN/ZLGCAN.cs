@@ -425,8 +425,8 @@ namespace DaldaVel.Commons.Communications.CAN
                 m_devtype = 4;
                 m_devind = 0;
                 // The adapter treats a return of 0 as failure. The throw below is caught by the
-                // empty catch at the end, so the constructor returns normally and callers get an
-                // instance whether or not the device opened.
+                // catch at the end, which writes it to the console, so the constructor returns
+                // normally and callers get an instance whether or not the device opened.
                 if (VCI_OpenDevice(m_devtype, m_devind, 0) == 0)//打开设备
                 {
                     throw new Exception("ZLGCAN打开设备失败,请检查设备类型和设备索引号是否正确");
@@ -519,7 +519,9 @@ namespace DaldaVel.Commons.Communications.CAN
                 CANRead();
             }
             catch (Exception e)
-            { }
+            {
+                Console.WriteLine("ZLGCAN init failed: " + e);
+            }
         }
 
         #endregion
@@ -531,9 +533,14 @@ namespace DaldaVel.Commons.Communications.CAN
         public void CloseCan()
         {
             // This closes the whole adapter, both channels together.
+            m_reading = false;
+            m_readThread?.Join();
             VCI_CloseDevice(m_devtype, m_devind);
         }
         #endregion
+
+        private volatile bool m_reading;
+        private Thread m_readThread;
 
         public ConcurrentDictionary<UInt32, Tuple<byte[], DateTime>> ReadCan1()
         {
@@ -553,9 +560,9 @@ namespace DaldaVel.Commons.Communications.CAN
             Thread readThread = new Thread(() =>
             {
                 Console.WriteLine("start can read...");
-                // This loop has no exit. A new Thread is a foreground thread by default, so it
-                // runs for the life of the process and keeps polling even after CloseCan.
-                while (true)
+                // This loop runs until CloseCan clears m_reading. The thread is a background
+                // thread, so it does not keep the process alive.
+                while (m_reading)
                 {
                     // Each pass sleeps 30 ms and then waits up to 100 ms per channel, so one pass
                     // can take about 230 ms.
@@ -603,6 +610,9 @@ namespace DaldaVel.Commons.Communications.CAN
                     }
                 }
             });
+            readThread.IsBackground = true;
+            m_reading = true;
+            m_readThread = readThread;
             readThread.Start();
         }
         #endregion
