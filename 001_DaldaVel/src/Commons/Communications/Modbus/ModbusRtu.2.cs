@@ -345,7 +345,8 @@ namespace DaldaVel.Commons.Communications.Modbus
 
         /// <summary>
         /// Returns a zero-filled array of revNub bytes in three cases: data is null or empty, the
-        /// port is not connected and no reply is awaited, or no byte arrives within timeout. It can
+        /// port is not connected and no reply is awaited, or no byte arrives within timeout; a
+        /// reply still short of revNub bytes at the timeout is read as it is. It can
         /// also return null passed on from ReadCom. Errors are only toasted and never thrown.
         /// </summary>
         public virtual byte[] WriteCom(byte[] data = null, bool awaitData = false, int revNub = 0,
@@ -373,10 +374,14 @@ namespace DaldaVel.Commons.Communications.Modbus
                             Thread.Sleep(10);
                             try
                             {
-                                if (serialPort.BytesToRead < 1)
+                                if (serialPort.BytesToRead < Math.Max(revNub, 1))
                                 {
                                     if ((DateTime.Now - t0).TotalMilliseconds > timeout)
                                     {
+                                        if (serialPort.BytesToRead > 0)
+                                        {
+                                            bytes = ReadCom(revNub, checkFunc);
+                                        }
                                         break;
                                     }
 

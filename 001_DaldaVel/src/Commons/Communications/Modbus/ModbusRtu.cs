@@ -307,8 +307,8 @@ namespace DaldaVel.Commons.Communications.Modbus
                 {
                     Chronicle.Toast("send com:" + serialPort.PortName + ",data:" + string.Join(" ", data.Select(d => $"{d:X2}")), serialPort.PortName ?? "");
                     serialPort.Write(data, 0, data.Length);
-                    // Reads once, as soon as the first byte is pending, so a reply still arriving
-                    // may be cut short.
+                    // Reads once revNub bytes (at least one) are pending, or whatever has arrived
+                    // when the timeout expires.
                     if (awaitData)
                     {
                         var currTime = DateTime.Now;
@@ -317,10 +317,14 @@ namespace DaldaVel.Commons.Communications.Modbus
                             Thread.Sleep(10);
                             try
                             {
-                                if (serialPort.BytesToRead < 1)
+                                if (serialPort.BytesToRead < Math.Max(revNub, 1))
                                 {
                                     if ((DateTime.Now - currTime).TotalMilliseconds > timeout)
                                     {
+                                        if (serialPort.BytesToRead > 0)
+                                        {
+                                            revAry = ReadCom(revNub, checkFunc);
+                                        }
                                         break;
                                     }
                                     if (awaitData)
