@@ -47,6 +47,7 @@ namespace DaldaVel.Medulla.Chassis
                 {
                     return;
                 }
+                ReadBatterMessage();
             }
 
             // The timestamp is updated even with simulation off, so enabling it later applies no
