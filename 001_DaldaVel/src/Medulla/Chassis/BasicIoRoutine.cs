@@ -96,10 +96,10 @@ namespace DaldaVel.Medulla.Chassis
                 });
 
                 // _pressTime starts at MaxValue, so the difference stays negative until a start is
-                // accepted. With RecoveryTime 3000, PreparaStart is cleared from 3 s after Start
-                // on every pass.
+                // accepted. With RecoveryTime 3000, PreparaStart is cleared once, 3 s after Start.
                 if ((DateTime.Now - _pressTime).TotalMilliseconds > cart.RecoveryTime)
                 {
+                    _pressTime = DateTime.MaxValue;
                     cart.PreparaStart = false;
                     cart.CarStatu = "初始化状态结束";
                 }
