@@ -400,6 +400,11 @@ namespace DaldaVel.Medulla.Chassis
                 // the next filter allows for.
                 types = e.Types;
             }
+            catch (Exception e)
+            {
+                Console.WriteLine(@"[ComponentAdapter] Load " + fileName + @" failed:" + e.FormatEx());
+                return null;
+            }
 
             try
             {

@@ -186,6 +186,11 @@ namespace DaldaVel.Medulla.Chassis
                 // filtered out below.
                 types = e.Types;
             }
+            catch (Exception e)
+            {
+                Console.WriteLine($"[ComponentAdapter] Load {fileName} failed:{e.FormatEx()}");
+                return null;
+            }
 
             Type adapterType;
             try
