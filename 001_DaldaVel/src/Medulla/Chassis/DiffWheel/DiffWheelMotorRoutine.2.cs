@@ -141,7 +141,7 @@ namespace DaldaVel.Medulla.Chassis.DiffWheel
                     directionFac = 1;
                     linearSpeed = 0;
                 }
-                else if (cart.ManualRight || cart.ManualLeftRotate)
+                else if (cart.ManualRight || cart.ManualRightRotate)
                 {
                     directionFac = -1;
                     linearSpeed = 0;
