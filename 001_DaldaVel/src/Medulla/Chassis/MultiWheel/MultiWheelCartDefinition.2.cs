@@ -561,11 +561,13 @@ namespace DaldaVel.Medulla.Chassis.MultiWheel
     public PIDController RightRearWheelPid;
 
     public MultiWheelComponentAdapter MultiWheelComponentAdapter;
+    private bool manualModeWatchStarted;
     public override void ChassisInit()
     {
       // Every 500 ms this resets ManualMode to idle whenever currentPriority is not positive. The
-      // thread is not marked background and never exits.
-      new System.Threading.Thread(() =>
+      // thread is a background thread and is started only once.
+      if (!manualModeWatchStarted)
+        new System.Threading.Thread(() =>
       {
         while (true)
         {
@@ -573,7 +575,8 @@ namespace DaldaVel.Medulla.Chassis.MultiWheel
           if(CartDefinition.currentPriority <= 0)
             ManualMode = -1;
         }
-      }).Start();
+      }) { IsBackground = true }.Start();
+      manualModeWatchStarted = true;
       var initializer = new MultiWheelChassisInitializer();
       // Chassis is assigned inline, so the delegates Initialize installs belong to this instance.
       initializer.Initialize(Chassis = new MultiWheelChassis(),
@@ -651,7 +654,7 @@ namespace DaldaVel.Medulla.Chassis.MultiWheel
         case ManualControlMode.Spin:
           ManualMode = 3;
           // DirectionAngle is left unchanged. The spin rate scales y by MaxAngularSpeed.
-          Chassis.SendRotateMotion(ySpeed * MaxAngularSpeed,
+          Chassis.SendRotateMotion(y * MaxAngularSpeed,
             interval, 0, 0, 0);
           break;
       }
