@@ -378,6 +378,7 @@ namespace DaldaVel.Medulla.Chassis.MultiWheel
         /// then.
         /// </summary>
         public MultiWheelChassis Chassis = null;
+        private Thread manualModeResetThread;
         public Commons.Controllers.PIDController LeftFrontPid;
         public Commons.Controllers.PIDController LeftRearPid;
         public Commons.Controllers.PIDController RightFrontPid;
@@ -411,18 +412,22 @@ namespace DaldaVel.Medulla.Chassis.MultiWheel
             // This polling thread never exits. Every 500 ms it puts ManualMode back to -1 once
             // priority drops to zero or below. A mode written by ManualControl can therefore stay
             // visible for up to about half a second after control is lost.
-            new System.Threading.Thread(() =>
+            if (manualModeResetThread == null)
             {
-                while (true)
+                manualModeResetThread = new System.Threading.Thread(() =>
                 {
-                    Thread.Sleep(500);
-                    // A priority of zero or below counts as no active control source.
-                    if (CartActivator.CartDefinition.currentPriority <= 0)
+                    while (true)
                     {
-                        ManualMode = -1;
+                        Thread.Sleep(500);
+                        // A priority of zero or below counts as no active control source.
+                        if (CartActivator.CartDefinition.currentPriority <= 0)
+                        {
+                            ManualMode = -1;
+                        }
                     }
-                }
-            }).Start();
+                }) { IsBackground = true };
+                manualModeResetThread.Start();
+            }
             MultiWheelChassisInitializer MultiWheelChassisInitializer = new MultiWheelChassisInitializer();
             // Chassis is assigned while the arguments are evaluated, before Initialize runs. It
             // therefore stays non-null from here on, and ManualControl depends on that. The
