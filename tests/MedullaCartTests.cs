@@ -173,6 +173,11 @@ namespace Tests
             adapter.Received().WriteLeftFrontWheelSpeed(Arg.Is<float>(v => Math.Abs(v - 0.3f * rpmPerMps) < 0.1f * rpmPerMps));
             adapter.Received().WriteLeftRearWheelSpeed(Arg.Is<float>(v => Math.Abs(v - 0.15f * rpmPerMps) < 0.05f * rpmPerMps));
             Assert.Equal(0.5f, cart.ActualSpeedLeftFront, 3);
+
+            // A diff-steer cart waiting for its start sends its wheels no speed either.
+            (cart.IsDiffSteer, cart.WaitStart, cart.SpeedLeftFrontLeft, cart.SpeedLeftFrontRight) = (true, true, 0.5f, 0.5f);
+            new MultiWheelMotorRoutine<MultiCart> { cart = cart }.Operation(0);
+            adapter.Received().WriteLeftFrontLeftWheelSpeed(0);
         }
 
         [Fact]

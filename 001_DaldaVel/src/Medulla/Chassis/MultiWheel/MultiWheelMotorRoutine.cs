@@ -200,7 +200,7 @@ namespace DaldaVel.Medulla.Chassis.MultiWheel
                 // The same factor scales all eight wheels, so the left/right ratio of each module,
                 // and with it the steering effect, is kept. The factor never exceeds 1. Example: a
                 // max of 2.0 and a threshold of 0.5 give 0.25.
-                if(maxImpelement==0)
+                if(maxImpelement==0 || cart.AlarmLevel == 2 && cart.ChassisMode!=2 || cart.WaitStart || cart.PreparaStart)
                 {
                     finalFac = 0;
                 }
