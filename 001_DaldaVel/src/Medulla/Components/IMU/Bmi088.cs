@@ -49,7 +49,7 @@ namespace DaldaVel.Medulla.Components.IMU
                     int actionCode = speed == 0 ? 0xCC : 0xAA;
                     _serialPort.Write(new byte[] { (byte)actionCode }, 0, 1);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
         /// <summary>
         /// Blocks on the port until it sees 0xBB, then reads through to 52 bytes if 0xAA follows;
@@ -203,7 +203,7 @@ namespace DaldaVel.Medulla.Components.IMU
                     TightCoupler.PostExternalFeed(new TightCoupler.ExternalFeed() { name = "wheel", x = (float)posX, y = (float)posY, th = _yaw, hasTranslation = true, hasRotation = true, is2D = true, startingTick = startTick, counter = counter++, integrated = true }, "cart_odometry");
                     Thread.Sleep(40);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
     }
