@@ -22,6 +22,7 @@ namespace DaldaVel.Medulla.Embedded
             _port.DataBits = 8;
             _port.StopBits = StopBits.One;
             _port.Handshake = Handshake.None;
+            _port.ReadTimeout = 200;
             _port.Open();
 
             // 注册异步接收数据的事件处理程序
@@ -94,6 +95,7 @@ namespace DaldaVel.Medulla.Embedded
             }
             catch (Exception ex)
             {
+                CommunicationError = true;
                 Console.WriteLine("DataReceivedHandler 错误: " + ex.Message);
             }
         }
