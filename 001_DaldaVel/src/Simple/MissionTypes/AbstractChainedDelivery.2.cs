@@ -400,9 +400,10 @@ namespace DaldaVel.Simple.MissionTypes
                 }
 
                 // redirect_fetched values seen here: 0 means the pre-assigned fetch has not been
-                // sent, 1 means it is running, 333 means the car has fetched and waits to put, 666
-                // means the loaded car reached a give-way site. This branch only holds back states
-                // 1 and 3; any other value falls through to put planning.
+                // sent, 1 means it is running, 333 means the car has fetched and waits to put, 3
+                // means the loaded car is on its way to a give-way site, 666 means it reached one.
+                // This branch only holds back states 1 and 3; any other value falls through to put
+                // planning.
                 if (currentDelivery.redirect_fetched == 1 || currentDelivery.redirect_fetched == 3)
                 {
                     currentDelivery.stuckReason = "redirect fetching or redirect giveWay";
@@ -1196,7 +1197,8 @@ namespace DaldaVel.Simple.MissionTypes
                         lock (Commons.PlanSession)
                         {
                             c.tags.Remove("redirect");
-                            c.tags.Remove("occupied");
+                            if (cdelivering == -1)
+                                c.tags.Remove("occupied");
                         }
                         return (false,-1);
                     }
@@ -1336,6 +1338,7 @@ namespace DaldaVel.Simple.MissionTypes
                     currentDelivery.redirect_fetched = 666;
                 }
 
+                currentDelivery.redirect_fetched = 3;
                 AsyncAction();
                 return true;
             }

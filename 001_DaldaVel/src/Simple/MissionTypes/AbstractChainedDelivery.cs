@@ -1320,7 +1320,7 @@ namespace DaldaVel.Simple.MissionTypes
                         if (!(allowUseD || d.id != currentDelivery.id && d.src != currentDelivery.dst &&
                               !TrafficControl.IsPairAtomic(toAvoid, d.src)))
                             continue;
-                        if (!MeetSelectorKey((Car) c, currentDelivery.selectorKeys))
+                        if (!MeetSelectorKey((Car) c, d.selectorKeys))
                             continue;
 
                         // A source already targeted by another car's dest, or by another car's
@@ -1446,7 +1446,8 @@ namespace DaldaVel.Simple.MissionTypes
                     lock (Commons.PlanSession)
                     {
                         c.tags.Remove("redirect");
-                        c.tags.Remove("occupied");
+                        if (cdelivering == -1)
+                            c.tags.Remove("occupied");
                     }
 
                     return (false, -1);
@@ -1565,6 +1566,7 @@ namespace DaldaVel.Simple.MissionTypes
                 Chronicle.Toast($" - prefetched to {targetSite.id}, standby code:{planCode}");
                 ucar.AppendDebug($"FetchedStandbyTarget={targetSite.id}", "S");
 
+                currentDelivery.redirect_fetched = 3;
                 GoStandby();
                 return true;
 
