@@ -798,7 +798,7 @@ namespace CommonUsage.Chassis
                 if (axisDiff) //对特殊时刻(?), 通过线速度差改变轮子的角速度实现角度调整, 此时若旋转中心不存在则无法计算
                 {
                     float rw = Vector2.Distance(rotCenter, diffWheel.Position);
-                    float th = _sendAngle[i];
+                    float th = _sendAngle[i] + diffWheel.ZeroDirection;
                     var posRight = CommonMath.Transform2D(diffWheel.Position, th + 90, new Vector2(diffWheel.WheelDistance, 0));
                     var posLeft = CommonMath.Transform2D(diffWheel.Position, th - 90, new Vector2(diffWheel.WheelDistance, 0));
                     diffWheel.WriteLeftSpeed((_sendSpeeds[i] / rw * Vector2.Distance(rotCenter, posRight)));
