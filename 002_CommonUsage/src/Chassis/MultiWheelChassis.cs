@@ -987,6 +987,7 @@ namespace CommonUsage.Chassis
             {
                 // Passing true with a zero centre makes differential modules split their speed
                 // about the origin.
+                _debugSpeeds[i] = magnitudes[i] * directions[i];
                 AccumulateSpeed(i, magnitudes[i] * angleGate * directions[i], true, Vector2.Zero, deltaTime: deltaTime);
             }
             if ((DateTime.Now - _rotDbgLast).TotalMilliseconds >= 300)
@@ -1252,6 +1253,7 @@ namespace CommonUsage.Chassis
             GoingActive = false;
             RotatingActive = false;
             var angles = new float[_steerWheels.Count];
+            var steerAngles = new float?[_steerWheels.Count];
             bool allAligned = true;
             float maxAlignmentError = 0f;
             float angleAlignmentScale = 1f;
@@ -1298,8 +1300,8 @@ namespace CommonUsage.Chassis
                 // In this method angles[i] holds the signed wheel speed, not an angle. A reversed
                 // candidate has already flipped its sign.
                 angles[i] = speed;
-                SendTh(i, th);
-                float alignmentError = Math.Abs(_sendAngle[i] - currentActualTh);
+                steerAngles[i] = th;
+                float alignmentError = Math.Abs(th - currentActualTh);
                 maxAlignmentError = Math.Max(maxAlignmentError, alignmentError);
                 angleAlignmentScale = Math.Min(
                     angleAlignmentScale,
@@ -1313,8 +1315,15 @@ namespace CommonUsage.Chassis
                     Chronicle.Toast(
                         $"ready:{_xyThWheelsAligned} " +
                         $"err:{alignmentError:F1} scale:{angleAlignmentScale:F2} " +
-                        $"s:{speed:F3} th:{_sendAngle[i]:F1} actualTh:{currentActualTh:F1}",
+                        $"s:{speed:F3} th:{th:F1} actualTh:{currentActualTh:F1}",
                         $"{nameof(SendXYThSpeed)}-{i}");
+                }
+            }
+            for (int i = 0; i < _steerWheels.Count; i++)
+            {
+                if (steerAngles[i].HasValue)
+                {
+                    SendTh(i, steerAngles[i].Value);
                 }
             }
             // The latch sets once all steered wheels are within 2 degrees. It stays set until
@@ -1339,6 +1348,7 @@ namespace CommonUsage.Chassis
             }
             for (int i = 0; i < _steerWheels.Count; i++)
             {
+                _debugSpeeds[i] = angles[i];
                 float? wheelOmegaDeltaOverride = null;
                 if (pureRotationAugment)
                 {
@@ -1610,8 +1620,9 @@ namespace CommonUsage.Chassis
         {
             // Moves current toward target by at most GcpThetaPerSecond times the elapsed seconds.
             // Example: 90 deg/s over 0.05 s allows 4.5 degrees.
-            current += Math.Sign(target - current) * Math.Min(Math.Abs(target - current),
-                this.GcpThetaPerSecond * (float)((DateTime.Now - this.LastMoveTime).TotalSeconds));
+            float delta = CommonMath.ThDiff(target, current);
+            current = (float)CommonMath.RoundTh(current + Math.Sign(delta) * Math.Min(Math.Abs(delta),
+                this.GcpThetaPerSecond * (float)((DateTime.Now - this.LastMoveTime).TotalSeconds)));
         }
 
         internal static float AverageAngle(float left, float right)
