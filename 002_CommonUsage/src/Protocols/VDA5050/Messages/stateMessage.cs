@@ -19,6 +19,10 @@ namespace CommonUsage.Protocols.VDA5050.Messages
         /// The field name is the JSON key, so it must match what receivers expect.
         /// </summary>
         public uint orderUpdatedId;
+        /// <summary>
+        /// Carries orderUpdatedId under the orderUpdateId key used by the order message.
+        /// </summary>
+        public uint orderUpdateId { get => orderUpdatedId; set => orderUpdatedId = value; }
         public string orderId = "";
         public string lastNodeId;
         public uint lastNodeSequenceId;
