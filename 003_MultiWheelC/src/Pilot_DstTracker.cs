@@ -38,10 +38,10 @@ namespace MultiWheelC
                 var tracker = new ChassisController().Get();
                 var linePath = new LineTrack(Src, Dst) { CarDirectionBias = CarDirectionBias, Speed = PilotDefinition.Conf.DstTrackerMaxSpeed };
                 tracker.AddTrack(linePath);
-                task = new DriveTask(tracker.Track());
-                // Blocks until the track finishes; the single false afterward signals completion
-                // to the caller.
-                task.Wait();
+                // Steps the track inside this enumerator so that disposing it also stops the track;
+                // the single false afterward signals completion to the caller.
+                foreach (var step in tracker.Track())
+                    yield return step;
                 yield return false;
             }
             finally
