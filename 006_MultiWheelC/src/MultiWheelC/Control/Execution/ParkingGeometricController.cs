@@ -217,9 +217,10 @@ public sealed class ParkingGeometricController
         // Stop and reset first so that integral and derivative history from a previous trajectory
         // never leaks into the new one.
         StopAndResetControllers();
+        IsActive = false;
         _trajectory = trajectory;
         // Throws when no point has a nonzero reference speed; state has already been stopped and
-        // reset but the new trajectory is kept and IsActive is not yet set, so the controller
+        // reset but the new trajectory is kept and IsActive has been cleared, so the controller
         // stays inactive.
         _terminalTravelDirection = ResolveTerminalTravelDirection(trajectory);
         IsActive = true;
@@ -511,10 +512,11 @@ public sealed class ParkingGeometricController
         var end = _trajectory!.EndPoint.PoseInWorld;
         var translationX = end.XMeters - vehicleState.PoseInWorld.XMeters;
         var translationY = end.YMeters - vehicleState.PoseInWorld.YMeters;
-        // Projects the vehicle-to-end vector onto the end pose heading axis, giving the
-        // along-track distance still to cover measured in the end frame.
-        var bodyXInWorldFrame = translationX * Math.Cos(end.YawRadians)
-            + translationY * Math.Sin(end.YawRadians);
+        // Projects the vehicle-to-end vector onto the travel axis at the end pose (end heading
+        // plus the body motion direction), giving the along-track distance still to cover.
+        var travelYawRadians = end.YawRadians + _motionDirectionInBodyRadians;
+        var bodyXInWorldFrame = translationX * Math.Cos(travelYawRadians)
+            + translationY * Math.Sin(travelYawRadians);
         var directedRemainingDistance = _terminalTravelDirection * bodyXInWorldFrame;
 
         // A zero or negative value means the vehicle is level with or past the end in the travel
