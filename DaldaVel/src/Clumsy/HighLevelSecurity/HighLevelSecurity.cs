@@ -66,9 +66,9 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
             }
             else
                 isCamStop = false;
-            var HasO = _hc.GetStringAsync("http://127.0.0.1:4321/getStat").Result;
+            var response = _hc.GetStringAsync("http://127.0.0.1:4321/getStat").Result;
 
-            var stat3 = JObject.Parse(HasO)
+            var oldnessProperty = JObject.Parse(response)
              .DescendantsAndSelf()
              .OfType<JProperty>()
              .FirstOrDefault(p => p.Name == "oldness");
@@ -76,16 +76,16 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
 
             // When oldness is missing or not an integer it stays 0, so the oldness checks below
             // treat it as fresh.
-            int val = 0;
-            if (stat3 != null && stat3.Value.Type == JTokenType.Integer)
+            int oldness = 0;
+            if (oldnessProperty != null && oldnessProperty.Value.Type == JTokenType.Integer)
             {
-                val = stat3.Value.Value<int>();
+                oldness = oldnessProperty.Value.Value<int>();
             }
             else
             {
                 Console.WriteLine("Failed to get the oldness value.");
             }
-            LadderLogic.TriggerOnce(!isCamStop || val > 6, 100, () =>
+            LadderLogic.TriggerOnce(!isCamStop || oldness > 6, 100, () =>
             {
                 isRelocalized = true;
                 // actualSpeed is resampled on each pass of this loop. Each request waits 5 s, and the
@@ -116,19 +116,19 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
 
             var relocalized = isRelocalized && chassisMode == 0;
             // && binds first: (oldness > 15 and l_step > 5) or l_step > 8888.
-            if (val > 15 && DetourInterface.getCartLocation().l_step > 5 || DetourInterface.getCartLocation().l_step > 8888)
+            if (oldness > 15 && DetourInterface.getCartLocation().l_step > 5 || DetourInterface.getCartLocation().l_step > 8888)
             {
                 if (chassisMode == 0)
                 {
                     _groundLoseCount++;
-                    Chronicle.Toast($"Lastlocation.lstep={DetourInterface.getCartLocation().l_step}, oldness:{val},streak={_groundLoseCount}");
+                    Chronicle.Toast($"Lastlocation.lstep={DetourInterface.getCartLocation().l_step}, oldness:{oldness},streak={_groundLoseCount}");
                     // The fourth consecutive lost call in mode 0 forces relocalization, rechecking
                     // every 500 ms.
                     if (_groundLoseCount > 3)
                     {
                         isRelocalized = true;
                         isRelocalizing = true;
-                        Chronicle.Toast($"Lastlocation.lstep={DetourInterface.getCartLocation().l_step}, oldness:{val},streak={_groundLoseCount}, reset location");
+                        Chronicle.Toast($"Lastlocation.lstep={DetourInterface.getCartLocation().l_step}, oldness:{oldness},streak={_groundLoseCount}, reset location");
                         while (DetourInterface.getCartLocation().l_step > 6)
                         {
                             isRelocalized = true;
@@ -161,7 +161,7 @@ namespace DaldaVel.Clumsy.HighLevelSecurity
             // Any call that is not lost in mode 0 ends the streak.
             isRelocalizing = false;
             _groundLoseCount = 0;
-            if (isRelocalized && val < 10) isRelocalized = false;
+            if (isRelocalized && oldness < 10) isRelocalized = false;
             return (relocalized, isRelocalizing);
         }
 
