@@ -24,16 +24,17 @@ namespace DaldaVel.Clumsy.AgvInterfaces
     public abstract class DiffWheelInterface : BasicInterface
     {
         /// <summary>
-        /// Queues a move: wait locks the destination zone and starts or extends the current track,
-        /// and wait2 releases the source zone once this segment's finish callback fires.
+        /// Queues a move: WaitAndAdd locks the destination zone and starts or extends the current
+        /// track, and WaitAndLeave releases the source zone once this segment's finish callback
+        /// fires.
         /// </summary>
         public void NaiveMagGo(int srcId, int dstId, int trackId, int magSelect, float speed, bool shouldSlow, int tagValue, float srcX, float srcY, float dstX, float dstY, params float[] trackTypeInfo)
         {
             var p = new TaskCompletionSource<int>();
 
-            Queue(wait, wait2);
+            Queue(WaitAndAdd, WaitAndLeave);
 
-            async Task wait()
+            async Task WaitAndAdd()
             {
                 // Polls every 300 ms until the destination zone is locked, so a move never starts
                 // into an occupied zone.
@@ -46,12 +47,12 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                     {
                         if(_naiveMagController == null)
                         {
-                            task();
+                            CreateNewMotionController();
                             break;
                         }
                         // While a track is still running, the segment is appended to it; if the append
                         // is refused, the code retries until that track ends and then starts a new one.
-                        if (ta())
+                        if (PrepareNewTrack())
                             break;
                     }
 
@@ -59,12 +60,12 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                 }
             }
 
-            void task()
+            void CreateNewMotionController()
             {
                 // A fresh controller is taken for each new track; it is cleared to null when the
-                // track ends, which is what the wait loop above checks for.
+                // track ends, which is what the WaitAndAdd loop above checks for.
                 _naiveMagController = GetNaiveMagnetController();
-                ta();
+                PrepareNewTrack();
                 Task.Run(() =>
                 {
                     Console.WriteLine("cart start moving");
@@ -79,18 +80,18 @@ namespace DaldaVel.Clumsy.AgvInterfaces
                 });
             }
 
-            bool ta()
+            bool PrepareNewTrack()
             {
                 var track = ProcessTrackTypeInfo(srcX, srcY, dstX, dstY, trackTypeInfo);
 
-                // The finish callback completes p, which releases wait2; SetResult throws if it is
-                // called a second time.
+                // The finish callback completes p, which releases WaitAndLeave; SetResult throws if
+                // it is called a second time.
                 bool ret = _naiveMagController.AddPath(trackId, magSelect, speed, shouldSlow, tagValue, track, null, () => p.SetResult(1));
                 return ret;
             }
 
 
-            async Task wait2()
+            async Task WaitAndLeave()
             {
                 // Blocks until this segment's track reports finished, so the source zone stays
                 // locked for the whole move.

@@ -289,8 +289,8 @@ namespace DaldaVel.Clumsy.Movements
                 Console.WriteLine("get map :" + $@"http://{SimpleIp}:8222/api/QrMap");
                 if(res.IsSuccessStatusCode)
                 {
-                    var ddd = await res.Content.ReadAsStringAsync();
-                    var map = JsonConvert.DeserializeObject<MyDict<int, (float, float, float)>>(ddd);
+                    var responseBody = await res.Content.ReadAsStringAsync();
+                    var map = JsonConvert.DeserializeObject<MyDict<int, (float, float, float)>>(responseBody);
                     map.SaveToFile(QrFilePath);
                 }
             }
