@@ -28,7 +28,6 @@ namespace MultiWheelC
         public override IEnumerable<bool> Get()
         {
             var chassis = (MultiWheelChassis)DaldaVel.Clumsy.Pilot.BasicPilotBase.Chassis;
-            DriveTask task = null;
             try
             {
                 Console.WriteLine($"DstTracker src:({Src.X:F2}, {Src.Y:F2}) dst:({Dst.X:F2}, {Dst.Y:F2})");
@@ -46,9 +45,9 @@ namespace MultiWheelC
             }
             finally
             {
-                // Runs on normal end and on disposal of the enumerator, so a stopped test also
-                // halts the inner track and zeroes all three speed axes.
-                task?.Stop();
+                // Runs on normal end and on disposal of the enumerator, which also disposes the
+                // inner track's steps, so a stopped test halts the track and zeroes all three
+                // speed axes.
                 chassis.SendXYThSpeed(0, 0, 0);
             }
         }
