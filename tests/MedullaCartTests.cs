@@ -18,11 +18,20 @@ namespace Tests
     // The cart author's part: concrete carts that pick their routines and panels.
     [UseLadderLogic(logic = typeof(BasicBatteryRoutine<MultiCart>), scanInterval = 20)]
     [UseLadderLogic(logic = typeof(MultiWheelAlarmRoutine<MultiCart>), scanInterval = 20)]
-    [UseLadderLogic(logic = typeof(BasicIoRoutine<MultiCart>), scanInterval = 20)]
+    [UseLadderLogic(logic = typeof(IoRoutine), scanInterval = 20)]
     [UseManualController(manualController = typeof(MultiWheelRemote<MultiCart>))]
     public class MultiCart : MultiWheelCartDefinition
     {
         public override void CommunicationInit() { }
+    }
+
+    // Its IO routine hands the chosen light code and obstacle area to its hardware.
+    public class IoRoutine : BasicIoRoutine<MultiCart>
+    {
+        public string Light;
+        public int Area;
+        public override void WriteLight(string code) => Light = code;
+        public override void WriteIOObstacleArea(int area) => Area = area;
     }
 
     public class DiffCart : DiffWheelCartDefinition
@@ -101,6 +110,14 @@ namespace Tests
             cart.SpeedX = 0.1f;
             Assert.True(Wait.Until(() => !cart.ChargePort));
             cart.GhostMode = false;
+
+            // Out of ghost mode the IO routine writes out the area of a turn and the light of a cart waiting for its start.
+            var io = host.Routines.OfType<IoRoutine>().Single();
+            (cart.SpeedX, cart.SpeedW) = (0, 5);
+            Assert.True(Wait.Until(() => io.Area == cart.RotateIoArea));
+            cart.WaitStart = true;
+            Assert.True(Wait.Until(() => io.Light == "010"));
+            (cart.SpeedW, cart.WaitStart) = (0, false);
         }
 
         /// <summary>

@@ -160,19 +160,21 @@ namespace DaldaVel.Medulla.Chassis
 
             if (!cart.PreparaStart && !cart.WaitStart)
             {
+                int area;
                 if (rotate && !trigger_front && !trigger_back && !trigger_left && !trigger_right)
                 {
-                    var area = cart.RotateIoArea;
+                    area = cart.RotateIoArea;
                 }
                 else
                 {
-                    var area = cart.IOObstacleArea;
+                    area = cart.IOObstacleArea;
                 }
 
                 if (cart.ChassisMode == 1)
                 {
-                    var area = cart.ManualModeIOArea;
+                    area = cart.ManualModeIOArea;
                 }
+                WriteIOObstacleArea(area);
             }
 
             // The shield flags gate only the sensor terms. The risk-position terms stop the cart
@@ -337,12 +339,21 @@ namespace DaldaVel.Medulla.Chassis
             {
                 FlipFlop(ref lightCode, 500, new string[] { "000", "001" });
             }
+            WriteLight(lightCode);
         }
         public virtual float LiftSpeed()
         {
             return 0;
         }
         public virtual void WriteMusic(string code)
+        {
+
+        }
+        public virtual void WriteLight(string code)
+        {
+
+        }
+        public virtual void WriteIOObstacleArea(int area)
         {
 
         }
