@@ -164,6 +164,9 @@ namespace Tests
             var heartbeat = new HeartBeatPack(1, 2).GetPack();
             pty.Device.Write(heartbeat, 0, heartbeat.Length);
             Assert.True(Wait.Until(() => link.GetMessage()?.SequenceEqual(heartbeat) == true));
+            heartbeat = new HeartBeatPack(1, 0xEE).GetPack(); // an error code of 0xEE inside the data
+            pty.Device.Write(heartbeat, 0, heartbeat.Length);
+            Assert.True(Wait.Until(() => link.GetMessage()?.SequenceEqual(heartbeat) == true));
         }
 
         [Fact]

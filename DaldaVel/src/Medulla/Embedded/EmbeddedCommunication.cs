@@ -67,9 +67,11 @@ namespace DaldaVel.Medulla.Embedded
                                     System.Threading.Thread.Sleep(10);
                                     received = _port.ReadByte();
                                     receivedBytes.Add((byte)received);
-                                    // The frame ends at the first 0xEE read after the header, and
-                                    // that byte is kept.
-                                    if (received == 0xEE)
+                                    // The frame ends at the first 0xEE read after its length,
+                                    // data and CRC (7 bytes more than the data), and that byte is
+                                    // kept; an 0xEE inside them does not end it.
+                                    if (received == 0xEE && receivedBytes.Count >= 7
+                                        && receivedBytes.Count >= 7 + (receivedBytes[2] | receivedBytes[3] << 8))
                                     {
                                         communicationErrorTime = DateTime.Now;
                                         break;
