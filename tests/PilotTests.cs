@@ -89,6 +89,13 @@ namespace Tests
             pilot.SecurityCheck();
             Assert.StartsWith("DriveStop@", pilot.driveStatus);
             Assert.Equal(0, pilot.SpeedLeftFront);
+
+            // QR mode pauses the ghost pose, which comes back once QR mode ends.
+            pilot.QrMode = true;
+            Thread.Sleep(200);
+            DetourInterface.locationGetter = null;
+            pilot.QrMode = false;
+            Assert.True(Wait.Until(() => DetourInterface.locationGetter != null));
         }
 
         [Fact]

@@ -235,7 +235,7 @@ namespace DaldaVel.Clumsy.Pilot
                 var ghostPainter = UI.GetPainter("Ghost-Painter");
                 while (true)
                 {
-                    if (QrMode || InQrTrack) return;
+                    if (QrMode || InQrTrack) { Thread.Sleep(50); continue; }
                     if (GhostMode)
                     {
                         if(CustomLocationGetter == null)

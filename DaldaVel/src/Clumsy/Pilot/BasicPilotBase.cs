@@ -343,7 +343,10 @@ namespace DaldaVel.Clumsy.Pilot
                 while (true)
                 {
                     if (QrMode || InQrTrack)
-                        break;
+                    {
+                        Thread.Sleep(50);
+                        continue;
+                    }
                     if (GhostMode)
                     {
                         DetourInterface.locationGetter = () => new Location
