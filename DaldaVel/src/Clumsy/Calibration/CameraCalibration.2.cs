@@ -152,6 +152,11 @@ namespace DaldaVel.Clumsy.Calibration
             Cv2.ImShow("result", colorMat);
             Cv2.WaitKey(0);
 
+            if (result.Count < 64)
+            {
+                Console.WriteLine($"标定失败：只找到{result.Count}个角点，需要64个");
+                yield break;
+            }
             float[] meshX = new float[64];
             float[] meshY = new float[64];
             // Mesh values are fractions of the image size, e.g. X=320 on a 640-wide image gives

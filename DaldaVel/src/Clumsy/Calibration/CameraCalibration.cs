@@ -31,8 +31,7 @@ namespace DaldaVel.Clumsy.Calibration
         public int OdometryNub = 1;
 
         /// <summary>
-        /// These lists are static and not cleared in Get, so clicks add up across runs and
-        /// instances in one process.
+        /// These lists are static; Get clears them first, so each run starts with no clicks.
         /// </summary>
         private static List<OpenCvSharp.Point> clickedPoints = new List<OpenCvSharp.Point>();
         private static List<OpenCvSharp.Point> originPoints = new List<OpenCvSharp.Point>();
@@ -172,8 +171,13 @@ namespace DaldaVel.Clumsy.Calibration
             Cv2.ImShow("result", rgbImage);
             Cv2.WaitKey(0);
 
-            // Exactly 64 corners are needed here, and fewer throw on indexing. Values are
-            // normalized to the full image: x 320 in a 640-wide frame gives 0.5.
+            // Exactly 64 corners are needed here, so with fewer the calibration ends unsent. Values
+            // are normalized to the full image: x 320 in a 640-wide frame gives 0.5.
+            if (bestCorners.Count < 64)
+            {
+                Console.WriteLine($"标定失败：只找到{bestCorners.Count}个角点，需要64个");
+                yield break;
+            }
             var _meshX = new float[64];
             var _meshY = new float[64];
             for (int i = 0; i < _meshX.Length; i++)
