@@ -35,10 +35,10 @@ namespace DaldaVel.Clumsy.Helpers
                 {
                     prev_counter = frame.counter;
                     iteration++;
+                    pointCloud.AddRange(frame.rawXYZ2Cart
+                        .Select((p, i) => new Vector4(p, frame.rawAZD[i].intensity)));
                 }
                 Thread.Sleep(30);
-                pointCloud.AddRange(frame.rawXYZ2Cart
-                    .Select((p, i) => new Vector4(p, frame.rawAZD[i].intensity)));
             }
             return pointCloud;
         }
