@@ -27,6 +27,7 @@ namespace CommonUsage.Geometries
 
         public float VisAngleResolution = 1;
         private Vector2[] _visPoints = Array.Empty<Vector2>();
+        private readonly object _visPointsLock = new object();
 
         public CircularArc(Vector2 center, float radius, float angleStart, float angleEnd, int direction,
             Padding paddingType)
@@ -47,7 +48,7 @@ namespace CommonUsage.Geometries
         public override void Visualize(Action<VisDot> processDot, Action<VisLine> processLine,
             bool visExtendedPart = false)
         {
-            lock (_visPoints)
+            lock (_visPointsLock)
             {
                 for (var i = 0; i < _visPoints.Length - 1; ++i)
                 {
@@ -236,7 +237,7 @@ namespace CommonUsage.Geometries
 
         private void CalculateVisPoints()
         {
-            lock (_visPoints)
+            lock (_visPointsLock)
             {
                 // Example: 0 to 90 with resolution 1 gives 90 segments and 92 points, the first
                 // and last being the extension endpoints.
