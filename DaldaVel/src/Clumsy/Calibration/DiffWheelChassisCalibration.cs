@@ -64,7 +64,7 @@ namespace DaldaVel.Clumsy.Calibration
             LineTrack track = new LineTrack(new Vector2(SrcX, SrcY), new Vector2(DstX, DstY));
             track.CarDirectionBias = 180;
             track.Speed = 0.2f;
-            _controller = new Clumsy.MotionControllers.DiffWheelGeometricController();
+            _controller = new Clumsy.MotionControllers.DiffWheelGeometricController { Chassis = Chassis };
             _controller.AddTrack(track);
             var task = new DriveTask(_controller.Track(false, CoordinateSystem.Sensor));
             task.Wait();
