@@ -125,6 +125,13 @@ namespace Tests
 
             pty.Device.Write(new byte[] { 0x11, 0x68, 0x1F, 0x0A, 0x0B }, 0, 5);
             Assert.Equal(new byte[] { 0x68, 0x1F, 0x0A, 0x0B }, port.ReadOnly(4, 0x68));
+
+            // Reconnecting closes the old stream, and a reply awaited on it ends empty at once.
+            var waiting = Task.Run(() => port.ReadAfterSend(new byte[] { 0x50, 0x03 }, true));
+            Thread.Sleep(300);
+            port.SerialPortInit(pty.Agv, 9600, RJCP.IO.Ports.Parity.None, RJCP.IO.Ports.StopBits.One);
+            Assert.True(waiting.Wait(2000));
+            Assert.Empty(waiting.Result);
         }
 
         [Fact]

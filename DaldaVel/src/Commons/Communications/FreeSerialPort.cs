@@ -63,6 +63,7 @@ namespace DaldaVel.Commons.Communications
         {
             // The port always uses 8 data bits, and only the settings passed here are applied to
             // the new stream.
+            Close();
             SP_ReadData = new SerialPortStream();
             if (SP_ReadData.IsOpen == true) return;
             SP_ReadData.PortName = portName;//串口名称
@@ -250,7 +251,7 @@ namespace DaldaVel.Commons.Communications
         /// <summary>
         /// Polls every SleepTime ms and stops after the first Read of up to 1024 bytes. Bytes that
         /// arrive later stay in the port buffer for the next call. Returns an empty array when
-        /// nothing arrives.
+        /// nothing arrives or the port fails.
         /// </summary>
         protected virtual byte[] SPReceived(SerialPortStream serialPort, bool awaitData)
         {
@@ -294,7 +295,7 @@ namespace DaldaVel.Commons.Communications
                 catch(Exception ex)
                 {
                     ms.Dispose();
-                    continue;
+                    break;
                 }
                 break;//退出循环
             }
