@@ -390,6 +390,14 @@ namespace DaldaVel.Simple.MissionTypes
                             currentDelivery.error = true;
                         }
 
+                        lock (Commons.PlanSession)
+                        {
+                            ucar.tags.Remove("redirect");
+                            ucar.tags.Remove("occupied");
+                            ucar.tags.Remove("dest");
+                            ucar.tags.Add("idle", DateTime.Now.ToString());
+                        }
+
                         if (currentDelivery.failed != null)
                             Task.Delay(1000).ContinueWith(t => currentDelivery.failed(currentDelivery));
                         return true;
@@ -970,7 +978,15 @@ namespace DaldaVel.Simple.MissionTypes
                         currentDelivery.donePut?.Invoke(currentDelivery);
                     }
 
-                    currentDelivery.appendedEscape?.Invoke();
+                    try
+                    {
+                        currentDelivery.appendedEscape?.Invoke();
+                    }
+                    catch
+                    {
+                        // ProcessIntercept has reported the failed give-way and set its car's
+                        // tags; the put is done, so the delivery still finishes.
+                    }
 
                     lock (currentDelivery.syncStatus)
                     {

@@ -691,9 +691,9 @@ namespace DaldaVel.Simple.MissionTypes
                     Task task = null;
                     try
                     {
-                        // If queueing throws at once, the delivery is discarded as an error.
-                        // failed is raised after one second, and true is returned so this pass
-                        // does not count it as stuck.
+                        // If queueing throws at once, the delivery is discarded as an error and
+                        // its car goes back to idle. failed is raised after one second, and true
+                        // is returned so this pass does not count it as stuck.
                         task = currentDelivery.fetchCode.Queue(true, true);
                         AwaitPrefetch();
                     }
@@ -704,6 +704,14 @@ namespace DaldaVel.Simple.MissionTypes
                         lock (currentDelivery.syncStatus)
                         {
                             currentDelivery.error = true;
+                        }
+
+                        lock (Commons.PlanSession)
+                        {
+                            ucar.tags.Remove("redirect");
+                            ucar.tags.Remove("occupied");
+                            ucar.tags.Remove("dest");
+                            ucar.tags.Add("idle", DateTime.Now.ToString());
                         }
 
                         if (currentDelivery.failed != null)
@@ -1706,7 +1714,15 @@ namespace DaldaVel.Simple.MissionTypes
 
                     // Runs synchronously before the tags below are released. The car therefore
                     // stays occupied until it has moved out of the way.
-                    currentDelivery.appendedEscape?.Invoke();
+                    try
+                    {
+                        currentDelivery.appendedEscape?.Invoke();
+                    }
+                    catch
+                    {
+                        // ProcessIntercept has reported the failed give-way and set its car's
+                        // tags; the put is done, so the delivery still finishes.
+                    }
 
                     lock (currentDelivery.syncStatus)
                     {
