@@ -127,6 +127,25 @@ namespace Tests
         }
 
         [Fact]
+        public void GiveWayChainedBehindAPutEndsThatDeliveryAlsoWhenTheMoveIsIntercepted()
+        {
+            SimpleLib.Load(Path.Combine(AppContext.BaseDirectory, "fleet_map.json")).hopMillis = 300;
+            mission.enableInterceptGoingIdle = true;
+            Park(Car(2), 3);
+            Car(2).fields["lift"] = "1";
+            var first = new ExampleDelivery.Delivery { src = 4, dst = 5 }; // car 2, the nearer
+            mission.Enqueue(first);
+            mission.Execute();
+            Assert.True(Eventually(() => first.usingCar?.id == 2));
+            var blocked = new ExampleDelivery.Delivery { src = 2, dst = 5, selectorKeys = { "fork" } }; // car 2 is on its put route
+            mission.Enqueue(blocked);
+            Assert.True(Eventually(() => Car(2).tags.TryGetValue("occupied", out var job) && job.StartsWith("giveWay")));
+            var lift = new ExampleDelivery.Delivery { src = 7, dst = 6, selectorKeys = { "lift" } }; // takes car 2 on its way
+            mission.Enqueue(lift);
+            Assert.True(Eventually(() => first.IsFinished() && blocked.IsFinished() && lift.IsFinished()));
+        }
+
+        [Fact]
         public void HelpersReadCarValuesAndFindTheNearestFreeSite()
         {
             var car = Car(2);
