@@ -36,7 +36,7 @@ public class BezierTrack : AbstractTrack {
         );
     }
 
-    public override (Vector2 queryTrackPos, float queryTangent, float queryPosition, float queryCurvature) QueryTangentPoint(Vector2 query) {
+    public override (Vector2, float, float, float) QueryTangentPoint(Vector2 query) {
         return _arc.QueryTangentPoint(query);
     }
 

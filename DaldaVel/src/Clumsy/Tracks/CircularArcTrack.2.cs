@@ -39,7 +39,7 @@ namespace DaldaVel.Clumsy.Tracks
         /// <summary>
         /// Projection, curvature and length all go to the wrapped arc.
         /// </summary>
-        public override (Vector2 Tangent, float TangentDegree, float Position, float Error) QueryTangentPoint(Vector2 query)
+        public override (Vector2, float, float, float) QueryTangentPoint(Vector2 query)
         {
             return _arc.QueryTangentPoint(query);
         }

@@ -30,7 +30,7 @@ public class LineTrack : AbstractTrack {
         painter.DrawLine(Color.Red, Src, Dst, false, false, 1);
     }
 
-    public override (Vector2 queryTrackPos, float queryTangent, float queryPosition, float queryCurvature) QueryTangentPoint(Vector2 query) {
+    public override (Vector2, float, float, float) QueryTangentPoint(Vector2 query) {
         var tangentPoint = LessMath.Project2DLine(query, SrcVal, DstVal);
         // Project2DLine's second item becomes the track point, its first the position, its third
         // the curvature.
